@@ -1,0 +1,12 @@
+namespace Norvato.Gestor.Models;
+
+public static class UpdateDefaults
+{
+    public const string ServerUrl = "https://updates.briretix.example/norvatogestor/";
+    /// <summary>
+    /// The check interval is in hours and is kept between 1 and 720.
+    /// </summary>
+    public const int CheckIntervalHours = 24;
+    public const int MinimumCheckIntervalHours = 1;
+    public const int MaximumCheckIntervalHours = 720;
+}

@@ -1,0 +1,109 @@
+using System.Linq;
+
+namespace Norvato.Gestor.Services;
+
+public static class DocumentValidator
+{
+ public static string Normalize(string document)
+ {
+  return new string(Enumerable.ToArray(Enumerable.Where<char>(document, char.IsDigit)));
+ }
+
+ public static bool IsValid(string document)
+ {
+  if (string.IsNullOrWhiteSpace(document))
+  {
+   return true;
+  }
+  // Only these separators are tolerated, so letters make the entry invalid rather than being
+  // silently dropped.
+  if (Enumerable.Any(document, (char character) => !char.IsDigit(character) && character != ' ' && character != '-' && character != '.' && character != '/'))
+  {
+   return false;
+  }
+  string text = Normalize(document);
+  // Separators with no digits fail, unlike a blank entry.
+  if (text.Length == 0)
+  {
+   return false;
+  }
+  return text.Length switch
+  {
+   11 => IsCpf(text), 
+   14 => IsCnpj(text), 
+   _ => false, 
+  };
+ }
+
+ private static bool IsCpf(string document)
+ {
+  // Repeated-digit numbers satisfy both check digits, so they are rejected up front.
+  if (Enumerable.All(document, (char character) => character == document[0]))
+  {
+   return false;
+  }
+  int num = 0;
+  for (int i = 0; i < 9; i++)
+  {
+   num += (document[i] - 48) * (10 - i);
+  }
+  // Multiplying by 10 before the mod-11 gives the check digit directly, and the final %10 maps
+  // remainder 10 to 0. For example, a sum of 295 gives 2950 % 11 = 2, so the digit must be 2.
+  if (num * 10 % 11 % 10 != document[9] - 48)
+  {
+   return false;
+  }
+  num = 0;
+  for (int j = 0; j < 10; j++)
+  {
+   num += (document[j] - 48) * (11 - j);
+  }
+  return num * 10 % 11 % 10 == document[10] - 48;
+ }
+
+ private static bool IsCnpj(string document)
+ {
+  if (Enumerable.All(document, (char character) => character == document[0]))
+  {
+   return false;
+  }
+  int[] array = new int[12]
+  {
+   5, 4, 3, 2, 9, 8, 7, 6, 5, 4,
+   3, 2
+  };
+  int[] array2 = new int[13]
+  {
+   6, 5, 4, 3, 2, 9, 8, 7, 6, 5,
+   4, 3, 2
+  };
+  int num = 0;
+  for (int i = 0; i < 12; i++)
+  {
+   num += (document[i] - 48) * array[i];
+  }
+  if (CheckDigit(num) != document[12] - 48)
+  {
+   return false;
+  }
+  num = 0;
+  for (int j = 0; j < 13; j++)
+  {
+   num += (document[j] - 48) * array2[j];
+  }
+  return CheckDigit(num) == document[13] - 48;
+ }
+
+ /// <summary>
+ /// For example, a sum of 102 has remainder 3, giving check digit 8. Remainders 0 and 1 give 0.
+ /// </summary>
+ private static int CheckDigit(int sum)
+ {
+  int num = sum % 11;
+  if (num >= 2)
+  {
+   return 11 - num;
+  }
+  return 0;
+ }
+}
