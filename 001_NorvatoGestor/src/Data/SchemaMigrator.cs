@@ -42,10 +42,11 @@ public static class SchemaMigrator
         var hasStage6Schema = HasStage6Schema(snapshot);
         var hasStage7Schema = HasStage7Schema(snapshot);
         var hasStage8Schema = HasStage8Schema(snapshot);
+        var hasStage9Schema = HasStage9Schema(snapshot);
 
         // Fast path: the recorded version is current and every stage's structures are present.
         // Only missing indexes are topped up, with no backup and no transaction.
-        if (version >= CurrentVersion && hasStage2Schema && hasStage3Schema && hasStage4Schema && hasStage5Schema && hasStage6Schema && hasStage7Schema && hasStage8Schema)
+        if (version >= CurrentVersion && hasStage2Schema && hasStage3Schema && hasStage4Schema && hasStage5Schema && hasStage6Schema && hasStage7Schema && hasStage8Schema && hasStage9Schema)
         {
             await EnsureAllIndexesAsync(context, snapshot, cancellationToken).ConfigureAwait(false);
             return;
@@ -54,7 +55,7 @@ public static class SchemaMigrator
         // The structures are complete but the recorded version is older or absent. The version row
         // is stamped without a backup, because nothing structural changes apart from possibly
         // missing indexes.
-        if (hasStage8Schema && hasStage7Schema && hasStage6Schema && hasStage5Schema && hasStage4Schema && hasStage3Schema && hasStage2Schema)
+        if (hasStage9Schema && hasStage8Schema && hasStage7Schema && hasStage6Schema && hasStage5Schema && hasStage4Schema && hasStage3Schema && hasStage2Schema)
         {
             await EnsureAllIndexesAsync(context, snapshot, cancellationToken).ConfigureAwait(false);
             await SetVersionAsync(context, CurrentVersion, cancellationToken).ConfigureAwait(false);
@@ -143,6 +144,12 @@ public static class SchemaMigrator
                 {
                     throw new InvalidOperationException("Não foi possível concluir o esquema da Etapa 8.");
                 }
+            }
+
+            // Stage 9 splits the customer and supplier addresses into their own columns.
+            if (!hasStage9Schema)
+            {
+                await EnsureStage9ColumnsAsync(context, cancellationToken).ConfigureAwait(false);
             }
 
             // This runs even when stage 8 was already present. A database missing an earlier stage
@@ -650,6 +657,35 @@ public static class SchemaMigrator
     private static bool HasStage8Schema(SchemaSnapshot snapshot)
     {
         return snapshot.HasColumns("Products", "ImageFileName");
+    }
+
+    private static bool HasStage9Schema(SchemaSnapshot snapshot)
+    {
+        return snapshot.HasColumns("Customers", "TradeName", "StateRegistration", "Cep", "Street", "Number", "Complement", "Neighborhood", "City", "State") &&
+            snapshot.HasColumns("Suppliers", "StateRegistration", "Cep", "Street", "Number", "Complement", "Neighborhood", "City", "State");
+    }
+
+    /// <summary>
+    /// Adds the split address columns to Customers and Suppliers, skipping those already present.
+    /// </summary>
+    private static async Task EnsureStage9ColumnsAsync(AppDbContext context, CancellationToken cancellationToken)
+    {
+        var addressColumns = new[] { "StateRegistration", "Cep", "Street", "Number", "Complement", "Neighborhood", "City", "State" };
+        var columnDefinitions = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Customers"] = ["TradeName", .. addressColumns],
+            ["Suppliers"] = addressColumns
+        };
+
+        foreach (var definition in columnDefinitions)
+        {
+            var existing = await GetColumnsAsync(context, definition.Key, cancellationToken).ConfigureAwait(false);
+            foreach (var column in definition.Value.Where(column => !existing.Contains(column)))
+            {
+                var statement = $"ALTER TABLE \"{definition.Key}\" ADD COLUMN \"{column}\" TEXT NOT NULL DEFAULT '';";
+                await context.Database.ExecuteSqlRawAsync(statement, cancellationToken).ConfigureAwait(false);
+            }
+        }
     }
 
     /// <summary>

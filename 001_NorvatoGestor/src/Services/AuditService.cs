@@ -39,7 +39,7 @@ public sealed class AuditService
         context.AuditLogs.Add(new AuditLog
         {
             UserId = userId,
-            UserName = userName,
+            UserName = userName ?? "sistema",
             Action = action,
             EntityType = entityType,
             EntityId = entityId,
