@@ -17,14 +17,16 @@ public sealed class DashboardService
     /// </summary>
     public async Task<DashboardSnapshot> GetAsync(int dueDays = 7, int topCount = 5, CancellationToken cancellationToken = default)
     {
-        // Day and month boundaries are UTC midnights, not local ones, so "today" in pt-BR time
-        // starts a few hours off from these windows.
-        var today = DateTime.UtcNow.Date;
-        var monthStart = new DateTime(today.Year, today.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-        var todayEnd = today.AddDays(1);
-        var monthEnd = monthStart.AddMonths(1);
+        // Day and month boundaries are local midnights, turned into UTC to compare with the
+        // stored UTC columns.
+        var localToday = DateTime.Today;
+        var localMonthStart = new DateTime(localToday.Year, localToday.Month, 1, 0, 0, 0, DateTimeKind.Local);
+        var today = localToday.ToUniversalTime();
+        var monthStart = localMonthStart.ToUniversalTime();
+        var todayEnd = localToday.AddDays(1).ToUniversalTime();
+        var monthEnd = localMonthStart.AddMonths(1).ToUniversalTime();
         // Zero or negative falls back to 7, and the result is held to 1..90 days; dueDays = 200
-        // looks 90 days ahead of today's UTC midnight.
+        // looks 90 days ahead of today's local midnight.
         var upcomingLimit = today.AddDays(Math.Clamp(dueDays <= 0 ? 7 : dueDays, 1, 90));
 
         // Grouping on a constant turns the sum and count into one row; with no matching sales the
@@ -131,7 +133,7 @@ public sealed class DashboardService
 
         // The window has no lower bound, so every unpaid, non-cancelled entry due before the limit
         // is loaded, however old; the split into overdue and upcoming happens in memory against
-        // the current time.
+        // the start of today.
         var pendingEntries = await _context.FinancialEntries
             .AsNoTracking()
             .Include(item => item.Customer)
@@ -151,7 +153,8 @@ public sealed class DashboardService
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        var now = DateTime.UtcNow;
+        // An entry is overdue from the day after its due date: "now" is the start of today.
+        var now = today;
         // Overdue entries come first, then upcoming ones; both keep the due-date order from the
         // query, so the 20-row cap fills with overdue bills before any upcoming ones.
         var dueItems = pendingEntries
@@ -163,9 +166,9 @@ public sealed class DashboardService
                 // Clamped at zero so an overpaid entry never shows a negative balance; the totals
                 // below apply the same clamp.
                 var remaining = Math.Max(0, item.Amount - item.PaidAmount);
-                // Whole calendar days between UTC dates: an entry due yesterday gives -1 and is
-                // flagged overdue, one due later today gives 0.
-                var daysToDue = (item.DueDateUtc.Date - now.Date).Days;
+                // Whole local calendar days: an entry due yesterday gives -1 and is flagged
+                // overdue, one due today gives 0.
+                var daysToDue = (DateTime.SpecifyKind(item.DueDateUtc, DateTimeKind.Utc).ToLocalTime().Date - localToday).Days;
                 return new DashboardDueItem
                 {
                     Description = item.Description,

@@ -46,9 +46,10 @@ public sealed class FinancialService
         var normalizedType = entryType == "RECEIVABLE"
             ? "RECEIVABLE"
             : "PAYABLE";
-        // One timestamp is shared by the query filters and ToListItem, so the overdue flag on each
-        // row agrees with the filter that selected it.
-        var todayUtc = DateTime.UtcNow;
+        // One timestamp, the start of the local day, is shared by the query filters and ToListItem,
+        // so the overdue flag on each row agrees with the filter that selected it and an entry due
+        // today is still open.
+        var todayUtc = DateTime.Today.ToUniversalTime();
         IQueryable<FinancialEntry> query = _context.FinancialEntries
             .AsNoTracking()
             .Include(item => item.Category)
@@ -245,7 +246,7 @@ public sealed class FinancialService
     }
 
     public async Task<IReadOnlyList<FinancialCategoryListItem>> GetCategoriesAsync(
-        string type,
+        string? type,
         bool includeInactive,
         CancellationToken cancellationToken = default)
     {
