@@ -1,8 +1,3 @@
-using Microsoft.Win32;
-using Norvato.Gestor.Commands;
-using Norvato.Gestor.Models;
-using Norvato.Gestor.Services;
-
 namespace Norvato.Gestor.ViewModels;
 
 /// <summary>
