@@ -78,7 +78,7 @@ public sealed class PurchaseViewModel : ViewModelBase
         set
         {
             // Picking a variant prefills its cost in pt-BR format, which TryParseMoney reads back
-            // through its pt-BR fallback.
+            // first.
             if (SetProperty(ref selectedVariant, value) && value is not null)
                 UnitCostText = value.CostPrice.ToString("0.00", CultureInfo.GetCultureInfo("pt-BR"));
         }
@@ -181,13 +181,12 @@ public sealed class PurchaseViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Invariant culture is tried first, so "1,5" fails there and falls through to pt-BR as 1.5,
-    /// while "1.234" already parses under invariant as 1.234 and never reaches the pt-BR reading of
-    /// 1234.
+    /// pt-BR is tried first, as the prefilled cost is written ("12,50" gives 12.5); the invariant
+    /// culture is only tried when pt-BR rejects the text.
     /// </summary>
     private static bool TryParseMoney(string text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
-        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out value);
+        decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out value)
+        || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 
     private void AddItem()
     {

@@ -1,0 +1,3 @@
+namespace Norvato.Gestor.Services;
+
+public sealed record PurchaseOperationResult(bool Succeeded, string Message, Guid? PurchaseId = null);
