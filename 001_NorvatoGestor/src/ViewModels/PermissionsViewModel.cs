@@ -114,10 +114,11 @@ public sealed class PermissionsViewModel : ViewModelBase
                 return;
             }
 
-            StatusMessage = "Permissões salvas com sucesso.";
             // Reloads so the toggles show what was actually stored. If the reload fails, its error
-            // message replaces this one.
+            // message is kept instead of this one.
             await LoadAsync().ConfigureAwait(true);
+            if (!HasError)
+                StatusMessage = "Permissões salvas com sucesso.";
         }
         catch
         {

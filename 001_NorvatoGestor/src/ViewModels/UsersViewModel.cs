@@ -18,50 +18,134 @@ public sealed class UsersViewModel : ViewModelBase
     private bool isActive = true;
     private string statusMessage = string.Empty;
 
+    public ObservableCollection<UserListItem> Users { get; } = [];
+    public ObservableCollection<RoleListItem> Roles { get; } = [];
+
     public UsersViewModel(UserService userService)
     {
         this.userService = userService;
-        // Editing needs a selected user; creating also needs a username and a non-empty password.
-        // A whitespace-only password passes here, so the service has to judge it.
-        SaveCommand = new AsyncRelayCommand(SaveAsync, () => !IsBusy && SelectedRole is not null && !string.IsNullOrWhiteSpace(DisplayName) && (IsEditing ? SelectedUser is not null : !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrEmpty(Password)));
-        NewCommand = new RelayCommand(_ => ResetForm());
-        CancelEditCommand = new RelayCommand(_ => ResetForm());
+        // Editing needs a selected user only. Creating also needs a username and a non-empty
+        // password; whitespace passwords pass this check.
+        SaveCommand = new AsyncRelayCommand(SaveAsync, () => !IsBusy && SelectedRole is not null && !string.IsNullOrWhiteSpace(DisplayName) &&
+                                                             (IsEditing ? SelectedUser is not null : !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrEmpty(Password)));
+        NewCommand = new RelayCommand(_ => ResetForm(), null);
+        CancelEditCommand = new RelayCommand(_ => ResetForm(), null);
+        // Uses the same Password field as the form, so a reset needs a value typed while a user is
+        // selected.
         ResetPasswordCommand = new AsyncRelayCommand(ResetPasswordAsync, () => !IsBusy && SelectedUser is not null && !string.IsNullOrEmpty(Password));
         RefreshCommand = new AsyncRelayCommand(LoadAsync, () => !IsBusy);
     }
 
     public override string Title => "Usuários";
-    public ObservableCollection<UserListItem> Users { get; } = [];
-    public ObservableCollection<RoleListItem> Roles { get; } = [];
     public AsyncRelayCommand SaveCommand { get; }
     public RelayCommand NewCommand { get; }
     public RelayCommand CancelEditCommand { get; }
     public AsyncRelayCommand ResetPasswordCommand { get; }
     public AsyncRelayCommand RefreshCommand { get; }
 
-    /// <summary>
-    /// Any change of selection refills the form. Setting it to null leaves the fields alone;
-    /// ResetForm clears them itself.
-    /// </summary>
-    public UserListItem? SelectedUser { get => selectedUser; set { if (SetProperty(ref selectedUser, value)) LoadSelectedUser(); } }
-    public RoleListItem? SelectedRole { get => selectedRole; set { if (SetProperty(ref selectedRole, value)) SaveCommand.RaiseCanExecuteChanged(); } }
-    public string Username { get => username; set { if (SetProperty(ref username, value)) SaveCommand.RaiseCanExecuteChanged(); } }
-    public string DisplayName { get => displayName; set { if (SetProperty(ref displayName, value)) SaveCommand.RaiseCanExecuteChanged(); } }
-    public string Password { get => password; set { if (SetProperty(ref password, value)) { SaveCommand.RaiseCanExecuteChanged(); ResetPasswordCommand.RaiseCanExecuteChanged(); } } }
-    public bool IsActive { get => isActive; set => SetProperty(ref isActive, value); }
-    /// <summary>
-    /// FormTitle and FormHint are computed from IsEditing, so they must be raised here or the bound
-    /// text goes stale.
-    /// </summary>
-    public bool IsEditing { get => isEditing; private set { if (SetProperty(ref isEditing, value)) { OnPropertyChanged(nameof(FormTitle)); OnPropertyChanged(nameof(FormHint)); SaveCommand.RaiseCanExecuteChanged(); } } }
-    /// <summary>
-    /// Each command's CanExecute reads IsBusy, so all three are disabled while any operation runs.
-    /// </summary>
-    public bool IsBusy { get => isBusy; private set { if (SetProperty(ref isBusy, value)) { SaveCommand.RaiseCanExecuteChanged(); ResetPasswordCommand.RaiseCanExecuteChanged(); RefreshCommand.RaiseCanExecuteChanged(); } } }
-    public string StatusMessage { get => statusMessage; private set => SetProperty(ref statusMessage, value); }
-    public bool HasError { get => hasError; private set => SetProperty(ref hasError, value); }
+    public UserListItem? SelectedUser
+    {
+        get => selectedUser;
+        set
+        {
+            if (SetProperty(ref selectedUser, value))
+                LoadSelectedUser();
+        }
+    }
+
+    public RoleListItem? SelectedRole
+    {
+        get => selectedRole;
+        set
+        {
+            if (SetProperty(ref selectedRole, value))
+                SaveCommand.RaiseCanExecuteChanged();
+        }
+    }
+
+    public string Username
+    {
+        get => username;
+        set
+        {
+            if (SetProperty(ref username, value))
+                SaveCommand.RaiseCanExecuteChanged();
+        }
+    }
+
+    public string DisplayName
+    {
+        get => displayName;
+        set
+        {
+            if (SetProperty(ref displayName, value))
+                SaveCommand.RaiseCanExecuteChanged();
+        }
+    }
+
+    public string Password
+    {
+        get => password;
+        set
+        {
+            if (SetProperty(ref password, value))
+            {
+                SaveCommand.RaiseCanExecuteChanged();
+                ResetPasswordCommand.RaiseCanExecuteChanged();
+            }
+        }
+    }
+
+    public bool IsActive
+    {
+        get => isActive;
+        set => SetProperty(ref isActive, value);
+    }
+
+    public bool IsEditing
+    {
+        get => isEditing;
+        private set
+        {
+            if (SetProperty(ref isEditing, value))
+            {
+                OnPropertyChanged(nameof(FormTitle));
+                OnPropertyChanged(nameof(FormHint));
+                SaveCommand.RaiseCanExecuteChanged();
+            }
+        }
+    }
+
+    public bool IsBusy
+    {
+        get => isBusy;
+        private set
+        {
+            if (SetProperty(ref isBusy, value))
+            {
+                SaveCommand.RaiseCanExecuteChanged();
+                ResetPasswordCommand.RaiseCanExecuteChanged();
+                RefreshCommand.RaiseCanExecuteChanged();
+            }
+        }
+    }
+
+    public string StatusMessage
+    {
+        get => statusMessage;
+        private set => SetProperty(ref statusMessage, value);
+    }
+
+    public bool HasError
+    {
+        get => hasError;
+        private set => SetProperty(ref hasError, value);
+    }
+
     public string FormTitle => IsEditing ? "Editar usuário" : "Novo usuário";
-    public string FormHint => IsEditing ? "Atualize os dados e o perfil de acesso." : "O novo usuário deverá trocar a senha no primeiro acesso.";
+    public string FormHint => IsEditing
+        ? "Atualize os dados e o perfil de acesso."
+        : "O novo usuário deverá trocar a senha no primeiro acesso.";
 
     public async Task LoadAsync()
     {
@@ -71,16 +155,24 @@ public sealed class UsersViewModel : ViewModelBase
 
         try
         {
+            // Both lists are fetched before either collection is cleared, so a failure leaves the
+            // current lists intact.
             var users = await userService.GetUsersAsync();
             var roles = await userService.GetRolesAsync();
+
             Users.Clear();
-            foreach (var user in users) Users.Add(user);
+            foreach (var user in users)
+                Users.Add(user);
+
             Roles.Clear();
-            foreach (var role in roles) Roles.Add(role);
-            // Selecting the first user puts the form into edit mode. With no users, the form falls
-            // back to a blank new-user form.
+            foreach (var role in roles)
+                Roles.Add(role);
+
+            // Selecting the first user switches the form into edit mode through LoadSelectedUser;
+            // with no users the form is reset to creation mode.
             SelectedUser = Users.FirstOrDefault();
-            if (SelectedUser is null) ResetForm();
+            if (SelectedUser is null)
+                ResetForm();
         }
         catch
         {
@@ -95,7 +187,8 @@ public sealed class UsersViewModel : ViewModelBase
 
     private async Task SaveAsync()
     {
-        if (SelectedRole is null) return;
+        if (SelectedRole is null)
+            return;
 
         IsBusy = true;
         HasError = false;
@@ -103,17 +196,21 @@ public sealed class UsersViewModel : ViewModelBase
 
         try
         {
-            // The update path never sends Username or Password. A username is fixed once created,
-            // and passwords change only through the reset command.
-            var result = IsEditing && SelectedUser is not null
-                ? await userService.UpdateAsync(SelectedUser.Id, DisplayName, SelectedRole.Id, IsActive)
-                : await userService.CreateAsync(Username, DisplayName, Password, SelectedRole.Id);
+            UserOperationResult result;
+            // Editing never sends Username or Password; username changes and password changes go
+            // through their own paths.
+            if (IsEditing && SelectedUser is not null)
+                result = await userService.UpdateAsync(SelectedUser.Id, DisplayName, SelectedRole.Id, IsActive);
+            else
+                result = await userService.CreateAsync(Username, DisplayName, Password, SelectedRole.Id);
+
+            // Reloading on success reselects the first user, so the edited or created user is not
+            // kept selected. It runs before the message is shown, since it clears the message.
+            if (result.Succeeded)
+                await LoadAsync();
 
             HasError = !result.Succeeded;
             StatusMessage = result.Message;
-            // The reload reselects the first user, so after a save the form no longer shows the
-            // record just saved.
-            if (result.Succeeded) await LoadAsync();
         }
         catch
         {
@@ -128,7 +225,8 @@ public sealed class UsersViewModel : ViewModelBase
 
     private async Task ResetPasswordAsync()
     {
-        if (SelectedUser is null) return;
+        if (SelectedUser is null)
+            return;
 
         IsBusy = true;
         HasError = false;
@@ -137,13 +235,15 @@ public sealed class UsersViewModel : ViewModelBase
         try
         {
             var result = await userService.ResetPasswordAsync(SelectedUser.Id, Password);
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
             if (result.Succeeded)
             {
+                // Cleared before reloading so the typed password is not left in the form.
                 Password = string.Empty;
                 await LoadAsync();
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {
@@ -158,21 +258,23 @@ public sealed class UsersViewModel : ViewModelBase
 
     private void LoadSelectedUser()
     {
-        // This null guard is what lets ResetForm clear the selection without the form being
-        // refilled.
-        if (SelectedUser is null) return;
+        if (SelectedUser is null)
+            return;
+
         IsEditing = true;
         Username = SelectedUser.Username;
         DisplayName = SelectedUser.DisplayName;
         Password = string.Empty;
         IsActive = SelectedUser.IsActive;
-        // Roles are matched by name, ignoring case. If no role matches, SelectedRole becomes null
-        // and Save stays disabled until a role is picked.
+        // Roles are matched by name ignoring case. If no role matches, SelectedRole becomes null
+        // and saving is disabled.
         SelectedRole = Roles.FirstOrDefault(role => role.Name.Equals(SelectedUser.RoleName, StringComparison.OrdinalIgnoreCase));
     }
 
     private void ResetForm()
     {
+        // Clearing the selection first: the setter ignores null, so the fields below are reset
+        // here instead.
         SelectedUser = null;
         IsEditing = false;
         Username = string.Empty;
