@@ -262,6 +262,12 @@ public sealed class SettingsViewModel : ViewModelBase
 
             StatusMessage = "Configurações salvas com sucesso.";
         }
+        catch (Exception exception) when (exception is UnauthorizedAccessException or ArgumentException)
+        {
+            // The service's own refusal (no permission, invalid CNPJ) is written for the user.
+            HasError = true;
+            StatusMessage = exception.Message;
+        }
         catch
         {
             HasError = true;
