@@ -417,9 +417,9 @@ public sealed class BackupService
             return new RestoreResult(false, validation.Message, false, "", "");
         }
 
-        // Backups whose schema version exceeds 11 are refused here, before the safety backup, so a
-        // refused restore leaves no new file behind.
-        if (validation.SchemaVersion > 11)
+        // Backups whose schema version exceeds this app's are refused here, before the safety
+        // backup, so a refused restore leaves no new file behind.
+        if (validation.SchemaVersion > SchemaMigrator.CurrentVersion)
         {
             return new RestoreResult(false,
                 $"Este backup foi criado por uma versão mais nova do aplicativo " +
@@ -463,7 +463,7 @@ public sealed class BackupService
             return new RestoreResult(false,
                 $"Não foi possível agendar a restauração: {exception.Message}. O banco atual " +
                 $"não foi alterado e o backup de segurança {safety.Backup.FileName} foi mantido.",
-                false, "", "");
+                false, safety.Backup.FileName, "");
         }
 
         return new RestoreResult(true,
@@ -539,7 +539,7 @@ public sealed class BackupService
             .ConfigureAwait(false);
         // The backup is validated again at start, because the file may have been changed or
         // removed since the restore was scheduled.
-        if (!validation.IsValid || validation.SchemaVersion > 11)
+        if (!validation.IsValid || validation.SchemaVersion > SchemaMigrator.CurrentVersion)
         {
             TryDelete(PendingRestorePath);
             return $"A restauração agendada foi cancelada porque o backup " +
