@@ -672,12 +672,12 @@ public sealed class FinanceViewModel : ViewModelBase
                 // The form is reset only on success. On failure the typed values stay so the user
                 // can correct them.
                 ResetForm();
+                await RefreshAsync();
+                // Selected after the reload, once the new row is in Entries.
                 if (result.EntryId.HasValue)
                 {
                     SelectedEntry = Entries.FirstOrDefault(item => item.Id == result.EntryId.Value);
                 }
-
-                await RefreshAsync();
             }
         }
         catch
