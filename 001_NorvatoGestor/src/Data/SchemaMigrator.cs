@@ -1625,8 +1625,8 @@ public static class SchemaMigrator
         if (!await context.ProductCategories.AnyAsync(cancellationToken).ConfigureAwait(false))
         {
             context.ProductCategories.AddRange(
-                new ProductCategory { Name = "Calçados", NormalizedName = "CALCADOS", Description = "Calçados em geral." },
-                new ProductCategory { Name = "Acessórios", NormalizedName = "ACESSORIOS", Description = "Acessórios para calçados." });
+                new ProductCategory { Name = "Calçados", NormalizedName = "CALÇADOS", Description = "Calçados em geral." },
+                new ProductCategory { Name = "Acessórios", NormalizedName = "ACESSÓRIOS", Description = "Acessórios para calçados." });
         }
 
         if (!await context.Sizes.AnyAsync(cancellationToken).ConfigureAwait(false))

@@ -190,20 +190,20 @@ public sealed class ProductService
             product.UpdatedAtUtc = DateTime.UtcNow;
 
             var existingVariantIds = product.Variants.Select(item => item.Id).ToHashSet();
-            // A variant counts as retained when any stock movement names it as source or
-            // destination; retained variants are never deleted here and must stay in the draft,
-            // otherwise the save is refused.
-            var retainedIds = product.Variants.Where(variant => context.StockMovements.Any(item => item.ProductVariantId == variant.Id || item.ToProductVariantId == variant.Id)).Select(item => item.Id).ToHashSet();
-            // Stock cannot be created through the editor: a positive quantity is only accepted on
-            // a variant that already exists in the database, so new products and newly added
-            // variants must start at zero and receive their balance through a stock entry.
-            if (draft.Variants.Any(item => item.StockQuantity > 0 && (isNew || item.Id is null || !existingVariantIds.Contains(item.Id.Value))))
+            // A variant counts as retained when any stock movement names it; retained variants are
+            // never deleted here and must stay in the draft, otherwise the save is refused.
+            var retainedIds = product.Variants.Where(variant => context.StockMovements.Any(item => item.ProductVariantId == variant.Id)).Select(item => item.Id).ToHashSet();
+            // Stock is created through the editor only as the opening balance of a new product's
+            // variants, by a user who manages stock; it is recorded below as a stock entry. Newly
+            // added variants of an existing product start at zero and take their balance by a stock entry.
+            var canManageStock = isNew && await CanManageStockAsync(cancellationToken).ConfigureAwait(false);
+            if (draft.Variants.Any(item => item.StockQuantity > 0 && !canManageStock && (isNew || item.Id is null || !existingVariantIds.Contains(item.Id.Value))))
             {
-                return new ProductOperationResult(false, "Cadastre primeiro a variante e aplique o saldo inicial pelo fluxo de entrada de estoque.");
+                return Refuse("Cadastre primeiro a variante e aplique o saldo inicial pelo fluxo de entrada de estoque.");
             }
             if (retainedIds.Except(draft.Variants.Where(item => item.Id.HasValue).Select(item => item.Id!.Value)).Any())
             {
-                return new ProductOperationResult(false, "Uma variante já possui movimentação e não pode ser removida fisicamente.");
+                return Refuse("Uma variante já possui movimentação e não pode ser removida fisicamente.");
             }
             // Only variants without movements are removed; retained ones stay tracked and are
             // updated in place by the loop below.
@@ -215,40 +215,45 @@ public sealed class ProductService
                 var colorId = variantDraft.ColorId;
                 var key = BuildVariantKey(sizeId, colorId);
                 if (sizeId is null && colorId is null)
-                    return new ProductOperationResult(false, "Cada variante deve possuir uma cor ou um tamanho.");
+                    return Refuse("Cada variante deve possuir uma cor ou um tamanho.");
                 // Duplicate colour and size combinations are detected against variants added
                 // earlier in this same loop and against surviving retained variants. Removed
                 // variants are ignored, so a deleted combination can be recreated.
                 if (context.ChangeTracker.Entries().Any(item => item.Entity != product && item.State == EntityState.Added
                     && item.Entity is ProductVariant addedVariant && addedVariant.ProductId == product.Id && BuildVariantKey(addedVariant.SizeId, addedVariant.ColorId) == key)
-                    || product.Variants.Any(item => !retainedIds.Contains(item.Id) && BuildVariantKey(item.SizeId, item.ColorId) == key))
-                    return new ProductOperationResult(false, "Esta combinação de cor e tamanho já foi informada.");
+                    || product.Variants.Any(item => (isNew || retainedIds.Contains(item.Id) && item.Id != variantDraft.Id) && BuildVariantKey(item.SizeId, item.ColorId) == key))
+                    return Refuse("Esta combinação de cor e tamanho já foi informada.");
                 var variantCode = string.IsNullOrWhiteSpace(variantDraft.VariantCode) ? null : variantDraft.VariantCode.Trim();
                 if (isNew)
                 {
                     // When no code is given, the default is the internal code plus the position
                     // after adding, two digits: with code "CAM" and two variants already in the
                     // list the new one becomes "CAM-03".
-                    product.Variants.Add(new ProductVariant { Id = Guid.NewGuid(), SizeId = sizeId, ColorId = colorId, VariantCode = variantCode ?? $"{code}-{product.Variants.Count + 1:00}", Barcode = string.IsNullOrWhiteSpace(variantDraft.Barcode) ? null : variantDraft.Barcode.Trim(), SalePrice = variantDraft.SalePrice, StockQuantity = 0, IsActive = variantDraft.IsActive });
+                    product.Variants.Add(new ProductVariant { Id = Guid.NewGuid(), SizeId = sizeId, ColorId = colorId, VariantKey = key, VariantCode = variantCode ?? $"{code}-{product.Variants.Count + 1:00}", Barcode = string.IsNullOrWhiteSpace(variantDraft.Barcode) ? null : variantDraft.Barcode.Trim(), SalePrice = variantDraft.SalePrice, StockQuantity = variantDraft.StockQuantity, IsActive = variantDraft.IsActive });
                     continue;
                 }
-                var variant = variantDraft.Id.HasValue ? product.Variants.SingleOrDefault(item => item.Id == variantDraft.Id.Value) : null;
+                // Removed variants are re-created; only retained ones are updated in place. A new
+                // variant's key is left for EF to generate, so it is inserted, not updated.
+                var variant = variantDraft.Id.HasValue ? product.Variants.SingleOrDefault(item => item.Id == variantDraft.Id.Value && retainedIds.Contains(item.Id)) : null;
                 if (variant is null)
                 {
-                    product.Variants.Add(new ProductVariant { Id = Guid.NewGuid(), SizeId = sizeId, ColorId = colorId, VariantCode = variantCode ?? $"{code}-{product.Variants.Count + 1:00}", Barcode = string.IsNullOrWhiteSpace(variantDraft.Barcode) ? null : variantDraft.Barcode.Trim(), SalePrice = variantDraft.SalePrice, StockQuantity = 0, IsActive = variantDraft.IsActive });
+                    product.Variants.Add(new ProductVariant { SizeId = sizeId, ColorId = colorId, VariantKey = key, VariantCode = variantCode ?? $"{code}-{product.Variants.Count + 1:00}", Barcode = string.IsNullOrWhiteSpace(variantDraft.Barcode) ? null : variantDraft.Barcode.Trim(), SalePrice = variantDraft.SalePrice, StockQuantity = 0, IsActive = variantDraft.IsActive });
                     continue;
                 }
                 variant.SizeId = sizeId;
                 variant.ColorId = colorId;
+                variant.VariantKey = key;
                 // The default code for an existing variant uses its current position in the
                 // collection, so it can change if earlier variants were removed.
                 variant.VariantCode = variantCode ?? $"{code}-{product.Variants.ToList().IndexOf(variant) + 1:00}";
                 variant.Barcode = string.IsNullOrWhiteSpace(variantDraft.Barcode) ? null : variantDraft.Barcode.Trim();
                 variant.SalePrice = variantDraft.SalePrice;
-                // Stored variant stock is always reset to zero here; quantities are expected to
-                // change only through stock movements.
-                variant.StockQuantity = 0;
+                // Stored variant stock is kept; quantities change only through stock movements.
                 variant.IsActive = variantDraft.IsActive;
+            }
+            foreach (var opening in isNew ? product.Variants.Where(item => item.StockQuantity > 0) : [])
+            {
+                context.StockMovements.Add(new StockMovement { Product = product, ProductVariant = opening, MovementType = StockMovementTypes.Entry, Quantity = opening.StockQuantity, NewQuantity = opening.StockQuantity, Reason = "Saldo inicial", UserId = auditService.CurrentUserId });
             }
 
         // A transação formaliza a operação, inclusive substituindo as variantes
@@ -271,7 +276,7 @@ public sealed class ProductService
             context.ChangeTracker.Clear();
             // A clash on the unique internal code index is turned into a user message; every other
             // database error is rethrown.
-            if (exception.InnerException?.Message.Contains("UX_Products_InternalCode", StringComparison.OrdinalIgnoreCase) == true)
+            if (exception.InnerException?.Message.Contains("Products.InternalCode", StringComparison.OrdinalIgnoreCase) == true)
             {
                 return new ProductOperationResult(false, "Já existe produto com esse código.");
             }
@@ -292,7 +297,17 @@ public sealed class ProductService
         }
 
         return new ProductOperationResult(true);
+
+        // A refusal after the product was changed drops those changes, so a later save on the
+        // shared context does not write them.
+        ProductOperationResult Refuse(string message)
+        {
+            context.ChangeTracker.Clear();
+            return new ProductOperationResult(false, message);
+        }
     }
+
+    private static string NormalizeOptional(string? value) => value?.Trim() ?? string.Empty;
 
     /// <summary>
     /// Images live beside the database file; the fallback directory is used when the database path

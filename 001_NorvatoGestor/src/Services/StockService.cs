@@ -19,7 +19,7 @@ public sealed class StockService
     /// Lists active variants of active products, ordered by product name then variant code; a blank
     /// search returns all of them.
     /// </summary>
-    public async Task<IReadOnlyList<StockItem>> GetItemsAsync(string search, bool onlyLowStock = false, bool onlyOutOfStock = false, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<StockItem>> GetItemsAsync(string? search = null, bool onlyLowStock = false, bool onlyOutOfStock = false, CancellationToken cancellationToken = default)
     {
         var query = _context.ProductVariants
             .AsNoTracking()

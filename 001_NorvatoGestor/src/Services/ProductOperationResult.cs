@@ -1,0 +1,3 @@
+namespace Norvato.Gestor.Services;
+
+public sealed record ProductOperationResult(bool Succeeded, string Message = "");

@@ -1,0 +1,3 @@
+namespace Norvato.Gestor.Services;
+
+public sealed record StockOperationResult(bool Succeeded, string Message);
