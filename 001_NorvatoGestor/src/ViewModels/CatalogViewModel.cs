@@ -190,11 +190,11 @@ public sealed class CatalogSectionViewModel : ObservableObject
             // The Id is null when no item is selected. Description, hex code and sort order are
             // sent for every kind, even where the fields are hidden.
             var result = await catalogService.SaveAsync(kind, SelectedItem?.Id, Name, Description, HexCode, SortOrder, IsActive);
+            // After a save the list is reloaded and the first item reselected, so the form follows
+            // the refreshed data; a refused save keeps the form. The message is shown after it.
+            if (result.Succeeded) await LoadAsync();
             HasError = !result.Succeeded;
             StatusMessage = result.Message;
-            // Reloads the list and reselects the first item, so the form follows the refreshed
-            // data.
-            await LoadAsync();
         }
         catch
         {
@@ -215,9 +215,9 @@ public sealed class CatalogSectionViewModel : ObservableObject
         {
             // Flips the selected item's stored state, not the IsActive value shown in the form.
             var result = await catalogService.SetActiveAsync(kind, SelectedItem.Id, !SelectedItem.IsActive);
+            await LoadAsync();
             HasError = !result.Succeeded;
             StatusMessage = result.Message;
-            await LoadAsync();
         }
         catch
         {

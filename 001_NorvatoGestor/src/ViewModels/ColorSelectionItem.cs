@@ -18,7 +18,7 @@ public sealed class ColorSelectionItem : ObservableObject
 
     public string Name { get; }
 
-    public string HexCode { get; }
+    public string? HexCode { get; }
 
     public bool IsSelected
     {

@@ -112,6 +112,15 @@ public sealed class ProductsViewModel : ViewModelBase
     /// </summary>
     private async void OnCatalogChanged(object? sender, EventArgs e)
     {
+        // CatalogService raises the event off the UI thread; the lists are bound, so the reload
+        // runs on the dispatcher.
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher is not null && !dispatcher.CheckAccess())
+        {
+            _ = dispatcher.InvokeAsync(() => OnCatalogChanged(sender, e));
+            return;
+        }
+
         if (IsBusy)
         {
             return;
@@ -642,6 +651,7 @@ public sealed class ProductsViewModel : ViewModelBase
             previousSaleByKey[BuildVariantKey(variant.SizeId, variant.ColorId)] = variant;
         }
 
+        var shownVariant = currentDraft.Variants.FirstOrDefault();
         var variants = new List<ProductVariantDraft>();
         foreach (var size in selectedSizes)
         {
@@ -663,15 +673,19 @@ public sealed class ProductsViewModel : ViewModelBase
                 variant.ColorId = color.Id;
                 // Example: code "CAM1", size "38" and colour "Preto" give "CAM1-38-Preto".
                 variant.VariantCode = BuildVariantCode(InternalCode, size.Name, color.Name);
-                // The barcode is always cleared when variants are rebuilt, even on a matched
-                // existing variant.
-                variant.Barcode = null;
+                // A matched variant keeps its barcode; the barcode field belongs to the variant
+                // the form shows (the first one built for a new product).
+                if (shownVariant is null ? variants.Count == 0 : ReferenceEquals(variant, shownVariant))
+                {
+                    variant.Barcode = string.IsNullOrWhiteSpace(VariantBarcode) ? null : VariantBarcode.Trim();
+                }
                 variant.SalePrice = variantPrice;
-                // Stock already saved on an existing variant is kept when editing, and also
-                // whenever the user cannot manage stock. Otherwise the stock typed on the size is
-                // used, and it is copied to every colour of that size. Example: size 38 with 5 and
-                // two colours gives two variants of 5 each, so the product total is 10.
-                variant.StockQuantity = !CanManageStock || (!isNewProduct && variant.Id.HasValue)
+                // Stock already saved on an existing variant is kept when editing (a variant added
+                // then starts at zero), and also whenever the user cannot manage stock. Otherwise
+                // the stock typed on the size is used, and it is copied to every colour of that
+                // size. Example: size 38 with 5 and two colours gives two variants of 5 each, so
+                // the product total is 10.
+                variant.StockQuantity = !CanManageStock || !isNewProduct
                     ? variant.StockQuantity
                     : size.StockQuantity;
                 variant.IsActive = IsActive;

@@ -13,7 +13,7 @@ public sealed class SizeSelectionItem : ObservableObject
     private bool isSelected;
     private int stockQuantity;
 
-    public SizeSelectionItem(Guid? id, string name, bool isSelected, int stockQuantity = 0)
+    public SizeSelectionItem(Guid? id, string name, bool isSelected = false, int stockQuantity = 0)
     {
         Id = id;
         Name = name;

@@ -282,15 +282,15 @@ public sealed class StockViewModel : ViewModelBase
                 Notes = Notes
             }).ConfigureAwait(true);
 
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
-
             if (result.Succeeded)
             {
                 // Clearing Reason disables ApplyCommand until a new reason is typed.
                 ResetMovement();
                 await LoadAsync().ConfigureAwait(true);
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {
