@@ -1,5 +1,9 @@
 namespace Norvato.Gestor.Models;
 
+/// <summary>
+/// Shared defaults of the online update, kept in one place so the server and the interval limits
+/// don't diverge.
+/// </summary>
 public static class UpdateDefaults
 {
     public const string ServerUrl = "https://updates.briretix.example/norvatogestor/";

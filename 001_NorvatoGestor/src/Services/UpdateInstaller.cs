@@ -77,7 +77,7 @@ public static class UpdateInstaller
     public static string NormalizeServerUrl(string? value)
     {
         var normalized = string.IsNullOrWhiteSpace(value)
-            ? "https://updates.example/gestor/"
+            ? UpdateDefaults.ServerUrl
             : value.Trim();
         return normalized.EndsWith('/') ? normalized : normalized + "/";
     }
@@ -209,7 +209,7 @@ public static class UpdateInstaller
         try
         {
             Directory.CreateDirectory(dataDirectory);
-            var receipt = new UpdateFailureReceipt { Message = message, TargetVersion = targetVersion };
+            var receipt = new UpdateFailureReceipt { Message = message, TargetVersion = targetVersion ?? string.Empty };
             File.WriteAllText(FailureUpdatePath(dataDirectory), JsonSerializer.Serialize(receipt, JsonOptions));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -279,12 +279,12 @@ public static class UpdateInstaller
                 return false;
             }
 
+            // Apply copies paths as they stand in the package, so the program must be at its root.
             var containsApplication = entries.Any(static entry =>
-                entry.FullName.Replace('\\', '/').EndsWith("/Norvato.Gestor.exe", StringComparison.OrdinalIgnoreCase)
-                || entry.FullName.Equals("Norvato.Gestor.exe", StringComparison.OrdinalIgnoreCase));
+                entry.FullName.Equals("Norvato.Gestor.exe", StringComparison.OrdinalIgnoreCase));
             if (!containsApplication)
             {
-                error = "O pacote de atualização não contém Norvato.Gestor.exe.";
+                error = "O pacote de atualização não contém Norvato.Gestor.exe na pasta principal.";
                 return false;
             }
 
