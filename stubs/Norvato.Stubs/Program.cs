@@ -14,6 +14,7 @@ internal static class Program
         var port = int.TryParse(Argument("--port"), out var value) ? value : 0;
         using IDisposable? host = args.FirstOrDefault() switch
         {
+            "update" => UpdateServer.Start(Argument("--root") ?? "stubs/data/update", port),
             _ => null
         };
         if (host is null)

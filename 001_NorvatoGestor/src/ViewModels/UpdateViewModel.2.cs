@@ -6,15 +6,20 @@ using Norvato.Gestor.Services;
 
 namespace Norvato.Gestor.ViewModels;
 
+/// <summary>
+/// Backs the update screen: checking the server, offering a new version, downloading and scheduling
+/// it, and editing the update settings.
+/// </summary>
 public sealed class UpdateViewModel : ViewModelBase
 {
     private readonly UpdateService updateService;
     private UpdateAvailability? availability;
 
-    private string serverUrlText = "https://updates.example/app/";
+    private string serverUrlText = UpdateDefaults.ServerUrl;
     private string checkIntervalText = 24.ToString(CultureInfo.InvariantCulture);
     private bool checkOnStartup = true;
     private string currentVersion = string.Empty;
+    private string lastUpdateText = string.Empty;
     private string latestVersion = string.Empty;
     private string releaseNotes = string.Empty;
     private string statusMessage = string.Empty;
@@ -75,7 +80,18 @@ public sealed class UpdateViewModel : ViewModelBase
     public string CurrentVersion
     {
         get => currentVersion;
-        private set => SetProperty(ref currentVersion, value);
+        private set
+        {
+            if (SetProperty(ref currentVersion, value))
+                OnPropertyChanged(nameof(CurrentVersionText));
+        }
+    }
+
+    /// <summary>What the Updater left behind: the last update applied or its failure.</summary>
+    public string LastUpdateText
+    {
+        get => lastUpdateText;
+        private set => SetProperty(ref lastUpdateText, value);
     }
 
     public string LatestVersion
@@ -152,6 +168,8 @@ public sealed class UpdateViewModel : ViewModelBase
                 // ShowUpdateButtons is computed from HasUpdate and has no setter of its own to
                 // raise the notification.
                 OnPropertyChanged(nameof(ShowUpdateButtons));
+                OnPropertyChanged(nameof(LatestVersionText));
+                OnPropertyChanged(nameof(IsUpToDateText));
             }
         }
     }
@@ -209,6 +227,7 @@ public sealed class UpdateViewModel : ViewModelBase
     {
         CurrentVersion = updateService.CurrentVersion;
         HasPendingUpdate = updateService.HasPendingUpdate;
+        LastUpdateText = updateService.LastUpdateText;
 
         // Only settings-loading failures are caught here. Errors from ShouldCheckAsync or the
         // check itself propagate to the caller.
@@ -249,6 +268,7 @@ public sealed class UpdateViewModel : ViewModelBase
     {
         // Reloads settings first so the check uses saved values, discarding unsaved edits in the
         // form. Exceptions here are not caught.
+        CurrentVersion = updateService.CurrentVersion;
         await LoadSettingsAsync();
         await CheckInternalAsync(silent: false);
     }
