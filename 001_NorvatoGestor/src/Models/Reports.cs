@@ -50,3 +50,68 @@ public enum ReportColumnAlignment
     Center,
     Right
 }
+
+/// <summary>
+/// A generated report as the report window shows and prints it: Subtitle is the company name.
+/// </summary>
+public sealed class ReportData
+{
+    public string Title { get; init; } = string.Empty;
+    public string Subtitle { get; init; } = string.Empty;
+    public string Filters { get; init; } = string.Empty;
+    public string Warning { get; init; } = string.Empty;
+    public IReadOnlyList<string> Columns { get; init; } = [];
+    public IReadOnlyList<ReportColumnAlignment> Alignments { get; init; } = [];
+    public IReadOnlyList<string[]> Rows { get; init; } = [];
+    public IReadOnlyList<(string Label, string Value)> Totals { get; init; } = [];
+}
+
+/// <summary>
+/// What the report screen and the customer/supplier screens ask for. The statuses are ALL, ACTIVE
+/// or INACTIVE; empty means all.
+/// </summary>
+public sealed class ReportQuery
+{
+    public string Kind { get; set; } = string.Empty;
+    public DateTime? FromDate { get; set; }
+    public DateTime? ToDate { get; set; }
+    public string Search { get; set; } = string.Empty;
+    public int TopCount { get; set; }
+    public int IdleDays { get; set; }
+    public string MovementType { get; set; } = string.Empty;
+    public string CustomerStatus { get; set; } = string.Empty;
+    public string SupplierStatus { get; set; } = string.Empty;
+}
+
+public sealed record ReportOption(string Code, string Label, string FilterKind, bool AcceptsPeriod)
+{
+    public override string ToString() => Label;
+}
+
+/// <summary>
+/// The reports the screen offers, in its list order.
+/// </summary>
+public static class ReportOptions
+{
+    public static IReadOnlyList<ReportOption> All { get; } =
+    [
+        new(ReportKinds.SalesByPeriod, "Vendas por período", ReportFilterKinds.Text, true),
+        new(ReportKinds.SalesBySeller, "Vendas por vendedor", ReportFilterKinds.Text, true),
+        new(ReportKinds.ProductsSold, "Produtos vendidos", ReportFilterKinds.Text, true),
+        new(ReportKinds.TopProducts, "Produtos mais vendidos", ReportFilterKinds.Top, true),
+        new(ReportKinds.IdleProducts, "Produtos sem venda", ReportFilterKinds.IdleDays, false),
+        new(ReportKinds.CurrentStock, "Estoque atual", ReportFilterKinds.Text, false),
+        new(ReportKinds.LowStock, "Estoque abaixo do mínimo", ReportFilterKinds.None, false),
+        new(ReportKinds.StockMovements, "Movimentações de estoque", ReportFilterKinds.MovementType, true),
+        new(ReportKinds.Inventory, "Inventário", ReportFilterKinds.Text, true),
+        new(ReportKinds.Purchases, "Compras", ReportFilterKinds.Text, true),
+        new(ReportKinds.Customers, "Clientes", ReportFilterKinds.Text, true),
+        new(ReportKinds.Suppliers, "Fornecedores", ReportFilterKinds.Text, false),
+        new(ReportKinds.Financial, "Financeiro", ReportFilterKinds.Text, true),
+        new(ReportKinds.Payables, "Contas a pagar", ReportFilterKinds.Text, true),
+        new(ReportKinds.Receivables, "Contas a receber", ReportFilterKinds.Text, true),
+        new(ReportKinds.CashSessions, "Fechamentos de caixa", ReportFilterKinds.Period, true),
+        new(ReportKinds.CashMovements, "Movimentações de caixa", ReportFilterKinds.Text, true),
+        new(ReportKinds.PaymentMethods, "Formas de pagamento", ReportFilterKinds.Period, true)
+    ];
+}

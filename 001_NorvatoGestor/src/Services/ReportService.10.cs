@@ -6,88 +6,26 @@ namespace Norvato.Gestor.Services;
 
 public sealed partial class ReportService
 {
-    /// <summary>
-    /// Lists completed sales newest first, with per-sale item counts taken as the sum of item
-    /// quantities.
-    /// </summary>
-    private async Task<ReportData> GetPeriodSalesAsync(
+    private async Task<ReportData> PurchasesAsync(
         ReportQuery query,
         string subtitle,
         List<string> filters,
         CancellationToken cancellationToken)
     {
-        var rows = await CompletedSales(query)
-            .OrderByDescending(item => item.CompletedAtUtc)
-            .Select(item => new
-            {
-                item.SaleNumber,
-                item.CompletedAtUtc,
-                CustomerName = item.Customer == null ? string.Empty : item.Customer.Name,
-                item.SellerName,
-                ItemCount = item.Items.Sum(saleItem => saleItem.Quantity),
-                item.Discount,
-                item.Total
-            })
-            .ToArrayAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        // Each row array must keep the same order and length as the headers and alignments passed
-        // to Build below.
-        var values = rows.Select(item => new[]
-        {
-            item.SaleNumber ?? string.Empty,
-            item.CompletedAtUtc?.ToLocalTime().ToString("dd/MM/yyyy HH:mm") ?? string.Empty,
-            string.IsNullOrWhiteSpace(item.CustomerName) ? "Consumidor" : item.CustomerName,
-            item.SellerName,
-            item.ItemCount.ToString(Culture),
-            FormatMoney(item.Discount),
-            FormatMoney(item.Total)
-        }).ToArray();
-
-        return Build(
-            "Vendas por período",
-            subtitle: subtitle,
-            filters: filters,
-            headers: ["Venda", "Data", "Cliente", "Vendedor", "Itens", "Desconto", "Total"],
-            alignments: [
-                ReportColumnAlignment.Left,
-                ReportColumnAlignment.Center,
-                ReportColumnAlignment.Left,
-                ReportColumnAlignment.Left,
-                ReportColumnAlignment.Center,
-                ReportColumnAlignment.Right,
-                ReportColumnAlignment.Right
-            ],
-            values: values,
-            summary:
-            [
-                ("Vendas", rows.Length.ToString(Culture)),
-                ("Itens", rows.Sum(item => item.ItemCount).ToString(Culture)),
-                ("Descontos", FormatMoney(rows.Sum(item => item.Discount))),
-                ("Total", FormatMoney(rows.Sum(item => item.Total)))
-            ]);
-    }
-
-    private async Task<ReportData> GetPurchaseHistoryAsync(
-        ReportQuery query,
-        string subtitle,
-        List<string> filters,
-        CancellationToken cancellationToken)
-    {
-        var purchasesQuery = dbContext.Purchases
+        var purchasesQuery = _context.Purchases
             .AsNoTracking()
             .Include(item => item.Supplier)
             .AsQueryable();
 
         if (query.FromDate is not null)
             purchasesQuery = purchasesQuery.Where(item =>
-                item.PurchaseDateUtc >= query.FromDate.Value.Date);
+                item.PurchaseDateUtc >= StartUtc(query.FromDate.Value));
 
         // The upper bound is exclusive at midnight after ToDate, so every time on the last
         // selected day is included; a ToDate with a time of day still covers the whole day.
         if (query.ToDate is not null)
             purchasesQuery = purchasesQuery.Where(item =>
-                item.PurchaseDateUtc < query.ToDate.Value.Date.AddDays(1));
+                item.PurchaseDateUtc < EndUtc(query.ToDate.Value));
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {

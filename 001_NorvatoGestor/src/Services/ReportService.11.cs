@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using System.Text.Json;
 using Norvato.Gestor.Data;
 using Norvato.Gestor.Models;
 
@@ -8,58 +7,25 @@ namespace Norvato.Gestor.Services;
 public sealed partial class ReportService
 {
     /// <summary>
-    /// Groups completed sales by seller name, so sales without a name fall into one group and are
-    /// shown as "Não informado".
-    /// </summary>
-    public async Task<ReportData> GetSellerSummaryReportAsync(ReportQuery query, CancellationToken cancellationToken = default)
-    {
-        var subtitle = "Período: " + PeriodText(query);
-        var filters = new List<string>();
-        var grouped = CompletedSales(query).GroupBy(item => item.SellerName);
-        var rows = await grouped.Select(group => new
-        {
-            SellerName = group.Key,
-            SaleCount = group.Count(),
-            Items = group.Sum(item => item.Items.Sum(saleItem => saleItem.Quantity)),
-            Total = group.Sum(item => item.Total),
-            Discount = group.Sum(item => item.Discount)
-        }).OrderByDescending(item => item.Total).ToArrayAsync(cancellationToken).ConfigureAwait(false);
-
-        return Build(
-            "Vendas por vendedor",
-            subtitle,
-            filters,
-            ["Vendedor", "Vendas", "Itens", "Descontos", "Total", "Ticket médio"],
-            [ReportColumnAlignment.Left, ReportColumnAlignment.Center, ReportColumnAlignment.Center, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right],
-            rows.Select(item => new[] { string.IsNullOrWhiteSpace(item.SellerName) ? "Não informado" : item.SellerName, item.SaleCount.ToString(Culture), item.Items.ToString(Culture), FormatMoney(item.Discount), FormatMoney(item.Total), FormatMoney(item.SaleCount == 0 ? 0 : item.Total / item.SaleCount) }).ToArray(),
-            ("Vendedores", rows.Length.ToString(Culture)),
-            ("Vendas", rows.Sum(item => item.SaleCount).ToString(Culture)),
-            ("Total", FormatMoney(rows.Sum(item => item.Total))));
-    }
-
-    /// <summary>
     /// Builds one row per stock movement, newest first, with the signed quantity plus the before
     /// and after stock levels, and totals of entries and exits.
     /// </summary>
-    public async Task<ReportData> GetStockMovementReportAsync(ReportQuery query, CancellationToken cancellationToken = default)
+    private async Task<ReportData> StockMovementsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
         var movements = _context.StockMovements.AsNoTracking().Include(item => item.Product).Include(item => item.ProductVariant).AsQueryable();
         if (query.FromDate.HasValue)
         {
-            // The start bound is the start of that calendar date, compared directly against the
-            // stored UTC timestamp.
-            movements = movements.Where(item => item.CreatedAtUtc >= query.FromDate.Value.Date);
+            // The start bound is the start of that local calendar date, as UTC.
+            movements = movements.Where(item => item.CreatedAtUtc >= StartUtc(query.FromDate.Value));
         }
 
         if (query.ToDate.HasValue)
         {
             // The end date counts as a whole day: rows are kept while earlier than midnight after
             // it, so 10/05 keeps everything up to 10/05 23:59:59.
-            movements = movements.Where(item => item.CreatedAtUtc < query.ToDate.Value.Date.AddDays(1));
+            movements = movements.Where(item => item.CreatedAtUtc < EndUtc(query.ToDate.Value));
         }
 
-        var filters = new List<string>();
-        var subtitle = "Período: " + PeriodText(query);
         if (!string.IsNullOrWhiteSpace(query.MovementType))
         {
             var type = query.MovementType.Trim();
@@ -69,8 +35,6 @@ public sealed partial class ReportService
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            // The search text only narrows rows and is never added to the filter list shown on the
-            // report.
             var term = query.Search.Trim();
             movements = movements.Where(item => item.Product.Name.Contains(term) || (item.ProductVariant != null && item.ProductVariant.VariantCode.Contains(term)) || item.Reason.Contains(term) || (item.Reference != null && item.Reference.Contains(term)));
         }

@@ -784,20 +784,4 @@ public sealed partial class ReportService
             TotalLinesValue = [$"{FormatMoney(totalAmount)} · Ordenado por método"]
         };
     }
-
-    /// <summary>
-    /// Common row for the three variant-based reports. The size, colour and barcode fields are
-    /// projected even where a report does not print them.
-    /// </summary>
-    private sealed record StockRow(
-        string ProductName,
-        string InternalCode,
-        string VariantCode,
-        string SizeName,
-        string ColorName,
-        string Barcode,
-        int StockQuantity,
-        int MinimumStock,
-        decimal CostPrice,
-        decimal SalePrice);
 }

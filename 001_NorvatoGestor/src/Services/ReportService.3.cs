@@ -10,9 +10,9 @@ public sealed partial class ReportService
     /// Lists every movement matching the query, newest first, and totals entries, exits and balance
     /// over the same rows, so the totals always agree with the listed lines.
     /// </summary>
-    public async Task<ReportData> GetCashMovementsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken = default)
+    private async Task<ReportData> CashMovementsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
-        var movementsQuery = context.CashMovements
+        var movementsQuery = _context.CashMovements
             .AsNoTracking()
             .Include(item => item.CashSession)
             .Include(item => item.PosPaymentMethod)
@@ -20,12 +20,12 @@ public sealed partial class ReportService
 
         // Only the date part of the bounds is used; a time on FromDate or ToDate is ignored.
         if (query.FromDate.HasValue)
-            movementsQuery = movementsQuery.Where(item => item.CreatedAtUtc >= query.FromDate.Value.Date);
+            movementsQuery = movementsQuery.Where(item => item.CreatedAtUtc >= StartUtc(query.FromDate.Value));
 
         // The upper bound is exclusive at midnight after ToDate, so the whole last day is included
         // whatever its time of day.
         if (query.ToDate.HasValue)
-            movementsQuery = movementsQuery.Where(item => item.CreatedAtUtc < query.ToDate.Value.Date.AddDays(1));
+            movementsQuery = movementsQuery.Where(item => item.CreatedAtUtc < EndUtc(query.ToDate.Value));
 
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
@@ -59,7 +59,7 @@ public sealed partial class ReportService
         {
             item.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm", Culture),
             item.TerminalCode,
-            item.MovementType,
+            CashMovementText(item.MovementType),
             item.PaymentName,
             FormatMoney(item.Amount),
             item.Reason,

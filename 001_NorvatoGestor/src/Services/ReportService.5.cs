@@ -1,9 +1,5 @@
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using Microsoft.EntityFrameworkCore;
-using Norvato.Gestor.ApplicationServices;
 using Norvato.Gestor.Data;
 using Norvato.Gestor.Models;
 
@@ -11,13 +7,11 @@ namespace Norvato.Gestor.Services;
 
 public sealed partial class ReportService
 {
-    private const string SaleStatus = "COMPLETED";
-
-    public async Task<ReportData> GetStockReportDataAsync(
+    private async Task<ReportData> CurrentStockAsync(
         ReportQuery query,
         string subtitle,
         List<string> filters,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken)
     {
         // Variant price wins when set; a null variant SalePrice falls back to the product's price,
         // so stock sale value is never computed from a missing price.
@@ -75,149 +69,5 @@ public sealed partial class ReportService
             ("Unidades", rows.Sum(item => item.StockQuantity).ToString(Culture)),
             ("Valor de custo", FormatMoney(rows.Sum(item => item.CostPrice * item.StockQuantity))),
             ("Valor de venda", FormatMoney(rows.Sum(item => item.SalePrice * item.StockQuantity))));
-    }
-
-    public async Task<ReportData> GetCustomerReportDataAsync(
-        ReportQuery query,
-        string subtitle,
-        List<string> filters,
-        CancellationToken cancellationToken = default)
-    {
-        var customersQuery = _context.Customers.AsNoTracking().AsQueryable();
-        // A null, empty or whitespace search applies no filter, so every customer is listed.
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            // The search term is trimmed once and matched by substring against name, document,
-            // phone and email; any one match keeps the customer.
-            var term = query.Search.Trim();
-            customersQuery = customersQuery.Where(item =>
-                item.Name.Contains(term) ||
-                item.Document.Contains(term) ||
-                item.Phone.Contains(term) ||
-                item.Email.Contains(term));
-        }
-
-        // Customers are listed by name in descending order, unlike the stock report, which sorts
-        // ascending.
-        var rows = await customersQuery
-            .OrderByDescending(item => item.Name)
-            .Select(item => new
-            {
-                item.Name,
-                item.Document,
-                item.Phone,
-                item.Email,
-                item.IsActive,
-                SaleCount = _context.Sales.Count(sale => sale.CustomerId == item.Id && sale.Status == SaleStatus),
-                SaleTotal = _context.Sales
-                    .Where(sale => sale.CustomerId == item.Id && sale.Status == SaleStatus)
-                    .Sum(sale => (decimal?)sale.Total) ?? 0m
-            })
-            .ToArrayAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var lines = rows.Select(item => new[]
-        {
-            item.Name,
-            item.Document,
-            item.Phone,
-            item.Email,
-            item.IsActive ? "Ativo" : "Inativo",
-            item.SaleCount.ToString(Culture),
-            FormatMoney(item.SaleTotal)
-        }).ToArray();
-
-        return Build(
-            "Clientes",
-            subtitle,
-            filters,
-            new[] { "Cliente", "Documento", "Telefone", "E-mail", "Situação", "Compras", "Total gasto" },
-            new[]
-            {
-                ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left,
-                ReportColumnAlignment.Left, ReportColumnAlignment.Center, ReportColumnAlignment.Center,
-                ReportColumnAlignment.Right
-            },
-            lines,
-            ("Clientes", rows.Length.ToString(Culture)),
-            ("Ativos", rows.Count(item => item.IsActive).ToString(Culture)),
-            ("Total gasto", FormatMoney(rows.Sum(item => item.SaleTotal))));
-    }
-
-    public async Task<ReportData> GetCashEntryReportDataAsync(
-        ReportQuery query,
-        string? entryType,
-        string subtitle,
-        List<string> filters,
-        CancellationToken cancellationToken = default)
-    {
-        var entriesQuery = CashEntriesQuery(query);
-        // A null or blank entryType keeps both payable and receivable entries, and the title then
-        // reads "Contas a pagar e receber"; otherwise the type text itself becomes the title.
-        if (!string.IsNullOrWhiteSpace(entryType))
-        {
-            entriesQuery = entriesQuery.Where(item => item.EntryType == entryType);
-        }
-
-        // Ordering by type and then entry date groups payables and receivables together, each in
-        // chronological order.
-        var entries = await entriesQuery
-            .OrderBy(item => item.EntryType)
-            .ThenBy(item => item.EntryDate)
-            .Select(item => new
-            {
-                item.EntryType,
-                item.Description,
-                item.Origin,
-                item.Category,
-                item.PaymentMethod,
-                item.EntryDate,
-                item.DueDate,
-                item.Amount,
-                item.PaidAmount,
-                item.Status,
-                item.Reference
-            })
-            .ToArrayAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        // The balance column shows the open amount from CalculateRemaining on Amount and
-        // PaidAmount, not the original amount.
-        var lines = entries.Select(item => new[]
-        {
-            item.EntryType,
-            item.Description,
-            item.Origin,
-            item.Category,
-            item.PaymentMethod,
-            item.EntryDate.ToString("dd/MM/yyyy"),
-            item.DueDate.ToString("dd/MM/yyyy"),
-            FormatMoney(CalculateRemaining(item.Amount, item.PaidAmount)),
-            item.Status,
-            item.Reference
-        }).ToArray();
-
-        return Build(
-            string.IsNullOrWhiteSpace(entryType) ? "Contas a pagar e receber" : entryType,
-            subtitle,
-            filters,
-            new[]
-            {
-                "Tipo", "Descrição", "Origem", "Categoria", "Pagamento", "Lançamento",
-                "Vencimento", "Saldo", "Status", "Referência"
-            },
-            new[]
-            {
-                ReportColumnAlignment.Center, ReportColumnAlignment.Left, ReportColumnAlignment.Left,
-                ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Center,
-                ReportColumnAlignment.Center, ReportColumnAlignment.Right, ReportColumnAlignment.Center,
-                ReportColumnAlignment.Left
-            },
-            lines,
-            ("Lançamentos", entries.Length.ToString(Culture)),
-            ("Recebimentos", FormatMoney(entries.Where(item => item.EntryType == EntryType.Receivable)
-                .Sum(item => CalculateRemaining(item.Amount, item.PaidAmount)))),
-            ("Pagamentos", FormatMoney(entries.Where(item => item.EntryType == EntryType.Payable)
-                .Sum(item => CalculateRemaining(item.Amount, item.PaidAmount)))));
     }
 }

@@ -1,6 +1,4 @@
-using System.IO.Compression;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Data.Sqlite;
 using Norvato.Gestor.Models;
 
 namespace Norvato.Gestor.Services;
@@ -11,7 +9,7 @@ public sealed partial class ReportService
     /// Builds the finance report for one entry type, or for all types when entryType is null; a
     /// null type falls to the "Financeiro" label.
     /// </summary>
-    public async Task<ReportData> BuildFinanceReportAsync(string entryType, ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
+    private async Task<ReportData> FinancialAsync(ReportQuery query, string? entryType, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
         var typeLabel = entryType switch
         {
@@ -19,12 +17,13 @@ public sealed partial class ReportService
             "RECEIVABLE" => "Contas a receber",
             _ => "Financeiro"
         };
-        var entriesQuery = _database.FinancialEntries
+        // Cancelled entries are no longer owed and stay out of the rows and totals.
+        var entriesQuery = _context.FinancialEntries
             .AsNoTracking()
             .Include(item => item.Category)
             .Include(item => item.Customer)
             .Include(item => item.Supplier)
-            .AsQueryable();
+            .Where(item => item.Status != FinancialEntryStatuses.Cancelled);
 
         // A null entryType skips the type filter, so payables and receivables appear together.
         if (entryType is not null)
@@ -32,14 +31,14 @@ public sealed partial class ReportService
         if (query.FromDate is not null)
         {
             // Only the date part is kept, so the lower bound takes in the whole first day.
-            var from = query.FromDate.Value.Date;
+            var from = StartUtc(query.FromDate.Value);
             entriesQuery = entriesQuery.Where(item => item.DueDateUtc >= from);
         }
         if (query.ToDate is not null)
         {
             // The upper bound is exclusive at midnight after ToDate, so entries due at any time on
             // ToDate still match; a ToDate on the 10th becomes "before the 11th".
-            var to = query.ToDate.Value.Date.AddDays(1);
+            var to = EndUtc(query.ToDate.Value);
             entriesQuery = entriesQuery.Where(item => item.DueDateUtc < to);
         }
         if (!string.IsNullOrWhiteSpace(query.Search))
@@ -54,8 +53,8 @@ public sealed partial class ReportService
                 item.Supplier != null && (item.Supplier.TradeName.Contains(term) || item.Supplier.LegalName.Contains(term)));
         }
 
-        // Read once so every row is judged against the same moment.
-        var today = DateTime.UtcNow;
+        // Read once so every row is judged against the same local day.
+        var today = DateTime.Today;
         var entries = await entriesQuery
             .OrderBy(item => item.DueDateUtc)
             .Select(item => new
@@ -70,6 +69,7 @@ public sealed partial class ReportService
                 item.Amount,
                 item.PaidAmount,
                 item.Status,
+                item.EntryType,
                 item.Origin
             })
             .ToArrayAsync(cancellationToken)
@@ -80,10 +80,10 @@ public sealed partial class ReportService
         {
             // Overpayment is clamped: amount 100 with 120 paid gives a balance of 0, not -20.
             var balance = Math.Max(0, item.Amount - item.PaidAmount);
-            var dueDateValue = item.DueDateUtc.ToString("dd/MM/yyyy");
-            // Compares UTC dates only, so an entry due today is not overdue, and one with no
+            var dueDateValue = item.DueDateUtc.ToLocalTime().ToString("dd/MM/yyyy");
+            // Compares local dates only, so an entry due today is not overdue, and one with no
             // balance left never is.
-            var overdue = item.DueDateUtc.Date < today.Date && balance > 0;
+            var overdue = item.DueDateUtc.ToLocalTime().Date < today && balance > 0;
 
             // The party falls back from customer to supplier trade name, then legal name, then a
             // placeholder.
@@ -96,13 +96,18 @@ public sealed partial class ReportService
                 FormatMoney(item.Amount),
                 FormatMoney(item.PaidAmount),
                 FormatMoney(balance),
-                overdue ? "VENCIDA" : item.Status
+                overdue ? "Vencida" : item.Status switch
+                {
+                    FinancialEntryStatuses.Partial => "Parcial",
+                    FinancialEntryStatuses.Settled => "Quitada",
+                    _ => "Em aberto"
+                }
             };
         }).ToArray();
 
-        // These totals skip entries whose status is Paid, whatever balance they still show.
-        var totalPayable = entries.Where(item => item.Status != EntryStatuses.Paid).Sum(item => Math.Max(0, item.Amount - item.PaidAmount));
-        var totalReceivable = entries.Where(item => item.Status != EntryStatuses.Paid).Sum(item => Math.Max(0, item.Amount - item.PaidAmount));
+        // These totals skip settled entries, whatever balance they still show.
+        var totalPayable = entries.Where(item => item.EntryType == FinancialEntryTypes.Payable && item.Status != FinancialEntryStatuses.Settled).Sum(item => Math.Max(0, item.Amount - item.PaidAmount));
+        var totalReceivable = entries.Where(item => item.EntryType == FinancialEntryTypes.Receivable && item.Status != FinancialEntryStatuses.Settled).Sum(item => Math.Max(0, item.Amount - item.PaidAmount));
         return Build(typeLabel, subtitle, filters,
             new[] { "Descrição", "Parte", "Categoria", "Vencimento", "Valor", "Baixa", "Saldo", "Situação" },
             new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Center, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Center },

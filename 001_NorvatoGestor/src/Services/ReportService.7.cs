@@ -1,13 +1,12 @@
 using Microsoft.EntityFrameworkCore;
 using Norvato.Gestor.Data;
 using Norvato.Gestor.Models;
-using System.Linq.Expressions;
 
 namespace Norvato.Gestor.Services;
 
 public sealed partial class ReportService
 {
-    private async Task<ReportData> GetProductsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
+    private async Task<ReportData> IdleProductsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
         // Zero or negative falls back to 90 days, and the result is always kept within 1 to 3650,
         // e.g. 5000 becomes 3650.
@@ -17,15 +16,16 @@ public sealed partial class ReportService
         var soldAfter = DateTime.UtcNow.AddDays(-idleDays);
 
         // A variant counts as sold recently only through a completed sale at or after the cutoff,
-        // so sales in other statuses never keep a variant off the report.
-        var soldRecently = dbContext.SaleItems.AsNoTracking()
-            .Where(item => item.Sale.Status == "COMPLETED" && item.Sale.CompletedAtUtc >= soldAfter)
+        // so sales in other statuses never keep a variant off the report. Lines without a variant
+        // are left out, because a NULL in the NOT IN list would hide every variant.
+        var soldRecently = _context.SaleItems.AsNoTracking()
+            .Where(item => item.ProductVariantId != null && item.Sale.Status == "COMPLETED" && item.Sale.CompletedAtUtc >= soldAfter)
             .Select(item => item.ProductVariantId)
             .Distinct();
 
         // Both the variant and its product must be active, and the sort by product name then
         // variant code fixes the row order.
-        var source = dbContext.ProductVariants.AsNoTracking()
+        var source = _context.ProductVariants.AsNoTracking()
             .Where(item => item.IsActive && item.Product.IsActive && !soldRecently.Contains(item.Id))
             .OrderBy(item => item.Product.Name)
             .ThenBy(item => item.VariantCode);
@@ -48,7 +48,7 @@ public sealed partial class ReportService
             item.ProductName,
             item.InternalCode,
             item.VariantCode,
-            JoinVariantDescription(item.SizeName, item.ColorName),
+            VariantText(item.SizeName, item.ColorName),
             item.StockQuantity.ToString("N0", Culture),
             FormatMoney(item.CostPrice),
             FormatMoney(item.SalePrice)

@@ -1,12 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Norvato.Gestor.Models;
-using System.IO.Compression;
 
 namespace Norvato.Gestor.Services;
 
 public sealed partial class ReportService
 {
-    public async Task<ReportData> CreateInventoryReportAsync(ReportQuery query, string? subtitle, List<string>? filters, CancellationToken cancellationToken = default)
+    private async Task<ReportData> InventoryAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
         var source = _context.StockMovements.AsNoTracking()
             .Include(item => item.Product)
@@ -15,15 +14,15 @@ public sealed partial class ReportService
         if (query.FromDate.HasValue)
         {
             // Both bounds use the date part only, so a FromDate carrying a time still starts at
-            // midnight of that day.
-            source = source.Where(item => item.CreatedAtUtc >= query.FromDate.Value.Date);
+            // local midnight of that day.
+            source = source.Where(item => item.CreatedAtUtc >= StartUtc(query.FromDate.Value));
         }
         if (query.ToDate.HasValue)
         {
             // The upper bound is exclusive on the day after ToDate, so the whole ToDate day is
             // included whatever its time part; e.g. ToDate 10/03 keeps movements before 11/03
             // 00:00.
-            source = source.Where(item => item.CreatedAtUtc < query.ToDate.Value.Date.AddDays(1));
+            source = source.Where(item => item.CreatedAtUtc < EndUtc(query.ToDate.Value));
         }
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
@@ -65,7 +64,7 @@ public sealed partial class ReportService
             ("Diferença", items.Sum(item => item.Quantity).ToString(Culture)));
     }
 
-    public async Task<ReportData> CreateLowStockReportAsync(string? subtitle, List<string>? filters, CancellationToken cancellationToken = default)
+    private async Task<ReportData> LowStockAsync(string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
         // An empty search applies no text filter, so every variant at or below its product's
         // minimum is listed.

@@ -4,7 +4,7 @@ using Norvato.Gestor.Models;
 
 namespace Norvato.Gestor.Services;
 
-public sealed class ReportService
+public sealed partial class ReportService
 {
     private static readonly System.Globalization.CultureInfo Culture = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
     private readonly AppDbContext _context;
@@ -67,6 +67,55 @@ public sealed class ReportService
         return new ReportResult(true, $"{data.Rows.Count} registro(s) encontrado(s).", data, data.Rows);
     }
 
+    /// <summary>
+    /// One customer's sheet (field and value rows) with the count and total of completed sales.
+    /// </summary>
+    public async Task<ReportResult> CustomerSheetAsync(Guid customerId, CancellationToken cancellationToken = default)
+    {
+        var item = await _context.Customers.AsNoTracking().FirstOrDefaultAsync(customer => customer.Id == customerId, cancellationToken).ConfigureAwait(false);
+        if (item is null)
+        {
+            return new ReportResult(false, "Cliente não encontrado.");
+        }
+
+        var totals = await _context.Sales.AsNoTracking()
+            .Where(sale => sale.CustomerId == customerId && sale.Status == "COMPLETED")
+            .Select(sale => sale.Total)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        return await SheetAsync("Ficha do cliente", item.Name,
+            [("Nome", item.Name), ("Nome fantasia", item.TradeName), ("Documento", item.Document), ("Inscrição estadual", item.StateRegistration), ("Telefone", item.Phone), ("WhatsApp", item.WhatsApp), ("E-mail", item.Email), ("Endereço", item.Address), ("Observações", item.Observations), ("Situação", item.IsActive ? "Ativo" : "Inativo"), ("Cadastrado em", item.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy", Culture))],
+            [("Compras", totals.Count.ToString(Culture)), ("Total comprado", FormatMoney(totals.Sum()))], cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// One supplier's sheet (field and value rows) with the count and total of its purchases.
+    /// </summary>
+    public async Task<ReportResult> SupplierSheetAsync(Guid supplierId, CancellationToken cancellationToken = default)
+    {
+        var item = await _context.Suppliers.AsNoTracking().FirstOrDefaultAsync(supplier => supplier.Id == supplierId, cancellationToken).ConfigureAwait(false);
+        if (item is null)
+        {
+            return new ReportResult(false, "Fornecedor não encontrado.");
+        }
+
+        var totals = await _context.Purchases.AsNoTracking()
+            .Where(purchase => purchase.SupplierId == supplierId)
+            .Select(purchase => purchase.Total)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        return await SheetAsync("Ficha do fornecedor", string.IsNullOrWhiteSpace(item.TradeName) ? item.LegalName : item.TradeName,
+            [("Razão social", item.LegalName), ("Nome fantasia", item.TradeName), ("Documento", item.Document), ("Inscrição estadual", item.StateRegistration), ("Telefone", item.Phone), ("WhatsApp", item.WhatsApp), ("E-mail", item.Email), ("Endereço", item.Address), ("Observações", item.Observations), ("Situação", item.IsActive ? "Ativo" : "Inativo"), ("Cadastrado em", item.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy", Culture))],
+            [("Compras", totals.Count.ToString(Culture)), ("Total comprado", FormatMoney(totals.Sum()))], cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<ReportResult> SheetAsync(string title, string name, (string Label, string Value)[] fields, (string Label, string Value)[] summary, CancellationToken cancellationToken)
+    {
+        var subtitle = await GetSubtitleAsync(cancellationToken).ConfigureAwait(false);
+        var data = Build(title, subtitle, [name], ["Campo", "Valor"], [ReportColumnAlignment.Left, ReportColumnAlignment.Left], fields.Select(field => new[] { field.Label, field.Value }).ToList(), summary);
+        return new ReportResult(true, "Ficha gerada.", data, data.Rows);
+    }
+
     public IReadOnlyList<string> GetStockMovementTypeOptions()
     {
         return new[]
@@ -103,10 +152,10 @@ public sealed class ReportService
         string title,
         string subtitle,
         List<string> filters,
-        string[] columns,
+        string[] headers,
         ReportColumnAlignment[] alignments,
-        IReadOnlyList<string[]> rows,
-        params (string Label, string Value)[] totals)
+        IReadOnlyList<string[]> values,
+        params (string Label, string Value)[] summary)
     {
         return new ReportData
         {
@@ -114,10 +163,10 @@ public sealed class ReportService
             Subtitle = subtitle,
             Filters = filters.Count == 0 ? "Sem filtros" : string.Join(" • ", filters),
             Warning = "NÃO É DOCUMENTO FISCAL",
-            Columns = columns,
+            Columns = headers,
             Alignments = alignments,
-            Rows = rows,
-            Totals = totals
+            Rows = values,
+            Totals = summary
         };
     }
 
@@ -148,9 +197,7 @@ public sealed class ReportService
 
         if (query.FromDate.HasValue)
         {
-            var from = query.FromDate.Value.Date;
-            // Only the date part is used. The bounds are local dates compared against UTC
-            // timestamps, so sales near midnight can land on the neighbouring day.
+            var from = StartUtc(query.FromDate.Value);
             result = result.Where(item => item.CompletedAtUtc >= from);
         }
 
@@ -158,7 +205,7 @@ public sealed class ReportService
         {
             // The to date becomes the start of the next day and is compared with <, so every sale
             // completed on that day is included. Example: ToDate 10/05 14:30 becomes 11/05 00:00.
-            var to = query.ToDate.Value.Date.AddDays(1);
+            var to = EndUtc(query.ToDate.Value);
             result = result.Where(item => item.CompletedAtUtc < to);
         }
 
@@ -176,6 +223,14 @@ public sealed class ReportService
 
         return result;
     }
+
+    /// <summary>
+    /// The period is picked in local calendar days while the columns hold UTC: the start of the
+    /// first day and the start of the day after the last one, as UTC instants.
+    /// </summary>
+    private static DateTime StartUtc(DateTime date) => date.Date.ToUniversalTime();
+
+    private static DateTime EndUtc(DateTime date) => date.Date.AddDays(1).ToUniversalTime();
 
     private async Task<ReportData> SalesByPeriodAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
@@ -206,7 +261,7 @@ public sealed class ReportService
         // The Vendas total counts distinct sale numbers, while the row list holds one line per
         // sale.
         var total = sales.Sum(item => item.Total);
-        return Build("Relatório de vendas realizadas por período", subtitle, filters, new[] { "Venda", "Data", "Cliente", "Vendedor", "Itens", "Desconto", "Total" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, rows, ("Vendas", sales.Select(item => item.SaleNumber).Distinct().Count().ToString(Culture)), ("Itens vendidos", sales.Sum(item => item.ItemCount).ToString(Culture)), ("Total vendido", FormatMoney(total)));
+        return Build("Relatório de vendas realizadas por período", subtitle, filters, new[] { "Venda", "Data", "Cliente", "Vendedor", "Itens", "Desconto", "Total" }, new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right }, rows, ("Vendas", sales.Select(item => item.SaleNumber).Distinct().Count().ToString(Culture)), ("Itens vendidos", sales.Sum(item => item.ItemCount).ToString(Culture)), ("Total vendido", FormatMoney(total)));
     }
 
     private async Task<ReportData> SalesBySellerAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
@@ -234,7 +289,7 @@ public sealed class ReportService
             FormatMoney(item.Total),
             FormatMoney(item.SaleCount == 0 ? 0 : item.Total / item.SaleCount)
         }).ToList();
-        return Build("Relatório de vendas por vendedor", subtitle, filters, new[] { "Vendedor", "Vendas", "Itens", "Desconto", "Total", "Ticket médio" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Vendas", rows.Sum(item => item.SaleCount).ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
+        return Build("Relatório de vendas por vendedor", subtitle, filters, new[] { "Vendedor", "Vendas", "Itens", "Desconto", "Total", "Ticket médio" }, new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right }, result, ("Vendas", rows.Sum(item => item.SaleCount).ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
     }
 
     private async Task<ReportData> ProductsSoldAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
@@ -264,11 +319,14 @@ public sealed class ReportService
             FormatMoney(item.Discount),
             FormatMoney(item.Total)
         }).ToList();
-        return Build("Relatório de produtos vendidos", subtitle, filters, new[] { "Produto", "Código", "Quantidade", "Cupons", "Descontos", "Total" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Itens vendidos", rows.Sum(item => item.Quantity).ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
+        return Build("Relatório de produtos vendidos", subtitle, filters, new[] { "Produto", "Código", "Quantidade", "Cupons", "Descontos", "Total" }, new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right }, result, ("Itens vendidos", rows.Sum(item => item.Quantity).ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
     }
 
     private async Task<ReportData> TopProductsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
+        // Zero or negative means the default of 20; any count is then held to 1..500.
+        var top = Math.Clamp(query.TopCount <= 0 ? 20 : query.TopCount, 1, 500);
+        filters.Add($"Quantidade exibida: {top}");
         var rows = await CompletedSales(query)
             .SelectMany(item => item.Items)
             .GroupBy(item => new { item.ProductName, item.VariantCode })
@@ -281,6 +339,7 @@ public sealed class ReportService
             })
             .OrderByDescending(item => item.Quantity)
             .ThenByDescending(item => item.Total)
+            .Take(top)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
 
@@ -292,60 +351,7 @@ public sealed class ReportService
             FormatMoney(item.Total),
             FormatMoney(item.Quantity == 0 ? 0 : item.Total / item.Quantity)
         }).ToList();
-        return Build("Relatório de produtos mais vendidos", subtitle, filters, new[] { "Produto", "Código", "Quantidade", "Total", "Preço médio" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Produtos", rows.Count.ToString(Culture)), ("Itens vendidos", rows.Sum(item => item.Quantity).ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
-    }
-
-    private async Task<ReportData> IdleProductsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        // Defaults to the 30 days before today when no period is given, and ends just before
-        // midnight at the end of the to date. Example: today 15/03 gives from 13/02 and to 16/03
-        // 00:00, so sales on 15/03 count.
-        var from = query.FromDate?.Date ?? DateTime.Today.AddDays(-30);
-        var to = (query.ToDate?.Date ?? DateTime.Today).AddDays(1);
-        // CompletedSales already applies the same period when FromDate or ToDate is set, so the
-        // extra Where only narrows the search when the default 30 days is used. The search text
-        // also filters this query, so a variant only counts as sold when its sale matches the
-        // search.
-        var soldVariants = await CompletedSales(query)
-            .Where(sale => sale.CompletedAtUtc >= from && sale.CompletedAtUtc < to)
-            .SelectMany(sale => sale.Items)
-            .Where(item => item.ProductVariantId != null)
-            .Select(item => item.ProductVariantId!)
-            .Distinct()
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-        // Variants with no ProductVariantId are dropped above, so sales lines without a variant
-        // never hide a product from the idle list.
-        var soldSet = new HashSet<string>(soldVariants);
-        // Every product and all its variants are loaded into memory. The active flag and the
-        // search are checked in C#, and there the search ignores case, unlike the database
-        // searches in the other reports.
-        var products = await _context.Products
-            .AsNoTracking()
-            .Include(item => item.Variants)
-            .OrderBy(item => item.Name)
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result = new List<string[]>();
-        foreach (var product in products)
-        {
-            // Inactive variants are left out, but the product's own IsActive is never checked
-            // here, unlike the stock reports.
-            var variants = product.Variants
-                .Where(item => item.IsActive)
-                .Where(item => string.IsNullOrWhiteSpace(query.Search) || product.Name.Contains(query.Search.Trim(), StringComparison.OrdinalIgnoreCase) || item.VariantCode.Contains(query.Search.Trim(), StringComparison.OrdinalIgnoreCase))
-                .Where(item => !soldSet.Contains(item.Id))
-                .ToList();
-            foreach (var variant in variants)
-            {
-                result.Add(new[] { product.Name, variant.VariantCode, VariantText(variant.SizeName, variant.ColorName), variant.StockQuantity.ToString(Culture), FormatMoney(variant.SalePrice) });
-            }
-        }
-
-        // The period total shows to minus one day, because to was moved to the start of the next
-        // day for the exclusive bound.
-        return Build("Relatório de itens sem venda", subtitle, filters, new[] { "Produto", "Código", "Variação", "Estoque", "Preço" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Itens", result.Count.ToString(Culture)), ("Período", query.FromDate.HasValue || query.ToDate.HasValue ? from.ToString("dd/MM/yyyy") + " até " + to.AddDays(-1).ToString("dd/MM/yyyy") : "Últimos 30 dias"));
+        return Build("Relatório de produtos mais vendidos", subtitle, filters, new[] { "Produto", "Código", "Quantidade", "Total", "Preço médio" }, new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right }, result, ("Produtos", rows.Count.ToString(Culture)), ("Itens vendidos", rows.Sum(item => item.Quantity).ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
     }
 
     private IQueryable<ProductVariant> BuildStockQuery(string? search)
@@ -372,191 +378,6 @@ public sealed class ReportService
         return (size + "/" + color).Trim('/');
     }
 
-    private async Task<ReportData> CurrentStockAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var rows = await BuildStockQuery(query.Search)
-            .OrderBy(item => item.Product.Name)
-            .ThenBy(item => item.VariantCode)
-            .Select(item => new StockRow(item.Product.Name, item.Product.InternalCode, item.VariantCode, item.SizeName, item.ColorName, item.Barcode, item.StockQuantity, item.MinimumStock, item.CostPrice, item.SalePrice))
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result = rows.Select(item => new[]
-        {
-            item.ProductName,
-            item.InternalCode,
-            item.VariantCode,
-            VariantText(item.SizeName, item.ColorName),
-            item.Barcode ?? string.Empty,
-            item.StockQuantity.ToString(Culture),
-            item.MinimumStock.ToString(Culture),
-            FormatMoney(item.CostPrice * item.StockQuantity),
-            FormatMoney(item.SalePrice * item.StockQuantity)
-        }).ToList();
-        return Build("Relatório de estoque atual", subtitle, filters, new[] { "Produto", "Código", "Variação", "Tamanho/Cor", "Código de barras", "Estoque", "Mínimo", "Custo total", "Valor total" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Itens", rows.Count.ToString(Culture)), ("Quantidade", rows.Sum(item => item.StockQuantity).ToString(Culture)), ("Custo estimado", FormatMoney(rows.Sum(item => item.CostPrice * item.StockQuantity))), ("Venda estimada", FormatMoney(rows.Sum(item => item.SalePrice * item.StockQuantity))));
-    }
-
-    private async Task<ReportData> LowStockAsync(string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var rows = await _context.ProductVariants
-            .AsNoTracking()
-            .Where(item => item.IsActive && item.Product.IsActive && item.StockQuantity < item.MinimumStock)
-            .OrderBy(item => item.StockQuantity)
-            .ThenBy(item => item.Product.Name)
-            .Select(item => new StockRow(item.Product.Name, item.Product.InternalCode, item.VariantCode, item.SizeName, item.ColorName, item.Barcode, item.StockQuantity, item.MinimumStock, item.CostPrice, item.SalePrice))
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result = rows.Select(item => new[]
-        {
-            item.ProductName,
-            item.InternalCode,
-            item.VariantCode,
-            VariantText(item.SizeName, item.ColorName),
-            item.StockQuantity.ToString(Culture),
-            item.MinimumStock.ToString(Culture),
-            (item.MinimumStock - item.StockQuantity).ToString(Culture),
-            FormatMoney(item.CostPrice * Math.Max(0, item.MinimumStock - item.StockQuantity))
-        }).ToList();
-        return Build("Relatório de itens abaixo do estoque mínimo", subtitle, filters, new[] { "Produto", "Código", "Variação", "Tamanho/Cor", "Estoque", "Mínimo", "Diferença", "Custo de reposição" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Itens", rows.Count.ToString(Culture)), ("Custo de reposição", FormatMoney(rows.Sum(item => item.CostPrice * Math.Max(0, item.MinimumStock - item.StockQuantity)))));
-    }
-
-    private async Task<ReportData> StockMovementsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var result = _context.StockMovements.AsNoTracking();
-        // The first option in GetStockMovementTypeOptions means no type filter, so that exact text
-        // must match the entry at the top of that list.
-        if (!string.IsNullOrWhiteSpace(query.ReportType) && query.ReportType != "Todas as movimentações")
-        {
-            result = result.Where(item => item.MovementType == query.ReportType);
-        }
-
-        if (query.FromDate.HasValue)
-        {
-            var from = query.FromDate.Value.Date;
-            result = result.Where(item => item.CreatedAtUtc >= from);
-        }
-
-        if (query.ToDate.HasValue)
-        {
-            var to = query.ToDate.Value.Date.AddDays(1);
-            result = result.Where(item => item.CreatedAtUtc < to);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var term = query.Search.Trim();
-            result = result.Where(item => item.ProductNameSnapshot.Contains(term) || item.ProductCodeSnapshot.Contains(term) || item.VariantCodeSnapshot.Contains(term) || item.UserName.Contains(term) || (item.DocumentReference != null && item.DocumentReference.Contains(term)));
-        }
-
-        var rows = await result
-            .OrderByDescending(item => item.CreatedAtUtc)
-            .Select(item => new { item.CreatedAtUtc, item.ProductNameSnapshot, item.ProductCodeSnapshot, item.VariantCodeSnapshot, item.MovementType, item.Quantity, item.StockBefore, item.StockAfter, item.UnitCost, item.DocumentReference, item.UserName })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result2 = rows.Select(item => new[]
-        {
-            item.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-            item.ProductNameSnapshot,
-            item.ProductCodeSnapshot,
-            item.VariantCodeSnapshot,
-            MovementTypeText(item.MovementType),
-            item.Quantity.ToString(Culture),
-            item.StockBefore.ToString(Culture),
-            item.StockAfter.ToString(Culture),
-            FormatMoney(item.UnitCost),
-            item.DocumentReference ?? string.Empty,
-            item.UserName
-        }).ToList();
-        // Entries and exits sum the raw Quantity of the rows that RawMovement classifies as each
-        // kind, and rows of other types count in neither.
-        return Build("Relatório de movimentações de estoque", subtitle, filters, new[] { "Data", "Produto", "Código", "Variação", "Tipo", "Qtd.", "Antes", "Depois", "Custo", "Documento", "Usuário" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.Start, ReportColumnAlignment.Start }, result2, ("Movimentações", rows.Count.ToString(Culture)), ("Entradas", rows.Where(item => RawMovement.IsEntry(item.MovementType)).Sum(item => item.Quantity).ToString(Culture)), ("Saídas", rows.Where(item => RawMovement.IsExit(item.MovementType)).Sum(item => item.Quantity).ToString(Culture)));
-    }
-
-    private async Task<ReportData> InventoryAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var result = _context.StockMovements.AsNoTracking().Where(item => item.MovementType == StockMovementKind.Inventory);
-        if (query.FromDate.HasValue)
-        {
-            var from = query.FromDate.Value.Date;
-            result = result.Where(item => item.CreatedAtUtc >= from);
-        }
-
-        if (query.ToDate.HasValue)
-        {
-            var to = query.ToDate.Value.Date.AddDays(1);
-            result = result.Where(item => item.CreatedAtUtc < to);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var term = query.Search.Trim();
-            result = result.Where(item => item.ProductNameSnapshot.Contains(term) || item.ProductCodeSnapshot.Contains(term) || item.VariantCodeSnapshot.Contains(term) || item.UserName.Contains(term) || (item.Reason != null && item.Reason.Contains(term)));
-        }
-
-        var rows = await result
-            .OrderByDescending(item => item.CreatedAtUtc)
-            .Select(item => new { item.CreatedAtUtc, item.ProductNameSnapshot, item.ProductCodeSnapshot, item.VariantCodeSnapshot, item.MovementType, item.Quantity, item.StockBefore, item.StockAfter, item.UnitCost, item.Reason, item.UserName })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result2 = rows.Select(item => new[]
-        {
-            item.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-            item.ProductNameSnapshot,
-            item.ProductCodeSnapshot,
-            item.VariantCodeSnapshot,
-            item.StockAfter.ToString(Culture),
-            item.StockBefore.ToString(Culture),
-            (item.StockAfter - item.StockBefore).ToString(Culture),
-            item.Reason ?? string.Empty,
-            item.UserName
-        }).ToList();
-        return Build("Relatório de inventário", subtitle, filters, new[] { "Data", "Produto", "Código", "Variação", "Contado", "Anterior", "Diferença", "Motivo", "Usuário" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.Start, ReportColumnAlignment.Start }, result2, ("Registros", rows.Count.ToString(Culture)), ("Alterações positivas", rows.Count(item => item.StockAfter > item.StockBefore).ToString(Culture)), ("Alterações negativas", rows.Count(item => item.StockAfter < item.StockBefore).ToString(Culture)));
-    }
-
-    private async Task<ReportData> PurchasesAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var result = _context.Purchases.AsNoTracking().Where(item => item.Status != PurchaseStatus.Cancelled);
-        if (query.FromDate.HasValue)
-        {
-            var from = query.FromDate.Value.Date;
-            // A purchase that has been received is dated by its receipt, and otherwise by when it
-            // was created. The same date is used for filtering, sorting and display.
-            result = result.Where(item => (item.ReceivedAtUtc ?? item.CreatedAtUtc) >= from);
-        }
-
-        if (query.ToDate.HasValue)
-        {
-            var to = query.ToDate.Value.Date.AddDays(1);
-            result = result.Where(item => (item.ReceivedAtUtc ?? item.CreatedAtUtc) < to);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var term = query.Search.Trim();
-            result = result.Where(item => item.Number.Contains(term) || item.Supplier!.Name.Contains(term) || (item.DocumentReference != null && item.DocumentReference.Contains(term)) || item.Items.Any(purchaseItem => purchaseItem.ProductName.Contains(term) || purchaseItem.VariantCode.Contains(term)));
-        }
-
-        var rows = await result
-            .OrderByDescending(item => item.ReceivedAtUtc ?? item.CreatedAtUtc)
-            .Select(item => new { item.Number, Date = item.ReceivedAtUtc ?? item.CreatedAtUtc, Supplier = item.Supplier!.Name, item.DocumentReference, Items = item.Items.Sum(purchaseItem => (int?)purchaseItem.Quantity) ?? 0, item.Total })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result2 = rows.Select(item => new[]
-        {
-            item.Number,
-            item.Date.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-            item.Supplier,
-            item.DocumentReference ?? string.Empty,
-            item.Items.ToString(Culture),
-            FormatMoney(item.Total)
-        }).ToList();
-        return Build("Relatório de compras", subtitle, filters, new[] { "Compra", "Data", "Fornecedor", "Documento", "Itens", "Total" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End }, result2, ("Compras", rows.Count.ToString(Culture)), ("Total", FormatMoney(rows.Sum(item => item.Total))));
-    }
-
     private async Task<ReportData> CustomersAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
         // Sales are matched to customers through the same period and search as the sales reports,
@@ -575,10 +396,12 @@ public sealed class ReportService
             .ConfigureAwait(false);
         // ToDictionary throws on a repeated key. The grouping includes the customer name along
         // with the id, so each id must map to a single name.
-        var info = salesInfo.ToDictionary(item => item.CustomerId!, item => item);
+        var info = salesInfo.ToDictionary(item => item.CustomerId!.Value, item => item);
         var result = await _context.Customers
             .AsNoTracking()
             .Where(item => string.IsNullOrWhiteSpace(query.Search) || item.Name.Contains(query.Search.Trim()) || (item.Document != null && item.Document.Contains(query.Search.Trim())) || (item.Email != null && item.Email.Contains(query.Search.Trim())))
+            .Where(item => query.CustomerStatus != "ACTIVE" || item.IsActive)
+            .Where(item => query.CustomerStatus != "INACTIVE" || !item.IsActive)
             .OrderBy(item => item.Name)
             .Select(item => new { CustomerId = item.Id, item.Name, item.Document, item.Phone, item.Email, item.IsActive, SaleCount = 0, SaleTotal = 0m })
             .ToListAsync(cancellationToken)
@@ -600,7 +423,7 @@ public sealed class ReportService
             };
         }).ToList();
 
-        return Build("Relatório de clientes", subtitle, filters, new[] { "Cliente", "Documento", "Telefone", "E-mail", "Status", "Vendas", "Total" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End }, rows.Select(item => new[]
+        return Build("Relatório de clientes", subtitle, filters, new[] { "Cliente", "Documento", "Telefone", "E-mail", "Status", "Vendas", "Total" }, new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Left, ReportColumnAlignment.Right, ReportColumnAlignment.Right }, rows.Select(item => new[]
         {
             item.Name,
             item.Document,
@@ -612,227 +435,51 @@ public sealed class ReportService
         }).ToList(), ("Clientes", rows.Count.ToString(Culture)), ("Total comprado", FormatMoney(rows.Sum(item => item.SaleTotal))));
     }
 
-    private async Task<ReportData> SuppliersAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var purchaseInfo = await _context.Purchases
-            .AsNoTracking()
-            .Where(purchase => purchase.Status != PurchaseStatus.Cancelled)
-            .Where(purchase => purchase.SupplierId != null)
-            .GroupBy(purchase => new { purchase.SupplierId, purchase.Supplier!.Name })
-            .Select(group => new
-            {
-                group.Key.SupplierId,
-                PurchaseCount = group.Count(),
-                Total = group.Sum(purchase => (decimal?)purchase.Total) ?? 0m
-            })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-        // Counts and totals include every purchase that is not cancelled, whatever the period,
-        // because no date filter is applied to this query.
-        var info = purchaseInfo.ToDictionary(item => item.SupplierId!, item => item);
-        var suppliers = await _context.Suppliers
-            .AsNoTracking()
-            .Where(item => string.IsNullOrWhiteSpace(query.Search) || item.Name.Contains(query.Search.Trim()) || (item.TradeName != null && item.TradeName.Contains(query.Search.Trim())) || (item.Document != null && item.Document.Contains(query.Search.Trim())))
-            .OrderBy(item => item.Name)
-            .Select(item => new { SupplierId = item.Id, item.Name, item.TradeName, item.Document, item.Phone, item.IsActive, PurchaseCount = 0, PurchaseTotal = 0m })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-        var rows = suppliers.Select(item =>
-        {
-            info.TryGetValue(item.SupplierId, out var purchases);
-            return new
-            {
-                LegalName = item.Name,
-                TradeName = item.TradeName ?? string.Empty,
-                Document = item.Document ?? string.Empty,
-                Phone = item.Phone ?? string.Empty,
-                item.IsActive,
-                PurchaseCount = purchases?.PurchaseCount ?? 0,
-                PurchaseTotal = purchases?.Total ?? 0m
-            };
-        }).ToList();
-
-        return Build("Relatório de fornecedores", subtitle, filters, new[] { "Fornecedor", "Razão social", "Documento", "Telefone", "Status", "Compras", "Total" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End }, rows.Select(item => new[]
-        {
-            item.TradeName == string.Empty ? item.LegalName : item.TradeName,
-            item.LegalName,
-            item.Document,
-            item.Phone,
-            item.IsActive ? "Ativo" : "Inativo",
-            item.PurchaseCount.ToString(Culture),
-            FormatMoney(item.PurchaseTotal)
-        }).ToList(), ("Fornecedores", rows.Count.ToString(Culture)), ("Total em compras", FormatMoney(rows.Sum(item => item.PurchaseTotal))));
-    }
-
-    private async Task<ReportData> FinancialAsync(ReportQuery query, string? entryType, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var result = _context.FinancialEntries.AsNoTracking().Where(item => item.Status != FinancialEntryStatus.Cancelled);
-        if (!string.IsNullOrWhiteSpace(entryType))
-        {
-            result = result.Where(item => item.EntryType == entryType);
-        }
-
-        // Paid and Overdue can both be set. Together they exclude each other, and the report comes
-        // out empty.
-        if (query.Paid)
-        {
-            result = result.Where(item => item.Status == FinancialEntryStatus.Paid);
-        }
-
-        if (query.Overdue)
-        {
-            var today = DateTime.Today;
-            // One tick after midnight today lets entries due exactly at today 00:00 count as
-            // overdue, while entries due later today do not.
-            var overdueLimit = today.AddTicks(1);
-            result = result.Where(item => item.Status != FinancialEntryStatus.Paid && item.DueDateUtc < overdueLimit);
-        }
-
-        if (query.FromDate.HasValue)
-        {
-            var from = query.FromDate.Value.Date;
-            result = result.Where(item => item.DueDateUtc >= from);
-        }
-
-        if (query.ToDate.HasValue)
-        {
-            var to = query.ToDate.Value.Date.AddDays(1);
-            result = result.Where(item => item.DueDateUtc < to);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var term = query.Search.Trim();
-            result = result.Where(item => item.Description.Contains(term) || (item.Customer != null && item.Customer.Name.Contains(term)) || (item.Supplier != null && item.Supplier.Name.Contains(term)) || (item.Sale != null && item.Sale.SaleNumber != null && item.Sale.SaleNumber.Contains(term)));
-        }
-
-        var rows = await result
-            .OrderBy(item => item.DueDateUtc)
-            .Select(item => new { item.Description, Person = item.Customer != null ? item.Customer.Name : item.Supplier != null ? item.Supplier.Name : string.Empty, item.DueDateUtc, item.OriginalAmount, AmountPaid = item.AmountPaid < item.OriginalAmount ? item.AmountPaid : item.OriginalAmount, Balance = item.OriginalAmount - item.AmountPaid, item.Status })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result2 = rows.Select(item => new[]
-        {
-            item.Description,
-            item.Person,
-            item.DueDateUtc.ToLocalTime().ToString("dd/MM/yyyy"),
-            FormatMoney(item.OriginalAmount),
-            FormatMoney(item.AmountPaid),
-            FormatMoney(item.Balance),
-            FinancialEntryStatus.ToDisplayText(item.Status)
-        }).ToList();
-        return Build("Relatório financeiro", subtitle, filters, new[] { "Descrição", "Cliente/Fornecedor", "Vencimento", "Valor", "Pago", "Saldo", "Status" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.Start }, result2, ("Lançamentos", rows.Count.ToString(Culture)), ("Valor", FormatMoney(rows.Sum(item => item.OriginalAmount))), ("Saldo", FormatMoney(rows.Sum(item => item.Balance))));
-    }
-
-    private async Task<ReportData> CashSessionsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var result = _context.CashSessions.AsNoTracking();
-        if (query.FromDate.HasValue)
-        {
-            var from = query.FromDate.Value.Date;
-            result = result.Where(item => item.OpenedAtUtc >= from);
-        }
-
-        if (query.ToDate.HasValue)
-        {
-            var to = query.ToDate.Value.Date.AddDays(1);
-            result = result.Where(item => item.OpenedAtUtc < to);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var term = query.Search.Trim();
-            result = result.Where(item => item.OpenedByName.Contains(term) || (item.ClosedByName != null && item.ClosedByName.Contains(term)));
-        }
-
-        var rows = await result
-            .OrderByDescending(item => item.OpenedAtUtc)
-            .Select(item => new { item.OpenedAtUtc, item.ClosedAtUtc, item.OpenedByName, item.OpeningAmount, item.TotalSales, item.ClosingAmount, Status = item.ClosedAtUtc == null ? "Aberto" : "Fechado" })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result2 = rows.Select(item => new[]
-        {
-            item.OpenedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-            item.ClosedAtUtc?.ToLocalTime().ToString("dd/MM/yyyy HH:mm") ?? string.Empty,
-            item.OpenedByName,
-            FormatMoney(item.OpeningAmount),
-            FormatMoney(item.TotalSales),
-            FormatMoney(item.ClosingAmount),
-            item.Status
-        }).ToList();
-        return Build("Relatório de fechamentos de caixa", subtitle, filters, new[] { "Abertura", "Fechamento", "Operador", "Abertura", "Vendas", "Fechamento", "Status" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.Start }, result2, ("Sessões", rows.Count.ToString(Culture)), ("Vendas", FormatMoney(rows.Sum(item => item.TotalSales))));
-    }
-
-    private async Task<ReportData> CashMovementsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
-    {
-        var result = _context.CashMovements.AsNoTracking();
-        if (query.FromDate.HasValue)
-        {
-            var from = query.FromDate.Value.Date;
-            result = result.Where(item => item.CreatedAtUtc >= from);
-        }
-
-        if (query.ToDate.HasValue)
-        {
-            var to = query.ToDate.Value.Date.AddDays(1);
-            result = result.Where(item => item.CreatedAtUtc < to);
-        }
-
-        if (!string.IsNullOrWhiteSpace(query.Search))
-        {
-            var term = query.Search.Trim();
-            result = result.Where(item => item.UserName.Contains(term) || (item.Reason != null && item.Reason.Contains(term)) || (item.SaleNumberSnapshot != null && item.SaleNumberSnapshot.Contains(term)));
-        }
-
-        var rows = await result
-            .OrderByDescending(item => item.CreatedAtUtc)
-            .Select(item => new { item.CreatedAtUtc, item.MovementType, item.Amount, item.PaymentMethodCode, item.Reason, item.UserName })
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        var result2 = rows.Select(item => new[]
-        {
-            item.CreatedAtUtc.ToLocalTime().ToString("dd/MM/yyyy HH:mm"),
-            CashMovementText(item.MovementType),
-            RawCashMovement.IsInbound(item.MovementType) ? FormatMoney(item.Amount) : string.Empty,
-            RawCashMovement.IsOutbound(item.MovementType) ? FormatMoney(item.Amount) : string.Empty,
-            item.PaymentMethodCode ?? string.Empty,
-            item.Reason ?? string.Empty,
-            item.UserName
-        }).ToList();
-        return Build("Relatório de movimentações de caixa", subtitle, filters, new[] { "Data", "Tipo", "Entrada", "Saída", "Pagamento", "Motivo", "Usuário" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.Start, ReportColumnAlignment.Start, ReportColumnAlignment.Start }, result2, ("Movimentações", rows.Count.ToString(Culture)), ("Entradas", FormatMoney(rows.Where(item => RawCashMovement.IsInbound(item.MovementType)).Sum(item => item.Amount))), ("Saídas", FormatMoney(rows.Where(item => RawCashMovement.IsOutbound(item.MovementType)).Sum(item => item.Amount))));
-    }
-
     private async Task<ReportData> PaymentMethodsAsync(ReportQuery query, string subtitle, List<string> filters, CancellationToken cancellationToken)
     {
-        var salesQuery = CompletedSales(query);
-        var rows = await _context.SalePayments
+        // Payments are grouped by their own PaymentName, not by the linked method, so two methods
+        // sharing a name merge into one row. Only payments of completed sales whose CompletedAtUtc
+        // lies in the range count, and the upper bound is exclusive at the local midnight after ToDate.
+        var rows = (await _context.SalePayments
             .AsNoTracking()
-            .Where(payment => salesQuery.Any(sale => sale.Id == payment.SaleId))
-            .GroupBy(payment => payment.PaymentMethodName)
+            .Include(item => item.PosPaymentMethod)
+            .Where(item => item.Sale.Status == "COMPLETED")
+            .Where(item => !query.FromDate.HasValue || item.Sale.CompletedAtUtc >= StartUtc(query.FromDate.Value))
+            .Where(item => !query.ToDate.HasValue || item.Sale.CompletedAtUtc < EndUtc(query.ToDate.Value))
+            .GroupBy(item => item.PaymentName)
             .Select(group => new
             {
-                Method = group.Key,
+                PaymentName = group.Key,
                 Count = group.Count(),
-                Total = group.Sum(item => item.Amount - item.ChangeAmount)
+                Amount = group.Sum(item => item.Amount),
+                Tendered = group.Sum(item => item.TenderedAmount),
             })
-            .OrderByDescending(item => item.Total)
-            .ToListAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        // The share uses the sum of the sale totals, so the percentages add up to 100% only when
-        // the net payments equal those totals.
-        var totalSales = await salesQuery.SumAsync(item => (decimal?)item.Total, cancellationToken).ConfigureAwait(false) ?? 0m;
-        var result = rows.Select(item => new[]
+            .ToArrayAsync(cancellationToken)
+            .ConfigureAwait(false))
+            .OrderByDescending(item => item.Amount)
+            .ToArray();
+        // The Troco column is Tendered minus Amount per payment name. It is zero where the
+        // tendered figure equals the amount, and the footer sums the same difference across all
+        // rows.
+        var data = rows.Select(item => new[]
         {
-            item.Method,
+            item.PaymentName,
             item.Count.ToString(Culture),
-            FormatMoney(item.Total),
-            totalSales == 0 ? "0,00%" : (item.Total / totalSales).ToString("P2", Culture)
-        }).ToList();
-        return Build("Relatório de formas de pagamento", subtitle, filters, new[] { "Forma", "Ocorrências", "Total", "Participação" }, new[] { ReportColumnAlignment.Start, ReportColumnAlignment.End, ReportColumnAlignment.End, ReportColumnAlignment.End }, result, ("Formas", rows.Count.ToString(Culture)), ("Total", FormatMoney(totalSales)));
+            FormatMoney(item.Amount),
+            FormatMoney(item.Tendered),
+            FormatMoney(item.Tendered - item.Amount),
+        }).ToArray();
+
+        var report = Build("Formas de pagamento", subtitle, filters,
+            new[] { "Forma de pagamento", "Pagamentos", "Recebido", "Entregue", "Troco" },
+            new[] { ReportColumnAlignment.Left, ReportColumnAlignment.Center, ReportColumnAlignment.Right, ReportColumnAlignment.Right, ReportColumnAlignment.Right },
+            data,
+            ("Formas utilizadas", rows.Length.ToString(Culture)),
+            ("Pagamentos", rows.Sum(item => item.Count).ToString(Culture)),
+            ("Recebido", FormatMoney(rows.Sum(item => item.Amount))),
+            ("Troco", FormatMoney(rows.Sum(item => item.Tendered - item.Amount))));
+
+        return report;
     }
 
     /// <summary>
