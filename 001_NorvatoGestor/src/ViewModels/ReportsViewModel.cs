@@ -141,9 +141,10 @@ public sealed class ReportsViewModel : ViewModelBase
             var query = new ReportQuery
             {
                 Kind = SelectedReport.Code,
-                FromDate = FromDate,
-                ToDate = ToDate,
-                Search = SearchText,
+                // Hidden inputs neither filter nor appear on the printed filter line.
+                FromDate = ShowsPeriod ? FromDate : null,
+                ToDate = ShowsPeriod ? ToDate : null,
+                Search = ShowsSearch ? SearchText : string.Empty,
                 TopCount = int.TryParse(TopCountText, out var topCount) ? topCount : 20,
                 IdleDays = int.TryParse(IdleDaysText, out var idleDays) ? idleDays : 90,
                 MovementType = ResolveMovementType(MovementType)

@@ -21,9 +21,9 @@ public partial class ReportWindow : Window
         InitializeComponent();
         LayoutSelector.ItemsSource = new List<ReportLayoutOption>
         {
-            new("A4_LANDSCAPE", "A4 paisagem"),
-            new("A4_PORTRAIT", "A4 retrato"),
-            new("THERMAL_80", "Térmica 80mm")
+            new(ReportLayoutKinds.Landscape, "A4 paisagem"),
+            new(ReportLayoutKinds.Portrait, "A4 retrato"),
+            new(ReportLayoutKinds.Thermal, "Térmica 80mm")
         };
         LayoutSelector.SelectedIndex = 0;
         PrintButton.IsEnabled = canPrint;
@@ -45,14 +45,14 @@ public partial class ReportWindow : Window
     /// <summary>
     /// With nothing selected, A4 landscape is used.
     /// </summary>
-    private string SelectedLayout() => LayoutSelector.SelectedItem is ReportLayoutOption option ? option.Code : "A4_LANDSCAPE";
+    private string SelectedLayout() => LayoutSelector.SelectedItem is ReportLayoutOption option ? option.Code : ReportLayoutKinds.Landscape;
     private void UpdateDocument() => Viewer.Document = CreateDocument(SelectedLayout());
 
     private FlowDocument CreateDocument(string layout)
     {
         // Any code other than these two produces A4 portrait.
-        var landscape = layout == "A4_LANDSCAPE";
-        var thermal = layout == "THERMAL_80";
+        var landscape = layout == ReportLayoutKinds.Landscape;
+        var thermal = layout == ReportLayoutKinds.Thermal;
         // Sizes are in WPF units of 1/96 inch: 794 x 1123 is A4 at 96 DPI, and 302 is about 80 mm.
         var document = new FlowDocument
         {
