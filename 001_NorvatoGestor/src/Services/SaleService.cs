@@ -282,6 +282,243 @@ public sealed class SaleService
         }
     }
 
+    public async Task<SaleOperationResult> SuspendAsync(
+        SaleDraft draft,
+        CancellationToken cancellationToken = default)
+    {
+        if (!await CanUsePosAsync(cancellationToken).ConfigureAwait(false))
+            return new SaleOperationResult(false, "Você não tem permissão para usar o PDV.");
+
+        (bool valid, string message) = ValidateDraft(draft);
+        if (!valid)
+            return new SaleOperationResult(false, message);
+
+        IDbContextTransaction transaction = await db.Database
+            .BeginTransactionAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        await using (transaction.ConfigureAwait(false))
+        {
+            try
+            {
+                CashSession? session = await db.CashSessions
+                    .SingleOrDefaultAsync(item => item.Id == draft.CashSessionId && item.Status == "OPEN", cancellationToken)
+                    .ConfigureAwait(false);
+                Sale? sale = session is null ? null : await LoadSaleAsync(draft, session, "SUSPENDED", cancellationToken).ConfigureAwait(false);
+                if (session is null || sale is null)
+                {
+                    await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                    return new SaleOperationResult(false, session is null
+                        ? "O caixa não está aberto."
+                        : "A venda suspensa não foi encontrada.");
+                }
+
+                sale.SuspendedAtUtc = DateTime.UtcNow;
+                await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                await audit.RecordAsync(
+                    audit.CurrentUserId,
+                    audit.CurrentUserName,
+                    "SALE_SUSPENDED",
+                    nameof(Sale),
+                    sale.Id.ToString(), null, cancellationToken).ConfigureAwait(false);
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+
+                return new SaleOperationResult(true, "Venda suspensa com sucesso.", sale.Id);
+            }
+            catch
+            {
+                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                db.ChangeTracker.Clear();
+                throw;
+            }
+        }
+    }
+
+    public async Task<SaleOperationResult> CompleteAsync(
+        SaleDraft draft,
+        IReadOnlyList<SalePaymentDraft> payments,
+        CancellationToken cancellationToken = default)
+    {
+        if (!await CanUsePosAsync(cancellationToken).ConfigureAwait(false))
+            return new SaleOperationResult(false, "Você não tem permissão para usar o PDV.");
+
+        (bool valid, string message) = ValidateDraft(draft);
+        if (!valid)
+            return new SaleOperationResult(false, message);
+
+        // The payments must add up to the sale total exactly, computed as CreateSale does.
+        decimal total = CreateSale(draft, draft.TerminalCode, "COMPLETED").Total;
+        if (payments.Count == 0 || payments.Any(item => item.Amount <= 0)
+            || RoundMoney(payments.Sum(item => RoundMoney(item.Amount))) != total)
+            return new SaleOperationResult(false, "Os pagamentos não correspondem ao total da venda.");
+
+        IDbContextTransaction transaction = await db.Database
+            .BeginTransactionAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        await using (transaction.ConfigureAwait(false))
+        {
+            try
+            {
+                // The PDV keeps the session it loaded, so it is checked here to be still open.
+                CashSession? session = await db.CashSessions
+                    .SingleOrDefaultAsync(item => item.Id == draft.CashSessionId && item.Status == "OPEN", cancellationToken)
+                    .ConfigureAwait(false);
+                if (session is null)
+                    return await RefuseAsync(transaction, "O caixa não está aberto.", cancellationToken).ConfigureAwait(false);
+
+                List<Guid> methodIds = payments.Select(item => item.PaymentMethodId).Distinct().ToList();
+                Dictionary<Guid, PosPaymentMethod> methods = await db.PosPaymentMethods
+                    .AsNoTracking()
+                    .Where(item => methodIds.Contains(item.Id) && item.IsActive)
+                    .ToDictionaryAsync(item => item.Id, cancellationToken)
+                    .ConfigureAwait(false);
+                // A method that takes a tendered amount (cash) must be handed at least the amount.
+                if (methods.Count != methodIds.Count || payments.Any(item =>
+                    methods[item.PaymentMethodId].AcceptsTenderedAmount && item.TenderedAmount < item.Amount))
+                    return await RefuseAsync(transaction, "Revise as formas de pagamento informadas.", cancellationToken).ConfigureAwait(false);
+
+                List<Guid> variantIds = draft.Items.Select(item => item.VariantId).ToList();
+                Dictionary<Guid, ProductVariant> variants = await db.ProductVariants
+                    .Include(item => item.Product)
+                    .ThenInclude(item => item.Variants)
+                    .Where(item => variantIds.Contains(item.Id))
+                    .ToDictionaryAsync(item => item.Id, cancellationToken)
+                    .ConfigureAwait(false);
+                SaleDraftItem? missing = draft.Items.FirstOrDefault(item =>
+                    !variants.TryGetValue(item.VariantId, out ProductVariant? variant) || variant.StockQuantity < item.Quantity);
+                if (missing is not null)
+                    return await RefuseAsync(transaction, $"Estoque insuficiente para {missing.ProductName}.", cancellationToken).ConfigureAwait(false);
+
+                Sale? sale = await LoadSaleAsync(draft, session, "COMPLETED", cancellationToken).ConfigureAwait(false);
+                if (sale is null)
+                    return await RefuseAsync(transaction, "A venda suspensa não foi encontrada.", cancellationToken).ConfigureAwait(false);
+
+                // The session hands out the terminal's next number, e.g. "PDV-01-000042".
+                sale.SaleNumber = $"{session.TerminalCode}-{session.NextSaleNumber:000000}";
+                session.NextSaleNumber++;
+                session.UpdatedAtUtc = DateTime.UtcNow;
+                sale.CompletedAtUtc = DateTime.UtcNow;
+
+                foreach (SaleDraftItem item in draft.Items)
+                {
+                    ProductVariant variant = variants[item.VariantId];
+                    int previousQuantity = variant.StockQuantity;
+                    variant.StockQuantity = previousQuantity - item.Quantity;
+                    variant.UpdatedAtUtc = DateTime.UtcNow;
+                    variant.Product.StockQuantity = variant.Product.Variants.Sum(other => other.StockQuantity);
+                    variant.Product.UpdatedAtUtc = DateTime.UtcNow;
+                    db.StockMovements.Add(new StockMovement
+                    {
+                        ProductId = variant.ProductId,
+                        ProductVariantId = variant.Id,
+                        MovementType = "EXIT",
+                        Quantity = -item.Quantity,
+                        PreviousQuantity = previousQuantity,
+                        NewQuantity = variant.StockQuantity,
+                        Reason = "Venda",
+                        Reference = sale.SaleNumber,
+                        UserId = audit.CurrentUserId
+                    });
+                }
+
+                // Each payment goes into the cash session at its amount; the change handed back
+                // from a cash payment is what was tendered beyond it.
+                decimal change = 0m;
+                foreach (SalePaymentDraft item in payments)
+                {
+                    PosPaymentMethod method = methods[item.PaymentMethodId];
+                    decimal amount = RoundMoney(item.Amount);
+                    decimal tendered = method.AcceptsTenderedAmount ? RoundMoney(item.TenderedAmount) : amount;
+                    change += tendered - amount;
+                    var payment = new SalePayment
+                    {
+                        Sale = sale,
+                        PosPaymentMethodId = method.Id,
+                        PaymentCode = method.Code,
+                        PaymentName = method.Name,
+                        Amount = amount,
+                        TenderedAmount = tendered,
+                        Reference = string.IsNullOrWhiteSpace(item.Reference) ? null : item.Reference.Trim()
+                    };
+                    sale.Payments.Add(payment);
+                    db.CashMovements.Add(new CashMovement
+                    {
+                        CashSessionId = session.Id,
+                        MovementType = "SALE",
+                        PosPaymentMethodId = method.Id,
+                        Amount = amount,
+                        Reason = $"Venda {sale.SaleNumber}",
+                        Reference = sale.SaleNumber,
+                        SalePayment = payment,
+                        UserId = audit.CurrentUserId
+                    });
+                }
+
+                sale.ChangeAmount = RoundMoney(change);
+                await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                await audit.RecordAsync(
+                    audit.CurrentUserId,
+                    audit.CurrentUserName,
+                    "SALE_COMPLETED",
+                    nameof(Sale),
+                    sale.Id.ToString(), sale.SaleNumber, cancellationToken).ConfigureAwait(false);
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+
+                return new SaleOperationResult(true, $"Venda {sale.SaleNumber} finalizada com sucesso.", sale.Id, sale.ChangeAmount);
+            }
+            catch
+            {
+                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                db.ChangeTracker.Clear();
+                throw;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A new draft becomes a new sale; a resumed draft (Id set) updates its suspended sale, so it
+    /// is never stored twice. Null when the suspended sale is gone.
+    /// </summary>
+    private async Task<Sale?> LoadSaleAsync(SaleDraft draft, CashSession session, string status, CancellationToken cancellationToken)
+    {
+        Sale values = CreateSale(draft, session.TerminalCode, status);
+        if (draft.Id is null)
+        {
+            AddSaleItems(values, draft.Items);
+            db.Sales.Add(values);
+            return values;
+        }
+
+        Sale? sale = await db.Sales
+            .Include(item => item.Items)
+            .SingleOrDefaultAsync(item => item.Id == draft.Id && item.Status == "SUSPENDED", cancellationToken)
+            .ConfigureAwait(false);
+        if (sale is null)
+            return null;
+
+        sale.Status = status;
+        sale.TerminalCode = values.TerminalCode;
+        sale.CustomerId = values.CustomerId;
+        sale.CashSessionId = values.CashSessionId;
+        sale.Subtotal = values.Subtotal;
+        sale.Discount = values.Discount;
+        sale.Total = values.Total;
+        sale.Notes = values.Notes;
+        sale.UpdatedAtUtc = DateTime.UtcNow;
+        SyncSaleItems(sale, draft.Items);
+        return sale;
+    }
+
+    private static async Task<SaleOperationResult> RefuseAsync(
+        IDbContextTransaction transaction,
+        string message,
+        CancellationToken cancellationToken)
+    {
+        await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+        return new SaleOperationResult(false, message);
+    }
+
     private static (bool Valid, string Message) ValidateDraft(SaleDraft draft)
     {
         // A draft needs both a cash session and a terminal code.
