@@ -6,8 +6,8 @@ using Norvato.Gestor.Models;
 namespace Norvato.Gestor.Services;
 
 /// <summary>
-/// Reads sales and past exchanges for the exchange screen, and holds the helpers for numbering,
-/// stock movement, validation and rounding.
+/// Reads sales and past exchanges for the exchange screen and registers exchanges, with the
+/// helpers for numbering, stock movement, validation and rounding.
 /// </summary>
 public sealed class ExchangeService
 {
@@ -214,6 +214,197 @@ public sealed class ExchangeService
                 StockQuantity = variant.StockQuantity
             })
             .ToArray();
+    }
+
+    public async Task<ExchangeOperationResult> CreateAsync(
+        ExchangeDraft draft,
+        CancellationToken cancellationToken = default)
+    {
+        if (!await ServiceAuthorization.HasPermissionAsync(context, auditService.CurrentUserId, "exchanges.manage", cancellationToken)
+            .ConfigureAwait(false))
+        {
+            return new ExchangeOperationResult(false, "Você não tem permissão para registrar trocas.");
+        }
+
+        (bool valid, string message) = ValidateDraft(draft);
+        if (!valid)
+        {
+            return new ExchangeOperationResult(false, message);
+        }
+
+        await using var transaction = await context.Database
+            .BeginTransactionAsync(cancellationToken)
+            .ConfigureAwait(false);
+
+        try
+        {
+            // The screen keeps the session it loaded, so it is checked here to be still open.
+            CashSession? session = await context.CashSessions
+                .AsNoTracking()
+                .SingleOrDefaultAsync(item => item.Id == draft.CashSessionId && item.Status == "OPEN", cancellationToken)
+                .ConfigureAwait(false);
+            ExchangeSaleDetails? sale = await GetSaleAsync(draft.SaleId, cancellationToken).ConfigureAwait(false);
+            string? refusal = session is null ? "Abra um caixa antes de registrar uma troca."
+                : sale is null ? "A venda não foi encontrada ou não está concluída."
+                : null;
+
+            List<Guid> variantIds = draft.Replacements.Select(item => item.ProductVariantId)
+                .Concat(sale?.Items.Where(item => item.ProductVariantId.HasValue).Select(item => item.ProductVariantId!.Value) ?? [])
+                .Distinct()
+                .ToList();
+            Dictionary<Guid, ProductVariant> variants = await context.ProductVariants
+                .Include(item => item.Product)
+                .ThenInclude(item => item.Variants)
+                .Include(item => item.Size)
+                .Include(item => item.Color)
+                .Where(item => variantIds.Contains(item.Id))
+                .ToDictionaryAsync(item => item.Id, cancellationToken)
+                .ConfigureAwait(false);
+
+            var exchange = new Exchange
+            {
+                Id = Guid.NewGuid(),
+                OriginalSaleId = draft.SaleId,
+                CashSessionId = draft.CashSessionId,
+                UserId = auditService.CurrentUserId,
+                UserName = auditService.CurrentUserName,
+                Notes = draft.Notes.Trim()
+            };
+
+            // A line can be returned up to what was sold less what earlier exchanges took back,
+            // at its net unit price (the line total over its quantity).
+            foreach (ExchangeReturnDraft item in refusal is null ? draft.Returns : [])
+            {
+                ExchangeSaleItemOption? saleItem = sale!.Items.FirstOrDefault(line => line.SaleItemId == item.SaleItemId);
+                if (saleItem is null || item.Quantity > saleItem.Quantity - saleItem.ReturnedQuantity)
+                {
+                    refusal = "A quantidade devolvida excede a quantidade disponível para troca.";
+                    break;
+                }
+
+                exchange.ReturnItems.Add(new ExchangeReturnItem
+                {
+                    SaleItemId = saleItem.SaleItemId,
+                    ProductId = saleItem.ProductId,
+                    ProductVariantId = saleItem.ProductVariantId,
+                    ProductCode = saleItem.ProductCode,
+                    ProductName = saleItem.ProductName,
+                    VariantCode = saleItem.VariantCode,
+                    SizeName = saleItem.SizeName,
+                    ColorName = saleItem.ColorName,
+                    Barcode = saleItem.Barcode,
+                    Quantity = item.Quantity,
+                    UnitPrice = RoundMoney(saleItem.Total / saleItem.Quantity),
+                    Total = RoundMoney(saleItem.Total * item.Quantity / saleItem.Quantity)
+                });
+            }
+
+            foreach (ExchangeReplacementDraft item in refusal is null ? draft.Replacements : [])
+            {
+                if (!variants.TryGetValue(item.ProductVariantId, out ProductVariant? variant) || !variant.IsActive || !variant.Product.IsActive)
+                {
+                    refusal = "Um produto de reposição não está disponível.";
+                    break;
+                }
+
+                decimal price = variant.SalePrice ?? variant.Product.SalePrice;
+                exchange.ReplacementItems.Add(new ExchangeReplacementItem
+                {
+                    ProductId = variant.ProductId,
+                    ProductVariantId = variant.Id,
+                    ProductCode = variant.Product.InternalCode,
+                    ProductName = variant.Product.Name,
+                    VariantCode = variant.VariantCode,
+                    SizeName = variant.Size?.Name ?? string.Empty,
+                    ColorName = variant.Color?.Name ?? string.Empty,
+                    Barcode = variant.Barcode,
+                    Quantity = item.Quantity,
+                    UnitPrice = price,
+                    Total = RoundMoney(price * item.Quantity)
+                });
+            }
+
+            exchange.ReturnedAmount = RoundMoney(exchange.ReturnItems.Sum(item => item.Total));
+            exchange.ReplacementAmount = RoundMoney(exchange.ReplacementItems.Sum(item => item.Total));
+            exchange.DifferenceAmount = RoundMoney(exchange.ReplacementAmount - exchange.ReturnedAmount);
+            exchange.SettlementAmount = Math.Abs(exchange.DifferenceAmount);
+            exchange.SettlementType = exchange.DifferenceAmount > 0 ? "CHARGE" : exchange.DifferenceAmount < 0 ? "REFUND" : "NONE";
+            exchange.PosPaymentMethodId = exchange.DifferenceAmount == 0 ? null : draft.PosPaymentMethodId;
+
+            // A difference is charged or refunded on an active payment method.
+            if (refusal is null && exchange.DifferenceAmount != 0 && (exchange.PosPaymentMethodId is not Guid methodId
+                || !await context.PosPaymentMethods.AnyAsync(item => item.Id == methodId && item.IsActive, cancellationToken).ConfigureAwait(false)))
+            {
+                refusal = "Selecione a forma de pagamento da diferença.";
+            }
+
+            if (refusal is null)
+            {
+                exchange.ExchangeNumber = await BuildExchangeNumberAsync(session!.TerminalCode, cancellationToken).ConfigureAwait(false);
+                string reason = $"Troca {exchange.ExchangeNumber}";
+                foreach (ExchangeReturnItem item in exchange.ReturnItems.Where(item => item.ProductVariantId.HasValue))
+                {
+                    if (variants.TryGetValue(item.ProductVariantId!.Value, out ProductVariant? variant))
+                    {
+                        ApplyStockMovement(variant, "EXCHANGE_IN", item.Quantity, reason, sale!.SaleNumber, exchange.Id);
+                    }
+                }
+
+                foreach (ExchangeReplacementItem item in exchange.ReplacementItems)
+                {
+                    ProductVariant variant = variants[item.ProductVariantId];
+                    if (variant.StockQuantity < item.Quantity)
+                    {
+                        refusal = $"Estoque insuficiente para {item.ProductName}.";
+                        break;
+                    }
+
+                    ApplyStockMovement(variant, "EXCHANGE_OUT", item.Quantity, reason, sale!.SaleNumber, exchange.Id);
+                }
+            }
+
+            if (refusal is not null)
+            {
+                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                context.ChangeTracker.Clear();
+                return new ExchangeOperationResult(false, refusal);
+            }
+
+            context.Exchanges.Add(exchange);
+            // The difference enters the cash signed: a charge adds, a refund takes out.
+            if (exchange.DifferenceAmount != 0)
+            {
+                context.CashMovements.Add(new CashMovement
+                {
+                    CashSessionId = exchange.CashSessionId,
+                    MovementType = exchange.DifferenceAmount > 0 ? "EXCHANGE_CHARGE" : "EXCHANGE_REFUND",
+                    PosPaymentMethodId = exchange.PosPaymentMethodId,
+                    Amount = exchange.DifferenceAmount,
+                    Reason = $"Troca {exchange.ExchangeNumber}",
+                    Reference = sale!.SaleNumber,
+                    ExchangeId = exchange.Id,
+                    UserId = auditService.CurrentUserId
+                });
+            }
+
+            await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await auditService.RecordAsync(
+                auditService.CurrentUserId,
+                auditService.CurrentUserName,
+                "EXCHANGE_CREATED",
+                nameof(Exchange),
+                exchange.Id.ToString(),
+                exchange.ExchangeNumber,
+                cancellationToken).ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return new ExchangeOperationResult(true, $"Troca {exchange.ExchangeNumber} registrada com sucesso.", exchange.Id);
+        }
+        catch
+        {
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            context.ChangeTracker.Clear();
+            throw;
+        }
     }
 
     private void ApplyStockMovement(

@@ -204,4 +204,70 @@ public sealed class SalesTests
         Assert.False((await shop.Sales.CompleteAsync(draft!, [await shop.PayAsync("CASH", 50m)])).Succeeded);
         Assert.Equal(5, await shop.StockAsync(shop.Blue));
     }
+
+    [Fact]
+    public async Task ExchangesChargeOrRefundTheDifferenceAndMoveStockAndCash()
+    {
+        await using var env = await TestEnvironment.StartAsync();
+        var shop = await Shop.StartAsync(env);
+        var sale = await shop.Sales.CompleteAsync(shop.Draft((shop.Blue, 2)), [await shop.PayAsync("CASH", 100m)]);
+        var line = (await shop.Exchanges.GetSaleAsync(sale.SaleId!.Value))!.Items.Single();
+        var pix = await shop.PayAsync("PIX", 1m);
+        ExchangeDraft Draft(int returned, int replaced, Guid? method) => new()
+        {
+            SaleId = sale.SaleId.Value, CashSessionId = shop.SessionId, PosPaymentMethodId = method,
+            Returns = [new ExchangeReturnDraft { SaleItemId = line.SaleItemId, Quantity = returned }],
+            Replacements = replaced == 0 ? [] : [new ExchangeReplacementDraft { ProductVariantId = shop.Red.Id, Quantity = replaced }]
+        };
+
+        var charge = await shop.Exchanges.CreateAsync(Draft(1, 2, (await shop.PayAsync("CASH", 1m)).PaymentMethodId));
+        Assert.True(charge.Succeeded, charge.Message);
+        Assert.False((await shop.Exchanges.CreateAsync(Draft(1, 0, null))).Succeeded);
+        var refund = await shop.Exchanges.CreateAsync(Draft(1, 1, pix.PaymentMethodId));
+        Assert.True(refund.Succeeded, refund.Message);
+        Assert.False((await shop.Exchanges.CreateAsync(Draft(1, 0, pix.PaymentMethodId))).Succeeded);
+
+        var exchanges = await env.Context.Exchanges.AsNoTracking().OrderBy(item => item.ExchangeNumber).ToListAsync();
+        Assert.Equal(["TRC-PDV-01-000001:CHARGE:10", "TRC-PDV-01-000002:REFUND:20"], exchanges.Select(item => $"{item.ExchangeNumber}:{item.SettlementType}:{item.SettlementAmount:0}"));
+        Assert.Equal((5, 0), (await shop.StockAsync(shop.Blue), await shop.StockAsync(shop.Red)));
+        Assert.Equal(5, (await env.Context.Products.AsNoTracking().SingleAsync()).StockQuantity);
+        Assert.Equal(210m, await shop.ExpectedCashAsync());
+        Assert.Equal(-20m, (await shop.Cash.GetExpectedAmountsAsync(shop.SessionId))[pix.PaymentMethodId]);
+        Assert.Equal(2, (await shop.Exchanges.GetSaleAsync(sale.SaleId.Value))!.Items.Single().ReturnedQuantity);
+        Assert.Equal(4, await env.Context.StockMovements.CountAsync(item => item.ExchangeId != null));
+    }
+
+    [Fact]
+    public async Task ReceiptsAreBuiltOnceForASaleAndForAnExchange()
+    {
+        await using var env = await TestEnvironment.StartAsync();
+        var shop = await Shop.StartAsync(env);
+        var sale = await shop.Sales.CompleteAsync(shop.Draft((shop.Blue, 1)), [await shop.PayAsync("CASH", 50m, 70m)]);
+        var line = (await shop.Exchanges.GetSaleAsync(sale.SaleId!.Value))!.Items.Single();
+        var exchange = await shop.Exchanges.CreateAsync(new ExchangeDraft
+        {
+            SaleId = sale.SaleId.Value, CashSessionId = shop.SessionId, PosPaymentMethodId = (await shop.PayAsync("CASH", 1m)).PaymentMethodId,
+            Returns = [new ExchangeReturnDraft { SaleItemId = line.SaleItemId, Quantity = 1 }],
+            Replacements = [new ExchangeReplacementDraft { ProductVariantId = shop.Red.Id, Quantity = 1 }]
+        });
+
+        var receipt = await shop.Receipts.GetSaleAsync(sale.SaleId.Value);
+        var company = await env.Context.CompanySettings.SingleAsync();
+        company.TradeName = "Outro nome";
+        await env.Context.SaveChangesAsync();
+        var again = await shop.Receipts.GetSaleAsync(sale.SaleId.Value);
+        var exchangeReceipt = await shop.Receipts.GetExchangeAsync(exchange.ExchangeId!.Value);
+
+        Assert.NotNull(receipt);
+        Assert.Equal(("PDV-01-000001", 50m, 20m, "Venda", "Troco"), (receipt.DocumentNumber, receipt.Total, receipt.ChangeAmount, receipt.Items.Single().KindText, receipt.DifferenceLabel));
+        Assert.Equal((50m, 70m), (receipt.Payments.Single().Amount, receipt.Payments.Single().TenderedAmount));
+        Assert.Equal(receipt.TradeName, again!.TradeName);
+        Assert.NotEqual("Outro nome", again.TradeName);
+        Assert.NotNull(exchangeReceipt);
+        Assert.True(exchangeReceipt.IsExchange);
+        Assert.Equal(["RETURN", "REPLACEMENT"], exchangeReceipt.Items.Select(item => item.Kind));
+        Assert.Equal((50m, 30m, -20m), (exchangeReceipt.Subtotal, exchangeReceipt.Total, exchangeReceipt.ChangeAmount));
+        Assert.Equal("Reembolso da diferença", exchangeReceipt.Payments.Single().Name);
+        Assert.Equal(2, await env.Context.ReceiptSnapshots.CountAsync());
+    }
 }
