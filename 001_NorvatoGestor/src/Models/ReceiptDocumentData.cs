@@ -69,7 +69,4 @@ public sealed class ReceiptPaymentSnapshot
 }
 
 /// <summary>A receipt layout (ReceiptLayoutKinds) offered in the receipt window.</summary>
-public sealed record ReceiptLayoutOption(string Code, string Label)
-{
-    public override string ToString() => Label;
-}
+public sealed record ReceiptLayoutOption(string Code, string Label);

@@ -374,7 +374,7 @@ public sealed class CashViewModel : ViewModelBase
                 PaymentMethodId = method.Id,
                 PaymentName = method.Name,
                 ExpectedAmount = expectedAmount,
-                CountedText = (savedCount?.CountedAmount ?? expectedAmount).ToString("0.00", CultureInfo.InvariantCulture)
+                CountedText = (savedCount?.CountedAmount ?? expectedAmount).ToString("0.00", CultureInfo.GetCultureInfo("pt-BR"))
             };
 
             // Editing any row raises all total notifications; rows are recreated on every reload,
@@ -398,7 +398,7 @@ public sealed class CashViewModel : ViewModelBase
 
     /// <summary>
     /// Tries the pt-BR format first, then invariant; "1.234,56" is read as 1234.56, while "12.50"
-    /// fails pt-BR and is read as 12.50 by the invariant pass.
+    /// passes pt-BR as 1250 (the dot groups thousands), so counts are written in pt-BR.
     /// </summary>
     private static bool TryParseMoney(string? value, out decimal result)
     {

@@ -243,11 +243,9 @@ public sealed class ExchangesViewModel : ViewModelBase
 
     private async Task LoadSalesAsync()
     {
-        // Date filters cover whole days, from midnight to 23:59:59, and are tagged as UTC. The
-        // picked calendar date is reinterpreted as a UTC day rather than converted from local
-        // time.
-        DateTime? start = FromDate is { } f ? new DateTime(f.Year, f.Month, f.Day, 0, 0, 0, DateTimeKind.Utc) : null;
-        DateTime? end = ToDate is { } t ? new DateTime(t.Year, t.Month, t.Day, 23, 59, 59, DateTimeKind.Utc) : null;
+        // Date filters cover whole local days, from midnight to 23:59:59, converted to UTC.
+        DateTime? start = FromDate is { } f ? new DateTime(f.Year, f.Month, f.Day, 0, 0, 0, DateTimeKind.Local).ToUniversalTime() : null;
+        DateTime? end = ToDate is { } t ? new DateTime(t.Year, t.Month, t.Day, 23, 59, 59, DateTimeKind.Local).ToUniversalTime() : null;
         IReadOnlyList<ExchangeSaleListItem> items = await exchangeService.GetSalesAsync(SearchText, start, end);
         Sales.Clear();
         foreach (ExchangeSaleListItem item in items)
@@ -416,10 +414,12 @@ public sealed class ExchangesViewModel : ViewModelBase
             if (result.Succeeded)
             {
                 Notes = string.Empty;
-                // After a successful exchange, the sale list is reloaded. Through the selection
-                // setter, this also reloads the returnable quantities and history for the first
-                // sale. Replacement rows are not cleared here.
+                // The replacements went out with this exchange, so they are cleared and the stock
+                // reloaded. Through the selection setter, reloading the sales also reloads the
+                // returnable quantities and history for the first sale.
+                ReplacementRows.Clear();
                 await LoadSalesAsync();
+                await LoadReplacementProductsAsync();
                 // The receipt is shown only when the user may view documents, the service returned
                 // an identifier, and a receipt exists for it. A missing receipt is skipped
                 // silently.

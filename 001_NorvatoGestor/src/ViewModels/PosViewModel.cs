@@ -222,6 +222,7 @@ public sealed partial class PosViewModel : ViewModelBase
     public string SubtotalText => Subtotal.ToString("C2", CultureInfo.GetCultureInfo("pt-BR"));
     public string TotalText => Total.ToString("C2", CultureInfo.GetCultureInfo("pt-BR"));
     public string CurrentSaleText => currentSaleId is null ? "Nova venda" : "Venda suspensa recuperada";
+    public bool HasCompletedSale => lastCompletedSaleId is not null;
     public string LastSaleText => HasCompletedSale ? "Última venda concluída nesta sessão" : string.Empty;
 
     public bool IsBusy
@@ -272,7 +273,10 @@ public sealed partial class PosViewModel : ViewModelBase
             // The cash session is looked up per terminal code. Without an open session, the
             // suspend, finalize and draft-building steps all refuse to run.
             CurrentSession = await cashService.GetCurrentSessionAsync(TerminalCode);
+            // A sale resumed from the Vendas screen keeps its customer across this reload.
+            var customerId = SelectedCustomer?.Id;
             Replace(Customers, customers);
+            SelectedCustomer = Customers.FirstOrDefault(item => item.Id == customerId);
             Payment.Load(methods);
             // This runs after Payment.Load so the newly loaded methods receive the current total.
             Payment.SetTotal(Total);
@@ -551,7 +555,11 @@ public sealed partial class PosViewModel : ViewModelBase
             // The list selection follows the resumed sale when it is present.
             SelectedSuspendedSale = SuspendedSales.FirstOrDefault(item => item.Id == saleId);
             // The customer becomes null when the draft has none or the customer is not in the
-            // loaded list.
+            // loaded list, which is loaded here when the PDV was never opened.
+            if (Customers.Count == 0)
+            {
+                Replace(Customers, await customerService.GetAsync(null, false));
+            }
             SelectedCustomer = Customers.FirstOrDefault(item => item.Id == draft.CustomerId);
             Replace(Items, draft.Items);
             // The discount is written in pt-BR format so that ParseDiscount and TryParseMoney read

@@ -48,7 +48,7 @@ public sealed class SalesViewModel : ViewModelBase
         ShowReceiptCommand = new AsyncRelayCommand(ShowReceiptAsync, () => CanViewDocuments && !IsBusy && SelectedSale is not null && SelectedSale.Status == "COMPLETED");
     }
 
-    public event EventHandler<ReceiptDocumentData?>? ReceiptRequested;
+    public event EventHandler<ReceiptDocumentData>? ReceiptRequested;
 
     public override string Title => "Vendas";
 

@@ -338,7 +338,11 @@ public partial class ReceiptWindow : Window
 
     private static void AddHeaderCell(System.Windows.Controls.Grid grid, int column, string text)
     {
-        grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+        // Only the first header cell opens the row, so the five headers share one line.
+        if (column == 0 || grid.RowDefinitions.Count == 0)
+        {
+            grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+        }
         var cell = new System.Windows.Controls.TextBlock { Text = text, FontWeight = FontWeights.SemiBold, FontSize = 10, Margin = new Thickness(2), TextDecorations = TextDecorations.Underline };
         System.Windows.Controls.Grid.SetColumn(cell, column);
         System.Windows.Controls.Grid.SetRow(cell, grid.RowDefinitions.Count - 1);
