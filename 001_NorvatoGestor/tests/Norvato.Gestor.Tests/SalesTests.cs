@@ -155,13 +155,18 @@ public sealed class SalesTests
         var resuspended = await shop.Sales.SuspendAsync(draft);
         Assert.Equal(suspended.SaleId, resuspended.SaleId);
 
+        // The sale is resumed in the next cash session, as the PDV does after a close.
+        var cash = await shop.PayAsync("CASH", 1m);
+        await shop.Cash.CloseSessionAsync(shop.SessionId, [new CashClosingInput { PaymentMethodId = cash.PaymentMethodId, CountedAmount = 100m }]);
+        shop.SessionId = (await shop.Cash.OpenSessionAsync(Terminal, 0m, string.Empty)).SessionId!.Value;
         draft = await shop.Sales.GetDraftAsync(suspended.SaleId.Value);
-        var completed = await shop.Sales.CompleteAsync(draft!, [await shop.PayAsync("CASH", 150m)]);
+        draft!.CashSessionId = shop.SessionId;
+        var completed = await shop.Sales.CompleteAsync(draft, [await shop.PayAsync("CASH", 150m)]);
 
         Assert.True(completed.Succeeded, completed.Message);
         Assert.Equal(suspended.SaleId, completed.SaleId);
         var sale = await env.Context.Sales.AsNoTracking().Include(item => item.Items).SingleAsync();
-        Assert.Equal(("COMPLETED", 150m), (sale.Status, sale.Total));
+        Assert.Equal(("COMPLETED", 150m, shop.SessionId), (sale.Status, sale.Total, sale.CashSessionId));
         Assert.Equal(3, sale.Items.Single().Quantity);
         Assert.Equal((2, 3), (await shop.StockAsync(shop.Blue), await shop.StockAsync(shop.Red)));
         Assert.Null(await shop.Sales.GetDraftAsync(sale.Id));
@@ -269,5 +274,23 @@ public sealed class SalesTests
         Assert.Equal((50m, 30m, -20m), (exchangeReceipt.Subtotal, exchangeReceipt.Total, exchangeReceipt.ChangeAmount));
         Assert.Equal("Reembolso da diferença", exchangeReceipt.Payments.Single().Name);
         Assert.Equal(2, await env.Context.ReceiptSnapshots.CountAsync());
+    }
+
+    [Fact]
+    public async Task PaymentMethodsAreSavedWithUniqueCodesAndListedWhenActive()
+    {
+        await using var env = await TestEnvironment.StartAsync();
+        var methods = new PosPaymentMethodService(env.Context, env.Audit);
+
+        var created = await methods.SaveAsync(null, " vale ", "Vale-presente", false, true);
+        Assert.True(created.Succeeded, created.Message);
+        Assert.False((await methods.SaveAsync(null, "VALE", "Outro", false, true)).Succeeded);
+        Assert.Contains(await methods.GetAsync(), item => item.Code == "VALE");
+
+        var edited = await methods.SaveAsync(created.Method!.Id, "VALE", "Vale", false, false);
+
+        Assert.True(edited.Succeeded, edited.Message);
+        Assert.DoesNotContain(await methods.GetAsync(), item => item.Code == "VALE");
+        Assert.Equal("Vale", (await methods.GetAsync(includeInactive: true)).Single(item => item.Code == "VALE").Name);
     }
 }
