@@ -62,6 +62,33 @@ public sealed class AppDbContext : DbContext
             // working directory.
             optionsBuilder.UseSqlite("Data Source=" + DatabasePathProvider.GetDatabasePath());
         }
+
+        optionsBuilder.AddInterceptors(InvariantDecimalCollation.Instance);
+    }
+
+    /// <summary>
+    /// EF's EF_DECIMAL collation (ORDER BY on money) parses the stored invariant text with the
+    /// current culture, so under pt-BR "19.95" sorts as 1995; it is registered again with the
+    /// invariant culture each time a connection opens.
+    /// </summary>
+    private sealed class InvariantDecimalCollation : Microsoft.EntityFrameworkCore.Diagnostics.DbConnectionInterceptor
+    {
+        public static readonly InvariantDecimalCollation Instance = new();
+
+        public override void ConnectionOpened(System.Data.Common.DbConnection connection, Microsoft.EntityFrameworkCore.Diagnostics.ConnectionEndEventData eventData) =>
+            Register(connection);
+
+        public override Task ConnectionOpenedAsync(System.Data.Common.DbConnection connection, Microsoft.EntityFrameworkCore.Diagnostics.ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
+        {
+            Register(connection);
+            return Task.CompletedTask;
+        }
+
+        private static void Register(System.Data.Common.DbConnection connection) =>
+            ((Microsoft.Data.Sqlite.SqliteConnection)connection).CreateCollation("EF_DECIMAL", (string? x, string? y) =>
+                decimal.Compare(
+                    decimal.Parse(x ?? "0", System.Globalization.CultureInfo.InvariantCulture),
+                    decimal.Parse(y ?? "0", System.Globalization.CultureInfo.InvariantCulture)));
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)

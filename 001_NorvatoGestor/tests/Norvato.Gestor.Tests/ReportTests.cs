@@ -120,6 +120,26 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public async Task MoneyIsRankedByValueUnderThePtBrCulture()
+    {
+        await using var env = await TestEnvironment.StartAsync();
+        var service = (await SeedAsync(env)).Service;
+        env.Context.SaleItems.Single(item => item.VariantCode == "BON01-U").Total = 20.95m;
+        await env.Context.SaveChangesAsync();
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+        try
+        {
+            // Read as pt-BR text, "20.95" would rank above "60.0".
+            Assert.Equal("Camiseta", (await service.GenerateAsync(LastWeek("PRODUCTS_SOLD"))).Data!.Rows[0][0]);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public async Task PeriodLeavesOutWhatIsOutsideItInLocalDays()
     {
         await using var env = await TestEnvironment.StartAsync();
