@@ -170,4 +170,48 @@ public sealed class FinanceTests
             snapshot.UpcomingDue.Select(item => (item.Description, item.DaysToDue, item.IsOverdue, item.RemainingAmount)));
         Assert.Equal(snapshot.OverdueCount, (await ListAsync(finance, "OVERDUE")).Count);
     }
+
+    [Fact]
+    public async Task DashboardShowsSalesStockAndTopProductsOfSalesMadeThroughSaleService()
+    {
+        await using var env = await TestEnvironment.StartAsync();
+        var product = new Product { Id = Guid.NewGuid(), InternalCode = "CAM", Name = "Camiseta", Unit = "UN", CostPrice = 10m, SalePrice = 50m, MinimumStock = 2, StockQuantity = 8 };
+        var blue = new ProductVariant { Id = Guid.NewGuid(), ProductId = product.Id, VariantKey = "AZ", VariantCode = "CAM-AZ", StockQuantity = 5 };
+        var red = new ProductVariant { Id = Guid.NewGuid(), ProductId = product.Id, VariantKey = "VM", VariantCode = "CAM-VM", SalePrice = 30m, StockQuantity = 3 };
+        env.Context.AddRange(product, blue, red);
+        await env.Context.SaveChangesAsync();
+        env.Context.ChangeTracker.Clear();
+        var session = (await new CashService(env.Context, env.Audit).OpenSessionAsync("PDV-01", 100m, string.Empty)).SessionId!.Value;
+        var methods = await env.Context.PosPaymentMethods.AsNoTracking().ToDictionaryAsync(item => item.Code, item => item.Id);
+        var sales = new SaleService(env.Context, env.Audit);
+        async Task SellAsync(string method, decimal discount, params (ProductVariant Variant, int Quantity)[] lines)
+        {
+            var draft = new SaleDraft
+            {
+                CashSessionId = session,
+                TerminalCode = "PDV-01",
+                Discount = discount,
+                Items = lines.Select(line => new SaleDraftItem
+                {
+                    ProductId = product.Id, VariantId = line.Variant.Id, ProductCode = "CAM", ProductName = "Camiseta",
+                    VariantCode = line.Variant.VariantCode, Quantity = line.Quantity, UnitPrice = line.Variant.SalePrice ?? 50m
+                }).ToList()
+            };
+            var total = draft.Items.Sum(item => item.Quantity * item.UnitPrice) - discount;
+            var sold = await sales.CompleteAsync(draft, [new SalePaymentDraft { PaymentMethodId = methods[method], Amount = total, TenderedAmount = total }]);
+            Assert.True(sold.Succeeded, sold.Message);
+        }
+
+        await SellAsync("CASH", 10m, (blue, 2), (red, 1));
+        await SellAsync("DEBIT", 0m, (red, 1));
+        var snapshot = await new DashboardService(env.Context).GetAsync(7, 5);
+
+        Assert.Equal((150m, 2, 75m, 4), (snapshot.TodaySales, snapshot.TodaySaleCount, snapshot.TodayAverageTicket, snapshot.TodayItemsSold));
+        Assert.Equal((150m, 2, 4), (snapshot.MonthSales, snapshot.MonthSaleCount, snapshot.MonthItemsSold));
+        Assert.Equal((2, 4, 40m, 180m), (snapshot.ActiveProductCount, snapshot.TotalStockUnits, snapshot.StockCostValue, snapshot.StockSaleValue));
+        Assert.Equal((1, 0), (snapshot.LowStockCount, snapshot.OutOfStockCount));
+        Assert.Equal(("CAM-VM", 1), (snapshot.LowStockItems.Single().VariantDisplay, snapshot.LowStockItems.Single().Quantity));
+        Assert.Equal([("CAM-AZ", 2), ("CAM-VM", 2)], snapshot.TopProducts.Select(item => (item.VariantDisplay, item.QuantitySold)));
+        Assert.Equal((1, 250m), (snapshot.OpenCashSessions, snapshot.OpenCashAmount));
+    }
 }
