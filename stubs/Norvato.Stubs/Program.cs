@@ -14,6 +14,7 @@ internal static class Program
         var port = int.TryParse(Argument("--port"), out var value) ? value : 0;
         using IDisposable? host = args.FirstOrDefault() switch
         {
+            "registry" when Argument("--data") is { } data => RegistryServer.Start(data, port),
             _ => null
         };
         if (host is null)

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Norvato.Gestor.Services;
@@ -164,8 +165,9 @@ public sealed class CepLookupService : IDisposable
                         return null;
                     }
 
-                    // ViaCEP can answer 200 with erro set true; that is handled the same as a 404.
-                    if (payload.Erro)
+                    // ViaCEP can answer 200 with erro set true (sent as the text "true"); that is
+                    // handled the same as a 404.
+                    if (string.Equals(payload.Erro?.ToString(), "true", StringComparison.OrdinalIgnoreCase))
                     {
                         return CepLookupResult.NotFound();
                     }
@@ -285,7 +287,7 @@ public sealed class CepLookupService : IDisposable
         public string? Uf { get; set; }
 
         [JsonPropertyName("erro")]
-        public bool Erro { get; set; }
+        public JsonElement? Erro { get; set; }
     }
 
     private sealed class BrasilApiPayload

@@ -4,6 +4,8 @@ using Norvato.Gestor.Models;
 
 namespace Norvato.Gestor.Services;
 
+public sealed record CustomerOperationResult(bool Succeeded, string Message);
+
 public sealed class CustomerService
 {
     private readonly AppDbContext _context;
@@ -30,16 +32,18 @@ public sealed class CustomerService
 
         if (!string.IsNullOrWhiteSpace(search))
         {
-            // A single trimmed term is matched against any of six fields.
+            // A single trimmed term is matched against any of six fields. Names and cities are
+            // stored upper-cased, so they are matched against the upper-cased term.
             var term = search.Trim();
+            var upperTerm = TextNormalizer.ToUpperName(term);
 
             query = query.Where(item =>
-                item.Name.Contains(term) ||
-                item.TradeName.Contains(term) ||
+                item.Name.Contains(upperTerm) ||
+                item.TradeName.Contains(upperTerm) ||
                 item.Document.Contains(term) ||
                 item.Phone.Contains(term) ||
                 item.Email.Contains(term) ||
-                item.City.Contains(term));
+                item.City.Contains(upperTerm));
         }
 
         return await query
@@ -84,7 +88,7 @@ public sealed class CustomerService
             return new CustomerOperationResult(false, "Você não tem permissão para gerenciar clientes.");
         }
 
-        if (string.IsNullOrWhiteSpace(draft.Name))
+        if (string.IsNullOrWhiteSpace(draft.Name) || draft.Name.Trim().Length > 180)
         {
             return new CustomerOperationResult(false, "Informe o nome do cliente.");
         }

@@ -13,7 +13,7 @@ public sealed record SupplierOperationResult(bool Succeeded, string Message);
 public sealed class SupplierService(AppDbContext context, AuditService auditService)
 {
     public async Task<IReadOnlyList<SupplierListItem>> GetAsync(
-        string search,
+        string? search = null,
         bool includeInactive = false,
         CancellationToken cancellationToken = default)
     {
@@ -28,14 +28,17 @@ public sealed class SupplierService(AppDbContext context, AuditService auditServ
         if (!string.IsNullOrWhiteSpace(search))
         {
             var term = search.Trim();
+            // Names and cities are stored upper-cased, so they are matched against the
+            // upper-cased term.
+            var upperTerm = TextNormalizer.ToUpperName(term);
             // Matches Document as stored, with the user's punctuation, not NormalizedDocument.
             query = query.Where(item =>
-                item.LegalName.Contains(term)
-                || item.TradeName.Contains(term)
+                item.LegalName.Contains(upperTerm)
+                || item.TradeName.Contains(upperTerm)
                 || item.Document.Contains(term)
                 || item.Phone.Contains(term)
                 || item.Email.Contains(term)
-                || item.City.Contains(term));
+                || item.City.Contains(upperTerm));
         }
 
         return await query

@@ -7,12 +7,12 @@ public static class TextNormalizer
     /// <summary>
     /// Depends on the machine's culture; under a Turkish culture 'i' becomes 'İ'.
     /// </summary>
-    public static string ToUpperName(string value) => ToUpper(value, System.Globalization.CultureInfo.CurrentCulture);
+    public static string ToUpperName(string? value) => ToUpper(value, System.Globalization.CultureInfo.CurrentCulture);
 
     /// <summary>
     /// One char out per char in, so the length never changes. Null or empty gives an empty string.
     /// </summary>
-    public static string ToUpper(string value, System.Globalization.CultureInfo culture)
+    public static string ToUpper(string? value, System.Globalization.CultureInfo culture)
     {
         if (string.IsNullOrEmpty(value))
         {
