@@ -5,10 +5,7 @@ namespace Norvato.Gestor.Models;
 /// <summary>
 /// A federative unit: its two-letter code (UF) and its name.
 /// </summary>
-public sealed record BrazilianState(string Code, string Name)
-{
-    public string DisplayName => $"{Code} - {Name}";
-}
+public sealed record BrazilianState(string Code, string Name);
 
 /// <summary>
 /// The 27 federative units offered in the customer and supplier editors.

@@ -201,6 +201,9 @@ public sealed class CustomerEditorViewModel : ViewModelBase
 
             Name = customer.Name;
             TradeName = customer.TradeName;
+            // Recorded before Document is assigned, so the stored CNPJ is not looked up again on
+            // open and retyping the same document does not trigger another automatic lookup.
+            autoLookedUpDocument = DocumentValidator.Normalize(customer.Document);
             Document = customer.Document;
             StateRegistration = customer.StateRegistration;
             Phone = customer.Phone;
@@ -226,10 +229,6 @@ public sealed class CustomerEditorViewModel : ViewModelBase
             }
             Observations = customer.Observations;
             IsActive = customer.IsActive;
-            // The Document setter above has already run its automatic check. Recording the loaded
-            // digits here stops retyping the same document from triggering another automatic
-            // lookup.
-            autoLookedUpDocument = DocumentValidator.Normalize(customer.Document);
             await LoadSalesHistoryAsync().ConfigureAwait(true);
         }
         catch
@@ -691,9 +690,10 @@ public sealed class CustomerViewModel : ViewModelBase
         try
         {
             var result = await customerService.DeleteAsync(id);
+            // Reloaded first, since LoadAsync clears the message.
+            await LoadAsync();
             HasError = !result.Succeeded;
             StatusMessage = result.Message;
-            await LoadAsync();
         }
         catch
         {
@@ -718,12 +718,14 @@ public sealed class CustomerViewModel : ViewModelBase
         {
             // Sends the opposite of the active flag as listed, not as stored now.
             var result = await customerService.SetActiveAsync(SelectedCustomer.Id, !SelectedCustomer.IsActive);
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
+            // Reloaded first, since LoadAsync clears the message.
             if (result.Succeeded)
             {
                 await LoadAsync();
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {

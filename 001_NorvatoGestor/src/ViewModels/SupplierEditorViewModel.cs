@@ -314,6 +314,9 @@ public sealed class SupplierEditorViewModel : ViewModelBase
 
             LegalName = supplier.LegalName;
             TradeName = supplier.TradeName;
+            // Stores the normalized form, which is what TryAutoLookupAsync compares against. Set
+            // before Document, so opening a supplier does not look its CNPJ up again.
+            autoLookedUpDocument = DocumentValidator.Normalize(supplier.Document);
             Document = supplier.Document;
             StateRegistration = supplier.StateRegistration;
             Phone = supplier.Phone;
@@ -341,8 +344,6 @@ public sealed class SupplierEditorViewModel : ViewModelBase
 
             Observations = supplier.Observations;
             IsActive = supplier.IsActive;
-            // Stores the normalized form, which is what TryAutoLookupAsync compares against.
-            autoLookedUpDocument = DocumentValidator.Normalize(supplier.Document);
         }
         catch
         {

@@ -207,9 +207,10 @@ public sealed class SupplierViewModel : ViewModelBase
         try
         {
             var result = await supplierService.DeleteAsync(id);
+            // Reloaded first, since LoadAsync clears the message.
+            await LoadAsync();
             HasError = !result.Succeeded;
             StatusMessage = result.Message;
-            await LoadAsync();
         }
         catch
         {
@@ -235,14 +236,15 @@ public sealed class SupplierViewModel : ViewModelBase
             // The new state is the opposite of IsActive as loaded in the current row, which can be
             // out of date if another screen changed it.
             var result = await supplierService.SetActiveAsync(SelectedSupplier.Id, !SelectedSupplier.IsActive);
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
             // The list is reloaded only on success, so after a failure the row keeps its old
-            // state.
+            // state. It is reloaded before the message is set, since LoadAsync clears it.
             if (result.Succeeded)
             {
                 await LoadAsync();
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {
