@@ -29,7 +29,8 @@ public static class TextNormalizer
     }
 
     /// <summary>
-    /// "+55 (11) 98765-4321" gives 13 digits, drops the "55" and becomes "(11) 98765-4321".
+    /// "+55 (11) 98765-4321" gives 13 digits, drops the "55" and becomes "(11) 98765-4321";
+    /// "+55 11 3333-4444" (12 digits) becomes "(11) 3333-4444".
     /// "1133334444" becomes "(11) 3333-4444". Other lengths of 5 or more split after four digits,
     /// e.g. "123456" becomes "1234-56".
     /// </summary>
@@ -42,7 +43,7 @@ public static class TextNormalizer
         }
 
         // Remove o código do Brasil caso o número venha com ele.
-        if (digits.Length == 13 && digits.StartsWith("55", StringComparison.Ordinal))
+        if (digits.Length is 12 or 13 && digits.StartsWith("55", StringComparison.Ordinal))
         {
             digits = digits[2..];
         }

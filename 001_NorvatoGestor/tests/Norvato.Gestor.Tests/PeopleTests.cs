@@ -124,6 +124,20 @@ public sealed class PeopleTests
         Assert.Equal((false, CepLookupResult.NotFound().Message), (unknown.Succeeded, unknown.Message));
     }
 
+    [Theory]
+    [InlineData("11987654321", "(11) 98765-4321")]
+    [InlineData("+55 (11) 98765-4321", "(11) 98765-4321")]
+    [InlineData("+55 11 3333-4444", "(11) 3333-4444")]
+    [InlineData("33334444", "3333-4444")]
+    public void PhoneIsFormattedAsTyped(string typed, string expected) => Assert.Equal(expected, TextNormalizer.FormatPhone(typed));
+
+    [Fact]
+    public void StateIsTakenFromCodeOrName()
+    {
+        Assert.Equal(["SP", "SP", "DF", null, null], new[] { " sp", "sao paulo", "Distrito Federal", "XX", "" }.Select(BrazilianStates.Normalize));
+        Assert.Equal(27, BrazilianStates.All.Select(item => item.Code).Distinct().Count());
+    }
+
     private static string RegistryData()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
