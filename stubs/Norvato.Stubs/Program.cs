@@ -14,7 +14,8 @@ internal static class Program
         var port = int.TryParse(Argument("--port"), out var value) ? value : 0;
         using IDisposable? host = args.FirstOrDefault() switch
         {
-            "registry" when Argument("--data") is { } data => RegistryServer.Start(data, port),
+            "update" => UpdateServer.Start(Argument("--root") ?? "stubs/data/update", port),
+            "registry" => RegistryServer.Start(Argument("--data") ?? "stubs/data/registry", port),
             _ => null
         };
         if (host is null)
