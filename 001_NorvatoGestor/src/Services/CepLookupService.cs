@@ -35,6 +35,9 @@ public sealed class CepLookupService : IDisposable
     public const string ViaCepUrl = "https://viacep.com.br/ws/";
     public const string BrasilApiUrl = "https://brasilapi.com.br/api/cep/v1/";
 
+    /// <summary>The setting the program's start passes as baseUrl, in place of the ViaCEP address.</summary>
+    public const string BaseUrlVariableName = "NORVATO_GESTOR_CEP_URL";
+
     private const int RequestTimeoutSeconds = 20;
     private const string UserAgent = "NorvatoGestor/1.0 (+https://app-site.example)";
 

@@ -23,6 +23,9 @@ public sealed class CnpjLookupService : IDisposable
     public const string BrasilApiUrl = "https://brasilapi.com.br/api/cnpj/v1/";
     public const string ReceitaWsUrl = "https://receitaws.com.br/v1/cnpj/";
 
+    /// <summary>The setting the program's start passes as baseUrl, in place of the BrasilAPI CNPJ address.</summary>
+    public const string BaseUrlVariableName = "NORVATO_GESTOR_CNPJ_URL";
+
     private const int RequestTimeoutSeconds = 20;
     private const string UserAgent = "NorvatoGestor/1.0 (+https://produto.example)";
     private readonly HttpClient httpClient;
