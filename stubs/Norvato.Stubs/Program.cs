@@ -15,6 +15,7 @@ internal static class Program
         using IDisposable? host = args.FirstOrDefault() switch
         {
             "update" => UpdateServer.Start(Argument("--root") ?? "stubs/data/update", port),
+            "registry" => RegistryServer.Start(Argument("--data") ?? "stubs/data/registry", port),
             _ => null
         };
         if (host is null)

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Norvato.Gestor.Services;
@@ -33,6 +34,9 @@ public sealed class CepLookupService : IDisposable
 {
     public const string ViaCepUrl = "https://viacep.com.br/ws/";
     public const string BrasilApiUrl = "https://brasilapi.com.br/api/cep/v1/";
+
+    /// <summary>The setting the program's start passes as baseUrl, in place of the ViaCEP address.</summary>
+    public const string BaseUrlVariableName = "NORVATO_GESTOR_CEP_URL";
 
     private const int RequestTimeoutSeconds = 20;
     private const string UserAgent = "NorvatoGestor/1.0 (+https://app-site.example)";
@@ -164,8 +168,9 @@ public sealed class CepLookupService : IDisposable
                         return null;
                     }
 
-                    // ViaCEP can answer 200 with erro set true; that is handled the same as a 404.
-                    if (payload.Erro)
+                    // ViaCEP can answer 200 with erro set true (sent as the text "true"); that is
+                    // handled the same as a 404.
+                    if (string.Equals(payload.Erro?.ToString(), "true", StringComparison.OrdinalIgnoreCase))
                     {
                         return CepLookupResult.NotFound();
                     }
@@ -285,7 +290,7 @@ public sealed class CepLookupService : IDisposable
         public string? Uf { get; set; }
 
         [JsonPropertyName("erro")]
-        public bool Erro { get; set; }
+        public JsonElement? Erro { get; set; }
     }
 
     private sealed class BrasilApiPayload

@@ -7,12 +7,12 @@ public static class TextNormalizer
     /// <summary>
     /// Depends on the machine's culture; under a Turkish culture 'i' becomes 'İ'.
     /// </summary>
-    public static string ToUpperName(string value) => ToUpper(value, System.Globalization.CultureInfo.CurrentCulture);
+    public static string ToUpperName(string? value) => ToUpper(value, System.Globalization.CultureInfo.CurrentCulture);
 
     /// <summary>
     /// One char out per char in, so the length never changes. Null or empty gives an empty string.
     /// </summary>
-    public static string ToUpper(string value, System.Globalization.CultureInfo culture)
+    public static string ToUpper(string? value, System.Globalization.CultureInfo culture)
     {
         if (string.IsNullOrEmpty(value))
         {
@@ -29,7 +29,8 @@ public static class TextNormalizer
     }
 
     /// <summary>
-    /// "+55 (11) 98765-4321" gives 13 digits, drops the "55" and becomes "(11) 98765-4321".
+    /// "+55 (11) 98765-4321" gives 13 digits, drops the "55" and becomes "(11) 98765-4321";
+    /// "+55 11 3333-4444" (12 digits) becomes "(11) 3333-4444".
     /// "1133334444" becomes "(11) 3333-4444". Other lengths of 5 or more split after four digits,
     /// e.g. "123456" becomes "1234-56".
     /// </summary>
@@ -42,7 +43,7 @@ public static class TextNormalizer
         }
 
         // Remove o código do Brasil caso o número venha com ele.
-        if (digits.Length == 13 && digits.StartsWith("55", StringComparison.Ordinal))
+        if (digits.Length is 12 or 13 && digits.StartsWith("55", StringComparison.Ordinal))
         {
             digits = digits[2..];
         }
