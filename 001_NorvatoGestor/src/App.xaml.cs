@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Windows;
+using System.Windows.Markup;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using Norvato.Gestor.Constants;
@@ -24,6 +26,11 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // The program's text is pt-BR: money and dates are shown the Brazilian way on any machine.
+        var culture = CultureInfo.GetCultureInfo("pt-BR");
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = culture;
+        CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = culture;
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(culture.IetfLanguageTag)));
         DispatcherUnhandledException += OnDispatcherUnhandledException;
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
@@ -129,7 +136,7 @@ public partial class App : Application
             new SupplierService(dbContext, audit),
             new CnpjLookupService(baseUrl: Environment.GetEnvironmentVariable(CnpjLookupService.BaseUrlVariableName)),
             new CepLookupService(baseUrl: Environment.GetEnvironmentVariable(CepLookupService.BaseUrlVariableName)),
-            new PurchaseService(dbContext, audit, financialService),
+            new PurchaseService(dbContext, audit),
             new SaleService(dbContext, audit),
             new CashService(dbContext, audit),
             new PosPaymentMethodService(dbContext, audit),
