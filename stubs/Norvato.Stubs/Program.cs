@@ -1,3 +1,4 @@
+// Stand-in (not the real servers): starts the update or registry stand-in on 127.0.0.1.
 namespace Norvato.Stubs;
 
 /// <summary>

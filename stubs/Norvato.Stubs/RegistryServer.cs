@@ -1,3 +1,4 @@
+// Stand-in for the CNPJ (BrasilAPI) and CEP (ViaCEP) registries: answers from data files on 127.0.0.1.
 using System.Net;
 using System.Text;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+// Stand-in (not the real servers): the small HTTP host the stand-ins share.
 using System.Net;
 using System.Net.Sockets;
 

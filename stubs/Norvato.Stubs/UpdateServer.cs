@@ -1,3 +1,4 @@
+// Stand-in for the update server: serves a folder's manifest and packages on 127.0.0.1.
 using System.Net;
 
 namespace Norvato.Stubs;
