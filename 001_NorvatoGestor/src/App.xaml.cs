@@ -32,15 +32,6 @@ public partial class App : Application
         CultureInfo.DefaultThreadCurrentUICulture = CultureInfo.CurrentUICulture = culture;
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(culture.IetfLanguageTag)));
         DispatcherUnhandledException += OnDispatcherUnhandledException;
-        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
-        {
-            if (args.ExceptionObject is Exception exception) CrashLog.Write(exception);
-        };
-        TaskScheduler.UnobservedTaskException += (_, args) =>
-        {
-            CrashLog.Write(args.Exception);
-            args.SetObserved();
-        };
 
         try
         {

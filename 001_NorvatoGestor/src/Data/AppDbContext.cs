@@ -85,7 +85,7 @@ public sealed class AppDbContext : DbContext
         }
 
         private static void Register(System.Data.Common.DbConnection connection) =>
-            ((Microsoft.Data.Sqlite.SqliteConnection)connection).CreateCollation("EF_DECIMAL", (string? x, string? y) =>
+            ((Microsoft.Data.Sqlite.SqliteConnection)connection).CreateCollation("EF_DECIMAL", (string x, string y) =>
                 decimal.Compare(
                     decimal.Parse(x ?? "0", System.Globalization.CultureInfo.InvariantCulture),
                     decimal.Parse(y ?? "0", System.Globalization.CultureInfo.InvariantCulture)));
@@ -94,42 +94,6 @@ public sealed class AppDbContext : DbContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         base.OnModelCreating(modelBuilder);
-
-        // EF names a table after its DbSet; these say it again so the mapping does not depend on
-        // the property names above.
-        modelBuilder.Entity<User>().ToTable("Users");
-        modelBuilder.Entity<Role>().ToTable("Roles");
-        modelBuilder.Entity<Permission>().ToTable("Permissions");
-        modelBuilder.Entity<UserRole>().ToTable("UserRoles");
-        modelBuilder.Entity<RolePermission>().ToTable("RolePermissions");
-        modelBuilder.Entity<AppSetting>().ToTable("AppSettings");
-        modelBuilder.Entity<CompanySettings>().ToTable("CompanySettings");
-        modelBuilder.Entity<AuditLog>().ToTable("AuditLogs");
-        modelBuilder.Entity<Brand>().ToTable("Brands");
-        modelBuilder.Entity<ProductCategory>().ToTable("ProductCategories");
-        modelBuilder.Entity<Size>().ToTable("Sizes");
-        modelBuilder.Entity<Color>().ToTable("Colors");
-        modelBuilder.Entity<Product>().ToTable("Products");
-        modelBuilder.Entity<ProductVariant>().ToTable("ProductVariants");
-        modelBuilder.Entity<StockMovement>().ToTable("StockMovements");
-        modelBuilder.Entity<Customer>().ToTable("Customers");
-        modelBuilder.Entity<Supplier>().ToTable("Suppliers");
-        modelBuilder.Entity<Purchase>().ToTable("Purchases");
-        modelBuilder.Entity<PurchaseItem>().ToTable("PurchaseItems");
-        modelBuilder.Entity<PosPaymentMethod>().ToTable("PosPaymentMethods");
-        modelBuilder.Entity<CashSession>().ToTable("CashSessions");
-        modelBuilder.Entity<CashMovement>().ToTable("CashMovements");
-        modelBuilder.Entity<CashClosingCount>().ToTable("CashClosingCounts");
-        modelBuilder.Entity<Sale>().ToTable("Sales");
-        modelBuilder.Entity<SaleItem>().ToTable("SaleItems");
-        modelBuilder.Entity<SalePayment>().ToTable("SalePayments");
-        modelBuilder.Entity<Exchange>().ToTable("Exchanges");
-        modelBuilder.Entity<ExchangeReturnItem>().ToTable("ExchangeReturnItems");
-        modelBuilder.Entity<ExchangeReplacementItem>().ToTable("ExchangeReplacementItems");
-        modelBuilder.Entity<ReceiptSnapshot>().ToTable("ReceiptSnapshots");
-        modelBuilder.Entity<FinancialCategory>().ToTable("FinancialCategories");
-        modelBuilder.Entity<FinancialEntry>().ToTable("FinancialEntries");
-        modelBuilder.Entity<FinancialPayment>().ToTable("FinancialPayments");
 
         ConfigureAccess(modelBuilder);
         ConfigureCatalog(modelBuilder);

@@ -1,7 +1,7 @@
 namespace Norvato.Gestor.Models;
 
 /// <summary>
-/// One row of the payables or receivables list; RemainingAmount never goes below zero.
+/// One row of the payables or receivables list; RemainingAmount never goes below zero, and a cancelled entry has none.
 /// </summary>
 public sealed class FinancialEntryListItem
 {
@@ -15,7 +15,7 @@ public sealed class FinancialEntryListItem
     public string Origin { get; init; } = string.Empty;
     public decimal Amount { get; init; }
     public decimal PaidAmount { get; init; }
-    public decimal RemainingAmount => Math.Max(0, Amount - PaidAmount);
+    public decimal RemainingAmount => IsCancelled ? 0 : Math.Max(0, Amount - PaidAmount);
     public DateTime DueDateUtc { get; init; }
     public DateTime IssueDateUtc { get; init; }
     public string DueDateText { get; init; } = string.Empty;

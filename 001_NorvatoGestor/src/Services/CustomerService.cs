@@ -88,7 +88,7 @@ public sealed class CustomerService
             return new CustomerOperationResult(false, "Você não tem permissão para gerenciar clientes.");
         }
 
-        if (string.IsNullOrWhiteSpace(draft.Name) || draft.Name.Trim().Length > 180)
+        if (string.IsNullOrWhiteSpace(draft.Name))
         {
             return new CustomerOperationResult(false, "Informe o nome do cliente.");
         }

@@ -133,7 +133,8 @@ public sealed class ExchangeService
                     ReturnedQuantity = returnedBySaleItem.GetValueOrDefault(item.Id),
                     UnitPrice = item.UnitPrice,
                     Discount = item.Discount,
-                    Total = item.Total
+                    // The line's share of what was paid: the sale's discount spreads over its lines.
+                    Total = item.Total * sale.Total / sale.Subtotal
                 })
                 .ToArray()
         };
@@ -272,7 +273,7 @@ public sealed class ExchangeService
             };
 
             // A line can be returned up to what was sold less what earlier exchanges took back,
-            // at its net unit price (the line total over its quantity).
+            // at its share of what was paid over its quantity.
             foreach (ExchangeReturnDraft item in refusal is null ? draft.Returns : [])
             {
                 ExchangeSaleItemOption? saleItem = sale!.Items.FirstOrDefault(line => line.SaleItemId == item.SaleItemId);

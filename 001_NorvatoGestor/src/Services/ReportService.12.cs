@@ -17,9 +17,11 @@ public sealed partial class ReportService
 		if (!string.IsNullOrWhiteSpace(query.Search))
 		{
 			string term = query.Search.Trim();
+			// Names are stored upper-cased, so they are matched against the upper-cased term.
+			string upperTerm = TextNormalizer.ToUpperName(term);
 			suppliers = suppliers.Where((Supplier item) =>
-				item.TradeName.Contains(term)
-				|| item.LegalName.Contains(term)
+				item.TradeName.Contains(upperTerm)
+				|| item.LegalName.Contains(upperTerm)
 				|| item.Document.Contains(term)
 				|| item.Phone.Contains(term));
 		}

@@ -399,7 +399,7 @@ public sealed partial class ReportService
         var info = salesInfo.ToDictionary(item => item.CustomerId!.Value, item => item);
         var result = await _context.Customers
             .AsNoTracking()
-            .Where(item => string.IsNullOrWhiteSpace(query.Search) || item.Name.Contains(query.Search.Trim()) || (item.Document != null && item.Document.Contains(query.Search.Trim())) || (item.Email != null && item.Email.Contains(query.Search.Trim())))
+            .Where(item => string.IsNullOrWhiteSpace(query.Search) || item.Name.Contains(TextNormalizer.ToUpperName(query.Search.Trim())) || (item.Document != null && item.Document.Contains(query.Search.Trim())) || (item.Email != null && item.Email.Contains(query.Search.Trim())))
             .Where(item => query.CustomerStatus != "ACTIVE" || item.IsActive)
             .Where(item => query.CustomerStatus != "INACTIVE" || !item.IsActive)
             .OrderBy(item => item.Name)

@@ -31,14 +31,12 @@ public sealed class UpdateService
     private readonly BackupService backupService;
     private readonly HttpClient httpClient;
 
-    public UpdateService(AppDbContext context, AuditService auditService, BackupService backupService, HttpMessageHandler? httpHandler = null)
+    public UpdateService(AppDbContext context, AuditService auditService, BackupService backupService)
     {
         this.context = context;
         this.auditService = auditService;
         this.backupService = backupService;
-        httpClient = httpHandler is null
-            ? new HttpClient { Timeout = TimeSpan.FromSeconds(RequestTimeoutSeconds) }
-            : new HttpClient(httpHandler, disposeHandler: false);
+        httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(RequestTimeoutSeconds) };
     }
 
     public string CurrentVersion => AppConstants.CurrentVersion;

@@ -4,7 +4,7 @@ namespace Norvato.Gestor.ViewModels;
 
 /// <summary>
 /// A sold line on the exchange screen. ReturnQuantity is kept between 0 and what is still
-/// returnable, and is valued at the line's net unit price as ExchangeService does.
+/// returnable, and is valued at the line's share of what was paid, as ExchangeService does.
 /// </summary>
 public sealed class ExchangeReturnRowViewModel(ExchangeSaleItemOption item) : ObservableObject
 {

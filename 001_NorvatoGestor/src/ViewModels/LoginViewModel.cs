@@ -146,8 +146,11 @@ public sealed class LoginViewModel : ObservableObject
         finally
         {
             IsBusy = false;
-            // The password is cleared after every attempt, whether it succeeded or failed.
+            // The password is cleared after every attempt, whether it succeeded or failed; the
+            // attempt's message stays.
+            var message = ErrorMessage;
             Password = string.Empty;
+            ErrorMessage = message;
         }
     }
 

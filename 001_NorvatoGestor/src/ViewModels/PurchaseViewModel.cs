@@ -81,6 +81,7 @@ public sealed class PurchaseViewModel : ViewModelBase
             // first.
             if (SetProperty(ref selectedVariant, value) && value is not null)
                 UnitCostText = value.CostPrice.ToString("0.00", CultureInfo.GetCultureInfo("pt-BR"));
+            AddItemCommand.RaiseCanExecuteChanged();
         }
     }
 
@@ -261,10 +262,11 @@ public sealed class PurchaseViewModel : ViewModelBase
             if (result.Succeeded)
             {
                 // The form is reset before reloading so the cleared draft does not stay visible
-                // while the lists refresh; LoadAsync then overwrites the success message set just
-                // above.
+                // while the lists refresh; the save's message is shown again after LoadAsync
+                // replaces it.
                 ResetForm();
                 await LoadAsync();
+                StatusMessage = result.Message;
             }
         }
         catch

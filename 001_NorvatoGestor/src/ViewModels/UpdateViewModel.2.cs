@@ -19,7 +19,6 @@ public sealed class UpdateViewModel : ViewModelBase
     private string checkIntervalText = 24.ToString(CultureInfo.InvariantCulture);
     private bool checkOnStartup = true;
     private string currentVersion = string.Empty;
-    private string lastUpdateText = string.Empty;
     private string latestVersion = string.Empty;
     private string releaseNotes = string.Empty;
     private string statusMessage = string.Empty;
@@ -85,13 +84,6 @@ public sealed class UpdateViewModel : ViewModelBase
             if (SetProperty(ref currentVersion, value))
                 OnPropertyChanged(nameof(CurrentVersionText));
         }
-    }
-
-    /// <summary>What the Updater left behind: the last update applied or its failure.</summary>
-    public string LastUpdateText
-    {
-        get => lastUpdateText;
-        private set => SetProperty(ref lastUpdateText, value);
     }
 
     public string LatestVersion
@@ -227,7 +219,6 @@ public sealed class UpdateViewModel : ViewModelBase
     {
         CurrentVersion = updateService.CurrentVersion;
         HasPendingUpdate = updateService.HasPendingUpdate;
-        LastUpdateText = updateService.LastUpdateText;
 
         // Only settings-loading failures are caught here. Errors from ShouldCheckAsync or the
         // check itself propagate to the caller.

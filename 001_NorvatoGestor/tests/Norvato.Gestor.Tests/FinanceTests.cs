@@ -83,7 +83,7 @@ public sealed class FinanceTests
         Assert.True((await finance.CancelAsync(id, "engano")).Succeeded);
         var cancelled = Assert.Single(await ListAsync(finance, "CANCELLED"));
         Assert.EndsWith("Cancelamento: engano", (await env.Context.FinancialEntries.SingleAsync()).Notes);
-        Assert.Equal("Cancelada", cancelled.StatusText);
+        Assert.Equal(("Cancelada", 0m), (cancelled.StatusText, cancelled.RemainingAmount));
         Assert.Empty(await ListAsync(finance, "OPEN"));
     }
 

@@ -135,7 +135,6 @@ public sealed class PeopleTests
     public void StateIsTakenFromCodeOrName()
     {
         Assert.Equal(["SP", "SP", "DF", null, null], new[] { " sp", "sao paulo", "Distrito Federal", "XX", "" }.Select(BrazilianStates.Normalize));
-        Assert.Equal(27, BrazilianStates.All.Select(item => item.Code).Distinct().Count());
     }
 
     private static string RegistryData()

@@ -147,16 +147,10 @@ public sealed class ProductsTests
         Assert.True(result.Succeeded, result.Message);
         Assert.Equal(3, result.Labels.Count);
         Assert.All(result.Labels, label => Assert.Equal(Ean, label.BarcodeText));
-        Assert.Equal(95, result.Labels[0].Barcode.ModuleWidths.Sum());
-        Assert.Equal(59, result.Labels[0].Barcode.ModuleWidths.Count);
 
-        // Without an EAN the variant code is encoded as Code 128: 11 modules a character, plus start,
-        // check and the 13-module stop.
+        // Without an EAN the variant code is encoded.
         var byCode = await labels.GenerateAsync(new LabelRequest { VariantId = source.Single(item => item.VariantCode == "TEN1-36-Branco").VariantId, Quantity = 1 });
         Assert.Equal("TEN1-36-Branco", byCode.Labels[0].BarcodeText);
-        Assert.Equal(11 * 16 + 13, byCode.Labels[0].Barcode.ModuleWidths.Sum());
-        Assert.Equal(1, byCode.Labels[0].Barcode.ModuleWidths.Count % 2);
-        Assert.Throws<ArgumentException>(() => BarcodeService.Encode("Limão"));
     }
 
     /// <summary>

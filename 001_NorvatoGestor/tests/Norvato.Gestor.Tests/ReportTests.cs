@@ -10,7 +10,6 @@ public sealed class ReportTests
     /// <summary>
     /// A small shop: three variants (two sold today, one last sold 40 days ago), sales today, 40 days ago and a
     /// cancelled one, stock movements, a purchase, finance entries and a closed cash session.
-    /// Made through the entities, since the other areas' services are not in this build yet.
     /// </summary>
     private static async Task<Seeded> SeedAsync(TestEnvironment env)
     {
@@ -21,9 +20,9 @@ public sealed class ReportTests
         var shirtM = new ProductVariant { Id = Guid.NewGuid(), Product = shirt, VariantKey = "M", VariantCode = "CAM01-M", StockQuantity = 3 };
         var shirtG = new ProductVariant { Id = Guid.NewGuid(), Product = shirt, VariantKey = "G", VariantCode = "CAM01-G", StockQuantity = 20 };
         var capU = new ProductVariant { Id = Guid.NewGuid(), Product = cap, VariantKey = "U", VariantCode = "BON01-U", StockQuantity = 5 };
-        var ana = new Customer { Id = Guid.NewGuid(), Name = "Ana", Document = "11144477735", Address = "Rua A, 1" };
-        var bruno = new Customer { Id = Guid.NewGuid(), Name = "Bruno", IsActive = false };
-        var supplier = new Supplier { Id = Guid.NewGuid(), LegalName = "Fornecedor Ltda", TradeName = "Forn A" };
+        var ana = new Customer { Id = Guid.NewGuid(), Name = "ANA", Document = "11144477735", Address = "Rua A, 1" };
+        var bruno = new Customer { Id = Guid.NewGuid(), Name = "BRUNO", IsActive = false };
+        var supplier = new Supplier { Id = Guid.NewGuid(), LegalName = "FORNECEDOR LTDA", TradeName = "FORN A" };
         var session = new CashSession { Id = Guid.NewGuid(), TerminalCode = "PDV01", Status = "CLOSED", OpenedByUserId = userId, OpenedAtUtc = now.AddHours(-2), ClosedAtUtc = now };
         session.ClosingCounts.Add(new CashClosingCount { Id = Guid.NewGuid(), ExpectedAmount = 180m, CountedAmount = 170m, DifferenceAmount = -10m });
         session.Movements.Add(new CashMovement { MovementType = "OPENING", Amount = 100m, Reason = "Abertura", CreatedAtUtc = now.AddHours(-2) });
@@ -195,13 +194,16 @@ public sealed class ReportTests
         await using var env = await TestEnvironment.StartAsync();
         var service = (await SeedAsync(env)).Service;
 
-        async Task<string[]> Names(string kind, string status) =>
-            (await service.GenerateAsync(new ReportQuery { Kind = kind, CustomerStatus = status, SupplierStatus = status })).Data!.Rows.Select(row => row[0]).ToArray();
-        Assert.Equal(["Ana"], await Names("CUSTOMERS", "ACTIVE"));
-        Assert.Equal(["Bruno"], await Names("CUSTOMERS", "INACTIVE"));
-        Assert.Equal(["Ana", "Bruno"], await Names("CUSTOMERS", "ALL"));
-        Assert.Equal(["Forn A"], await Names("SUPPLIERS", "ACTIVE"));
+        async Task<string[]> Names(string kind, string status, string search = "") =>
+            (await service.GenerateAsync(new ReportQuery { Kind = kind, CustomerStatus = status, SupplierStatus = status, Search = search })).Data!.Rows.Select(row => row[0]).ToArray();
+        Assert.Equal(["ANA"], await Names("CUSTOMERS", "ACTIVE"));
+        Assert.Equal(["BRUNO"], await Names("CUSTOMERS", "INACTIVE"));
+        Assert.Equal(["ANA", "BRUNO"], await Names("CUSTOMERS", "ALL"));
+        Assert.Equal(["FORN A"], await Names("SUPPLIERS", "ACTIVE"));
         Assert.Empty(await Names("SUPPLIERS", "INACTIVE"));
+        // Names are stored upper-cased; a lower-case search finds them, as the lists do.
+        Assert.Equal(["ANA"], await Names("CUSTOMERS", "ALL", "ana"));
+        Assert.Equal(["FORN A"], await Names("SUPPLIERS", "ALL", "ltda"));
     }
 
     [Fact]
@@ -212,13 +214,13 @@ public sealed class ReportTests
 
         var customer = await seeded.Service.CustomerSheetAsync(seeded.AnaId);
         Assert.True(customer.Succeeded);
-        Assert.Contains(customer.Data!.Rows, row => row[0] == "Nome" && row[1] == "Ana");
+        Assert.Contains(customer.Data!.Rows, row => row[0] == "Nome" && row[1] == "ANA");
         Assert.Equal(["Campo", "Valor"], customer.Data.Columns);
         Assert.Equal(("Compras", "2"), customer.Data.Totals[0]);
         Assert.Equal(seeded.Service.FormatMoney(110m), customer.Data.Totals[1].Value);
 
         var supplier = await seeded.Service.SupplierSheetAsync(seeded.SupplierId);
-        Assert.Contains(supplier.Data!.Rows, row => row[0] == "Razão social" && row[1] == "Fornecedor Ltda");
+        Assert.Contains(supplier.Data!.Rows, row => row[0] == "Razão social" && row[1] == "FORNECEDOR LTDA");
         Assert.Equal(seeded.Service.FormatMoney(100m), supplier.Data.Totals[1].Value);
 
         var missing = await seeded.Service.CustomerSheetAsync(Guid.NewGuid());

@@ -215,7 +215,10 @@ public sealed class SalesTests
     {
         await using var env = await TestEnvironment.StartAsync();
         var shop = await Shop.StartAsync(env);
-        var sale = await shop.Sales.CompleteAsync(shop.Draft((shop.Blue, 2)), [await shop.PayAsync("CASH", 100m)]);
+        // 10,00 off the sale: a returned shirt is worth 45,00, its share of what was paid.
+        var saleDraft = shop.Draft((shop.Blue, 2));
+        saleDraft.Discount = 10m;
+        var sale = await shop.Sales.CompleteAsync(saleDraft, [await shop.PayAsync("CASH", 90m)]);
         var line = (await shop.Exchanges.GetSaleAsync(sale.SaleId!.Value))!.Items.Single();
         var pix = await shop.PayAsync("PIX", 1m);
         ExchangeDraft Draft(int returned, int replaced, Guid? method) => new()
@@ -233,11 +236,11 @@ public sealed class SalesTests
         Assert.False((await shop.Exchanges.CreateAsync(Draft(1, 0, pix.PaymentMethodId))).Succeeded);
 
         var exchanges = await env.Context.Exchanges.AsNoTracking().OrderBy(item => item.ExchangeNumber).ToListAsync();
-        Assert.Equal(["TRC-PDV-01-000001:CHARGE:10", "TRC-PDV-01-000002:REFUND:20"], exchanges.Select(item => $"{item.ExchangeNumber}:{item.SettlementType}:{item.SettlementAmount:0}"));
+        Assert.Equal(["TRC-PDV-01-000001:CHARGE:15", "TRC-PDV-01-000002:REFUND:15"], exchanges.Select(item => $"{item.ExchangeNumber}:{item.SettlementType}:{item.SettlementAmount:0}"));
         Assert.Equal((5, 0), (await shop.StockAsync(shop.Blue), await shop.StockAsync(shop.Red)));
         Assert.Equal(5, (await env.Context.Products.AsNoTracking().SingleAsync()).StockQuantity);
-        Assert.Equal(210m, await shop.ExpectedCashAsync());
-        Assert.Equal(-20m, (await shop.Cash.GetExpectedAmountsAsync(shop.SessionId))[pix.PaymentMethodId]);
+        Assert.Equal(205m, await shop.ExpectedCashAsync());
+        Assert.Equal(-15m, (await shop.Cash.GetExpectedAmountsAsync(shop.SessionId))[pix.PaymentMethodId]);
         Assert.Equal(2, (await shop.Exchanges.GetSaleAsync(sale.SaleId.Value))!.Items.Single().ReturnedQuantity);
         Assert.Equal(4, await env.Context.StockMovements.CountAsync(item => item.ExchangeId != null));
     }

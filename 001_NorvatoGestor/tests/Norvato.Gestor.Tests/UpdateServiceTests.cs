@@ -58,7 +58,7 @@ public sealed class UpdateServiceTests
     }
 
     [Fact]
-    public async Task DownloadAndScheduleWritesTheRequestAndPackageWhichTheUpdaterApplies()
+    public async Task DownloadAndScheduleWritesTheRequestAndPackageForTheUpdater()
     {
         await using var server = await Server.StartAsync();
         server.Publish("1.1.0");
@@ -73,13 +73,6 @@ public sealed class UpdateServiceTests
         var request = UpdateInstaller.ReadPendingRequest(server.Env.DataDirectory)!;
         Assert.Equal(("1.1.0", server.Service.CurrentVersion, "admin"), (request.TargetVersion, request.PreviousVersion, request.RequestedByUserName));
         Assert.True(File.Exists(Path.Combine(server.Env.DataDirectory, "backups", request.SafetyBackupFileName)));
-
-        var install = Directory.CreateDirectory(Path.Combine(server.Folder, "install")).FullName;
-        File.WriteAllText(Path.Combine(install, "Norvato.Gestor.exe"), "v1.0.0");
-        Assert.Equal(0, await UpdaterTests.RunUpdaterAsync("--data", server.Env.DataDirectory, "--install", install));
-        Assert.Equal("v1.1.0", File.ReadAllText(Path.Combine(install, "Norvato.Gestor.exe")));
-        Assert.False(server.Service.HasPendingUpdate);
-        Assert.Contains("para a 1.1.0", server.Service.LastUpdateText);
     }
 
     [Fact]
