@@ -869,6 +869,8 @@ public sealed class BackupService
         BackupSettings settings = await GetSettingsAsync(cancellationToken).ConfigureAwait(false);
         string temporaryDatabase = Path.Combine(Path.GetTempPath(),
             $"norvato-backup-{Guid.NewGuid():N}.db");
+        // Set while the zip is being written, so one left unfinished by a failure is removed.
+        string? unfinishedBackup = null;
         try
         {
             Directory.CreateDirectory(settings.FolderPath);
@@ -891,6 +893,7 @@ public sealed class BackupService
             };
 
             string backupPath = BuildAvailablePath(settings.FolderPath);
+            unfinishedBackup = backupPath;
             using (ZipArchive archive = ZipFile.Open(backupPath, ZipArchiveMode.Create))
             {
                 archive.CreateEntryFromFile(temporaryDatabase, "loja.db",
@@ -911,6 +914,7 @@ public sealed class BackupService
                 await JsonSerializer.SerializeAsync(stream, manifest, ManifestOptions,
                     cancellationToken).ConfigureAwait(false);
             }
+            unfinishedBackup = null;
 
             var file = new BackupFile
             {
@@ -945,6 +949,7 @@ public sealed class BackupService
         finally
         {
             TryDelete(temporaryDatabase);
+            if (unfinishedBackup is not null) TryDelete(unfinishedBackup);
         }
     }
 

@@ -226,7 +226,8 @@ public sealed class CashService
         }
         catch
         {
-            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            // Rolled back without the caller's token, which may be the one already cancelled.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             // Clearing drops the entities added before the failure, so a later SaveChanges on this
             // shared context does not write them.
             _context.ChangeTracker.Clear();
@@ -330,7 +331,8 @@ public sealed class CashService
         }
         catch
         {
-            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            // Rolled back without the caller's token, which may be the one already cancelled.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _context.ChangeTracker.Clear();
             throw;
         }
@@ -454,7 +456,8 @@ public sealed class CashService
         }
         catch
         {
-            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            // Rolled back without the caller's token, which may be the one already cancelled.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _context.ChangeTracker.Clear();
             throw;
         }

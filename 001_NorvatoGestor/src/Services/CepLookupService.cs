@@ -130,11 +130,11 @@ public sealed class CepLookupService : IDisposable
         HttpResponseMessage response;
         try
         {
-            // TaskCanceledException covers both the timeout and caller cancellation. Either one is
-            // logged and becomes a fall-through rather than a thrown exception.
+            // A timeout is logged and becomes a fall-through rather than a thrown exception; a
+            // cancellation by the caller is passed on.
             response = await httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
         {
             DiagnosticLog.Write($"{source}: falha de rede em {url} -> {ex.GetType().Name}: {ex.Message}");
             return null;

@@ -129,7 +129,8 @@ public sealed class CnpjLookupService : IDisposable
         {
             response = await httpClient.GetAsync(url, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
+        // A cancellation by the caller is passed on; a timeout moves on to the next source.
+        catch (Exception exception) when ((exception is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
         {
             DiagnosticLog.Write($"{source}: falha de rede em {url} -> {exception.GetType().Name}: {exception.Message}");
             return null;

@@ -402,7 +402,8 @@ public sealed class ExchangeService
         }
         catch
         {
-            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            // Rolled back without the caller's token, which may be the one already cancelled.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             context.ChangeTracker.Clear();
             throw;
         }

@@ -283,6 +283,11 @@ public sealed class FinancialService
 
     public async Task<IReadOnlyList<Customer>> GetCustomersAsync(CancellationToken cancellationToken = default)
     {
+        if (!await CanViewAsync(cancellationToken).ConfigureAwait(false))
+        {
+            return [];
+        }
+
         return await _context.Customers
             .AsNoTracking()
             .Where(item => item.IsActive)
@@ -292,6 +297,11 @@ public sealed class FinancialService
 
     public async Task<IReadOnlyList<Supplier>> GetSuppliersAsync(CancellationToken cancellationToken = default)
     {
+        if (!await CanViewAsync(cancellationToken).ConfigureAwait(false))
+        {
+            return [];
+        }
+
         return await _context.Suppliers
             .AsNoTracking()
             .Where(item => item.IsActive)

@@ -190,7 +190,8 @@ public sealed class PurchaseService
         }
         catch (Exception)
         {
-            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            // Rolled back without the caller's token, which may be the one already cancelled.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             _context.ChangeTracker.Clear();
             throw;
         }

@@ -273,7 +273,8 @@ public sealed class SaleService
             }
             catch
             {
-                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                // Rolled back without the caller's token, which may be the one already cancelled.
+                await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 // Rolling back leaves the sale's tracked changes in the context. Clearing it stops
                 // a later SaveChanges on this context from writing the cancellation anyway.
                 db.ChangeTracker.Clear();
@@ -327,7 +328,8 @@ public sealed class SaleService
             }
             catch
             {
-                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                // Rolled back without the caller's token, which may be the one already cancelled.
+                await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 db.ChangeTracker.Clear();
                 throw;
             }
@@ -469,7 +471,8 @@ public sealed class SaleService
             }
             catch
             {
-                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                // Rolled back without the caller's token, which may be the one already cancelled.
+                await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 db.ChangeTracker.Clear();
                 throw;
             }

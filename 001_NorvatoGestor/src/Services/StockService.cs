@@ -207,7 +207,8 @@ public sealed class StockService
         }
         catch (Exception)
         {
-            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            // Rolled back without the caller's token, which may be the one already cancelled.
+            await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
             // Clearing the tracker drops the modified variant, product and pending movement so a
             // later save on this context does not resend changes whose transaction was rolled
             // back.

@@ -203,9 +203,9 @@ public sealed class UserService
         var targetIsAdministrator = await _context.Roles.AnyAsync(
             item => item.Id == roleId && item.NormalizedName == "ADMINISTRADOR",
             cancellationToken).ConfigureAwait(false);
-        // Only demoting or deactivating a current administrator needs the last-admin check;
-        // promotions and unchanged admins skip it.
-        if (isAdministrator && (!isActive || !targetIsAdministrator))
+        // Only demoting or deactivating a current active administrator needs the last-admin check;
+        // promotions, unchanged admins and inactive ones skip it.
+        if (isAdministrator && user.IsActive && (!isActive || !targetIsAdministrator))
         {
             // The count includes the user being edited, so a result of 1 means this user is the
             // only active administrator.

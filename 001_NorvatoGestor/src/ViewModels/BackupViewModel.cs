@@ -213,7 +213,7 @@ public sealed class BackupViewModel : ViewModelBase
 
             await RefreshBackupsAsync();
         }
-        catch (UnauthorizedAccessException exception)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             HasError = true;
             StatusMessage = exception.Message;
@@ -244,6 +244,11 @@ public sealed class BackupViewModel : ViewModelBase
             StatusMessage = result.Message;
             await RefreshBackupsAsync();
         }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            HasError = true;
+            StatusMessage = "Não foi possível acessar a pasta de backups: " + exception.Message;
+        }
         finally
         {
             IsBusy = false;
@@ -267,6 +272,11 @@ public sealed class BackupViewModel : ViewModelBase
             HasError = !result.Succeeded;
             StatusMessage = result.Message;
             await RefreshBackupsAsync();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            HasError = true;
+            StatusMessage = "Não foi possível acessar a pasta de backups: " + exception.Message;
         }
         finally
         {

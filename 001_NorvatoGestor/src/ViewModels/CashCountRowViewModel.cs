@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace Norvato.Gestor.ViewModels;
 
@@ -22,8 +23,9 @@ public sealed class CashCountRowViewModel : ObservableObject
         get
         {
             // Brazilian format is tried first, so "1.234,56" reads as 1234.56. The invariant parse
-            // runs only when that fails.
-            if (decimal.TryParse(CountedText, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out var value))
+            // runs only when that fails, or when a point followed by one or two digits, with no
+            // comma, is the decimal mark ("12.50" is 12.5, not pt-BR's 1250).
+            if (!Regex.IsMatch(CountedText ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(CountedText, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out var value))
                 return value;
 
             if (decimal.TryParse(CountedText, NumberStyles.Number, CultureInfo.InvariantCulture, out value))

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Norvato.Gestor.Models;
 using Norvato.Gestor.Services;
 
@@ -213,15 +214,17 @@ public sealed class CashViewModel : ViewModelBase
         try
         {
             CashOperationResult result = await cashService.OpenSessionAsync(TerminalCode, openingAmount, Notes);
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
 
             if (result.Succeeded)
             {
                 // LoadAsync sets IsBusy to false in its own finally while this method is still
-                // running; the outer finally sets it false again.
+                // running; the outer finally sets it false again. It runs before the message is
+                // set, since it clears it.
                 await LoadAsync();
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {
@@ -397,12 +400,13 @@ public sealed class CashViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Tries the pt-BR format first, then invariant; "1.234,56" is read as 1234.56, while "12.50"
-    /// passes pt-BR as 1250 (the dot groups thousands), so counts are written in pt-BR.
+    /// Tries the pt-BR format first, then invariant; "1.234,56" is read as 1234.56, while "12.50",
+    /// a point followed by one or two digits with no comma, skips pt-BR (which would group it as
+    /// 1250) and is read as 12.5.
     /// </summary>
     private static bool TryParseMoney(string? value, out decimal result)
     {
-        return decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out result)
+        return !Regex.IsMatch(value ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out result)
                || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
     }
 }

@@ -28,6 +28,7 @@ public sealed class ExchangesViewModel : ViewModelBase
     private bool isBusy;
     private bool hasError;
     private ExchangeListItem? selectedExchange;
+    private int detailsLoad;
 
     public ExchangesViewModel(
         ExchangeService exchangeService,
@@ -124,8 +125,7 @@ public sealed class ExchangesViewModel : ViewModelBase
         set
         {
             // Assigning a sale starts reloading its return rows and history without awaiting. The
-            // selection can change again before that load finishes, so a slower, older load may
-            // fill the lists after a newer one.
+            // selection can change again before that load finishes; the older load then stops.
             if (SetProperty(ref selectedSale, value))
                 _ = LoadDetailsAsync(value?.Id);
         }
@@ -267,13 +267,15 @@ public sealed class ExchangesViewModel : ViewModelBase
     private async Task LoadDetailsAsync(Guid? saleId)
     {
         // The rows are cleared and the totals recalculated first, so the difference never mixes
-        // items from the previous sale with the new one while the fetch is in progress.
+        // items from the previous sale with the new one while the fetch is in progress. The
+        // previous sale's details are dropped too, so nothing is registered against it meanwhile.
+        int load = ++detailsLoad;
         ReturnRows.Clear();
         History.Clear();
         Recalculate();
+        selectedDetails = null;
         if (saleId is null)
         {
-            selectedDetails = null;
             OnPropertyChanged(nameof(SelectedSaleText));
             OnPropertyChanged(nameof(SelectedCustomerText));
             return;
@@ -281,7 +283,11 @@ public sealed class ExchangesViewModel : ViewModelBase
 
         try
         {
-            selectedDetails = await exchangeService.GetSaleAsync(saleId.Value);
+            ExchangeSaleDetails? details = await exchangeService.GetSaleAsync(saleId.Value);
+            // A newer selection has started its own load, which fills the lists.
+            if (load != detailsLoad)
+                return;
+            selectedDetails = details;
             if (selectedDetails is not null)
             {
                 foreach (ExchangeSaleItemOption item in selectedDetails.Items)
@@ -295,7 +301,10 @@ public sealed class ExchangesViewModel : ViewModelBase
                 }
             }
 
-            foreach (ExchangeListItem item in await exchangeService.GetAsync(saleId))
+            IReadOnlyList<ExchangeListItem> history = await exchangeService.GetAsync(saleId);
+            if (load != detailsLoad)
+                return;
+            foreach (ExchangeListItem item in history)
                 History.Add(item);
             SelectedExchange = History.FirstOrDefault();
             OnPropertyChanged(nameof(SelectedSaleText));

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 using Norvato.Gestor.Models;
 using Norvato.Gestor.Services;
@@ -18,6 +19,7 @@ public sealed class FinanceViewModel : ViewModelBase
     private readonly PosPaymentMethodService paymentMethodService;
     private FinancialEntryListItem? selectedEntry;
     private FinancialEntryDetails? selectedDetails;
+    private int detailsLoad;
     private FinancialPaymentListItem? selectedPayment;
     private FinancialCategoryListItem? selectedCategory;
     private DateTime? dueFrom;
@@ -555,6 +557,7 @@ public sealed class FinanceViewModel : ViewModelBase
 
     private async Task LoadEntryDetailsAsync()
     {
+        int load = ++detailsLoad;
         // Clearing runs before the null check, so deselecting an entry also empties the payment
         // list.
         Payments.Clear();
@@ -566,7 +569,14 @@ public sealed class FinanceViewModel : ViewModelBase
 
         try
         {
-            selectedDetails = await financialService.GetEntryAsync(SelectedEntry.Id);
+            var details = await financialService.GetEntryAsync(SelectedEntry.Id);
+            // A newer selection has started its own load, which fills the list.
+            if (load != detailsLoad)
+            {
+                return;
+            }
+
+            selectedDetails = details;
             // A null details result is treated as an entry with no payments.
             foreach (var payment in selectedDetails?.Payments ?? [])
             {
@@ -954,12 +964,14 @@ public sealed class FinanceViewModel : ViewModelBase
 
     /// <summary>
     /// Tries pt-BR first, so "1.234,56" gives 1234.56. The invariant culture is only tried when
-    /// pt-BR rejects the text, so "1,234.56" also gives 1234.56. NumberStyles.Number accepts sign,
-    /// group separators and a decimal point, but no currency symbol.
+    /// pt-BR rejects the text, so "1,234.56" also gives 1234.56, or when a point followed by one or
+    /// two digits, with no comma, is the decimal mark, so "10.50" gives 10.5 and not pt-BR's 1050.
+    /// NumberStyles.Number accepts sign, group separators and a decimal point, but no currency
+    /// symbol.
     /// </summary>
     private static bool TryParseMoney(string value, out decimal result)
     {
-        return decimal.TryParse(value, NumberStyles.Number, new CultureInfo("pt-BR"), out result) ||
+        return !Regex.IsMatch(value ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(value, NumberStyles.Number, new CultureInfo("pt-BR"), out result) ||
                decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
     }
 

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Norvato.Gestor.Models;
 
 namespace Norvato.Gestor.ViewModels;
@@ -268,11 +269,11 @@ public sealed class PosPaymentViewModel : ViewModelBase
 
     /// <summary>
     /// pt-BR is tried first, so "1.234,56" parses as 1234.56; text that pt-BR rejects falls back to
-    /// invariant culture. Input like "12.50" is valid under pt-BR grouping and yields 1250, not
-    /// 12.5.
+    /// invariant culture. So does a point followed by one or two digits with no comma, the decimal
+    /// mark there: "12.50" yields 12.5, not pt-BR's grouped 1250.
     /// </summary>
     private static bool TryParseMoney(string? value, out decimal result)
-        => decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out result)
+        => !Regex.IsMatch(value ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out result)
             || decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
 }
 

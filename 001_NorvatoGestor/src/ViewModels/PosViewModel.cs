@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Norvato.Gestor.Models;
 using Norvato.Gestor.Services;
 
@@ -562,6 +563,7 @@ public sealed partial class PosViewModel : ViewModelBase
             }
             SelectedCustomer = Customers.FirstOrDefault(item => item.Id == draft.CustomerId);
             Replace(Items, draft.Items);
+            UpdateTotals();
             // The discount is written in pt-BR format so that ParseDiscount and TryParseMoney read
             // it back with the same value. Setting it already pushes a new total to Payment. The
             // payment is still cleared and given the total again after the items and session are
@@ -716,17 +718,18 @@ public sealed partial class PosViewModel : ViewModelBase
 
     /// <summary>
     /// The pt-BR format is tried first and invariant format second. For example, "2,5" parses as
-    /// 2.50 under pt-BR. Text that neither culture accepts counts as a zero discount, so the totals
+    /// 2.50 under pt-BR, and "2.50", a point followed by one or two digits with no comma, skips
+    /// pt-BR's grouping and parses as 2.50 too. Text that neither culture accepts counts as a zero discount, so the totals
     /// show the undiscounted amount. TryBuildDraft rejects that same text before anything is sent.
     /// </summary>
     private decimal ParseDiscount()
-        => decimal.TryParse(DiscountText, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out var value) ||
+        => !Regex.IsMatch(DiscountText ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(DiscountText, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out var value) ||
            decimal.TryParse(DiscountText, NumberStyles.Number, CultureInfo.InvariantCulture, out value)
             ? decimal.Round(value, 2, MidpointRounding.AwayFromZero)
             : 0m;
 
     private static bool TryParseMoney(string value, out decimal result)
-        => decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out result) ||
+        => !Regex.IsMatch(value ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(value, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out result) ||
            decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result);
 
     /// <summary>

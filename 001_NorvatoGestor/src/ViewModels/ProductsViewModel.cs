@@ -65,8 +65,8 @@ public sealed class ProductsViewModel : ViewModelBase
 
     /// <summary>
     /// Sizes are listed as the default grade first, then any catalog size whose name is not in it,
-    /// compared without case. Size options are rebuilt without their ticks, while colour ticks are
-    /// carried over by Id.
+    /// compared without case. Size options keep their ticks and stock by name, and colour ticks are
+    /// carried over by Id, so a catalog change during an edit keeps the grade.
     /// </summary>
     private void ApplySizeCatalog()
     {
@@ -78,16 +78,17 @@ public sealed class ProductsViewModel : ViewModelBase
             .Where(name => !known.Contains(name))
             .ToList();
 
+        var previousSizes = SizeOptions.ToList();
         SizeOptions.Clear();
         foreach (var item in SizeGradeFactory.CreateDefault())
         {
-            SizeOptions.Add(item);
+            SizeOptions.Add(previousSizes.FirstOrDefault(old => string.Equals(old.Name, item.Name, StringComparison.OrdinalIgnoreCase)) ?? item);
         }
 
         foreach (var name in extra)
         {
             // Added with a null Id, so ResolveSizeId must find the catalog entry by name.
-            SizeOptions.Add(new SizeSelectionItem(null, name));
+            SizeOptions.Add(previousSizes.FirstOrDefault(old => string.Equals(old.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new SizeSelectionItem(null, name));
         }
 
         var selectedColorIds = ColorOptions
@@ -520,15 +521,17 @@ public sealed class ProductsViewModel : ViewModelBase
         try
         {
             var result = await productService.SaveAsync(draft);
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
             if (result.Succeeded)
             {
                 // Cleared before reloading, because LoadAsync may call ResetForm, which deletes
                 // any file still marked unsaved. That would delete the image that was just saved.
                 unsavedImageFileName = null;
+                // Reloaded first, since LoadAsync clears the message.
                 await LoadAsync();
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {
@@ -918,8 +921,9 @@ public sealed class ProductsViewModel : ViewModelBase
     private static bool TryParseMoney(string value, out decimal result)
     {
         // pt-BR is tried first, so "1.234,56" becomes 1234.56. Invariant culture is tried only
-        // when pt-BR rejects the text.
-        return decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out result)
+        // when pt-BR rejects the text, or when a point followed by one or two digits, with no
+        // comma, is the decimal mark ("10.50" is 10.5, not pt-BR's 1050).
+        return !System.Text.RegularExpressions.Regex.IsMatch(value ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out result)
                || decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out result);
     }
 }

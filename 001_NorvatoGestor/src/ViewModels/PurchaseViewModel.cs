@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Norvato.Gestor.Models;
 using Norvato.Gestor.Services;
 
@@ -183,10 +184,11 @@ public sealed class PurchaseViewModel : ViewModelBase
 
     /// <summary>
     /// pt-BR is tried first, as the prefilled cost is written ("12,50" gives 12.5); the invariant
-    /// culture is only tried when pt-BR rejects the text.
+    /// culture is only tried when pt-BR rejects the text, or when a point followed by one or two
+    /// digits, with no comma, is the decimal mark ("12.50" gives 12.5, not pt-BR's 1250).
     /// </summary>
     private static bool TryParseMoney(string text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out value)
+        !Regex.IsMatch(text ?? string.Empty, @"^[^,]*\.\d{1,2}\s*$") && decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out value)
         || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 
     private void AddItem()

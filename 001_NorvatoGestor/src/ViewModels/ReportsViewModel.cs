@@ -99,7 +99,7 @@ public sealed class ReportsViewModel : ViewModelBase
     public bool IsBusy
     {
         get => isBusy;
-        private set { if (SetProperty(ref isBusy, value)) GenerateCommand.RaiseCanExecuteChanged(); }
+        private set { if (SetProperty(ref isBusy, value)) { GenerateCommand.RaiseCanExecuteChanged(); ClearCommand.RaiseCanExecuteChanged(); } }
     }
 
     public string StatusMessage { get => statusMessage; private set => SetProperty(ref statusMessage, value); }

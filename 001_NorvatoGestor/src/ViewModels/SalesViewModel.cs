@@ -22,6 +22,7 @@ public sealed class SalesViewModel : ViewModelBase
     /// </summary>
     private string statusFilter = "ALL";
     private string statusMessage = string.Empty;
+    private int detailsLoad;
 
     public SalesViewModel(
         SaleService saleService,
@@ -93,8 +94,7 @@ public sealed class SalesViewModel : ViewModelBase
 
                 CancelCommand.RaiseCanExecuteChanged();
                 ShowReceiptCommand.RaiseCanExecuteChanged();
-                // Fire-and-forget: a quicker change of selection can let an earlier details load
-                // add its rows after a newer one, mixing items of two sales.
+                // Fire-and-forget: a quicker change of selection stops the earlier details load.
                 _ = LoadDetailsAsync(value?.Id);
             }
         }
@@ -189,6 +189,7 @@ public sealed class SalesViewModel : ViewModelBase
     /// </summary>
     private async Task LoadDetailsAsync(Guid? saleId)
     {
+        int load = ++detailsLoad;
         DetailsItems.Clear();
         DetailsPayments.Clear();
 
@@ -200,7 +201,8 @@ public sealed class SalesViewModel : ViewModelBase
         try
         {
             var details = await saleService.GetDetailsAsync(saleId.Value);
-            if (details is null)
+            // A newer selection has started its own load, which fills the lists.
+            if (details is null || load != detailsLoad)
             {
                 return;
             }
@@ -289,15 +291,17 @@ public sealed class SalesViewModel : ViewModelBase
         try
         {
             var result = await saleService.CancelAsync(SelectedSale.Id);
-            HasError = !result.Succeeded;
-            StatusMessage = result.Message;
 
             if (result.Succeeded)
             {
                 // LoadAsync sets IsBusy false in its own finally before this method's finally
-                // runs, and it overwrites the cancel result message with the load message.
+                // runs. It is reloaded before the cancel result is shown, since it sets its own
+                // message.
                 await LoadAsync();
             }
+
+            HasError = !result.Succeeded;
+            StatusMessage = result.Message;
         }
         catch
         {

@@ -83,6 +83,11 @@ public sealed class StockViewModel : ViewModelBase
                     // reports them through StatusMessage.
                     _ = LoadHistoryAsync();
                 }
+                else
+                {
+                    // No item, no history: the previous item's movements are not left on screen.
+                    Movements.Clear();
+                }
             }
         }
     }

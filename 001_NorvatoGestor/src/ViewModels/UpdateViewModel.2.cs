@@ -258,9 +258,19 @@ public sealed class UpdateViewModel : ViewModelBase
     public async Task CheckAsync()
     {
         // Reloads settings first so the check uses saved values, discarding unsaved edits in the
-        // form. Exceptions here are not caught.
+        // form. A settings failure is shown as LoadAsync shows it, and no check runs.
         CurrentVersion = updateService.CurrentVersion;
-        await LoadSettingsAsync();
+        try
+        {
+            await LoadSettingsAsync();
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or IOException)
+        {
+            HasError = true;
+            StatusMessage = $"Não foi possível carregar as configurações de atualização: {exception.Message}";
+            return;
+        }
+
         await CheckInternalAsync(silent: false);
     }
 

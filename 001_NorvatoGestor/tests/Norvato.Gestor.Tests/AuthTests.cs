@@ -49,6 +49,8 @@ public sealed class AuthTests
 
         Assert.True((await users.CreateAsync("segundo", "Segundo Admin", "222222", adminRoleId)).Succeeded);
         var second = (await users.GetUsersAsync()).Single(item => item.Username == "segundo");
+        Assert.True((await users.UpdateAsync(second.Id, "Segundo", adminRoleId, isActive: false)).Succeeded);
+        // Editing an administrator who is already inactive removes no active one.
         var deactivated = await users.UpdateAsync(second.Id, "Segundo", sellerRoleId, isActive: false);
         Assert.True(deactivated.Succeeded, deactivated.Message);
         var row = (await users.GetUsersAsync()).Single(item => item.Id == second.Id);

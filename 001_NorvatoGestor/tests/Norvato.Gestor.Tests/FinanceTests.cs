@@ -128,6 +128,9 @@ public sealed class FinanceTests
         Assert.Equal("A categoria selecionada não é de receita.", wrongSide.Message);
         var revenueId = (await finance.CreateAsync(new FinancialEntryDraft { EntryType = "RECEIVABLE", CategoryId = revenue, Description = "Ajuste", Amount = 80m, IssueDateUtc = Today, DueDateUtc = Today.AddDays(5) })).EntryId!.Value;
         var expenseId = await PayableAsync(finance, expense, null, "Conta de luz", 150m, Today.AddDays(3));
+        env.Context.Customers.Add(new Customer { Name = "ANA" });
+        await SupplierAsync(env, "Luz Sul");
+        Assert.Equal((1, 1), ((await finance.GetCustomersAsync()).Count, (await finance.GetSuppliersAsync()).Count));
 
         var changeType = await finance.SaveCategoryAsync(new FinancialCategoryDraft { Id = expense, Name = "Energia elétrica", Type = "REVENUE", IsActive = true });
         Assert.False(changeType.Succeeded);
@@ -143,6 +146,7 @@ public sealed class FinanceTests
         env.Audit.SetActor(null, null);
         Assert.False((await finance.PayAsync(expenseId, new FinancialPaymentRequest { Amount = 1m, PaymentDateUtc = Today })).Succeeded);
         Assert.Empty(await ListAsync(finance, "ALL"));
+        Assert.Equal((0, 0), ((await finance.GetCustomersAsync()).Count, (await finance.GetSuppliersAsync()).Count));
     }
 
     [Fact]

@@ -107,6 +107,13 @@ public sealed class SalesTests
         Assert.Equal((70m, 68m, -2m), (count.ExpectedAmount, count.CountedAmount, count.DifferenceAmount));
         Assert.All(session.ClosingCounts.Where(item => item.PosPaymentMethodId != cash.PaymentMethodId), item => Assert.Equal(0m, item.ExpectedAmount));
         Assert.Null(await shop.Cash.GetCurrentSessionAsync(Terminal));
+
+        // Cancelled by the caller once saved: rolled back, and nothing stays pending in the shared context.
+        using var cancel = new CancellationTokenSource();
+        env.Context.SavedChanges += (_, _) => cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => shop.Cash.OpenSessionAsync(Terminal, 10m, string.Empty, cancel.Token));
+        Assert.Empty(env.Context.ChangeTracker.Entries());
+        Assert.Null(await shop.Cash.GetCurrentSessionAsync(Terminal));
     }
 
     [Fact]
