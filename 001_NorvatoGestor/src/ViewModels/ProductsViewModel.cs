@@ -79,16 +79,18 @@ public sealed class ProductsViewModel : ViewModelBase
             .ToList();
 
         var previousSizes = SizeOptions.ToList();
+        SizeSelectionItem Keep(SizeSelectionItem item) =>
+            previousSizes.FirstOrDefault(old => string.Equals(old.Name, item.Name, StringComparison.OrdinalIgnoreCase)) ?? item;
         SizeOptions.Clear();
         foreach (var item in SizeGradeFactory.CreateDefault())
         {
-            SizeOptions.Add(previousSizes.FirstOrDefault(old => string.Equals(old.Name, item.Name, StringComparison.OrdinalIgnoreCase)) ?? item);
+            SizeOptions.Add(Keep(item));
         }
 
         foreach (var name in extra)
         {
             // Added with a null Id, so ResolveSizeId must find the catalog entry by name.
-            SizeOptions.Add(previousSizes.FirstOrDefault(old => string.Equals(old.Name, name, StringComparison.OrdinalIgnoreCase)) ?? new SizeSelectionItem(null, name));
+            SizeOptions.Add(Keep(new SizeSelectionItem(null, name)));
         }
 
         var selectedColorIds = ColorOptions

@@ -222,19 +222,8 @@ public sealed class UpdateViewModel : ViewModelBase
 
         // Only settings-loading failures are caught here. Errors from ShouldCheckAsync or the
         // check itself propagate to the caller.
-        try
-        {
-            var settings = await updateService.GetSettingsAsync();
-            ServerUrlText = settings.ServerUrl;
-            CheckOnStartup = settings.CheckOnStartup;
-            CheckIntervalText = settings.CheckIntervalHours.ToString(CultureInfo.InvariantCulture);
-        }
-        catch (Exception exception) when (exception is InvalidOperationException or IOException)
-        {
-            HasError = true;
-            StatusMessage = $"Não foi possível carregar as configurações de atualização: {exception.Message}";
+        if (!await LoadSettingsAsync())
             return;
-        }
 
         // An already downloaded update takes precedence: no new check runs until it is installed.
         if (HasPendingUpdate)
@@ -258,28 +247,30 @@ public sealed class UpdateViewModel : ViewModelBase
     public async Task CheckAsync()
     {
         // Reloads settings first so the check uses saved values, discarding unsaved edits in the
-        // form. A settings failure is shown as LoadAsync shows it, and no check runs.
+        // form. A settings failure is shown, and no check runs.
         CurrentVersion = updateService.CurrentVersion;
+        if (!await LoadSettingsAsync())
+            return;
+        await CheckInternalAsync(silent: false);
+    }
+
+    /// <summary>False, with the failure shown, when the settings could not be read.</summary>
+    private async Task<bool> LoadSettingsAsync()
+    {
         try
         {
-            await LoadSettingsAsync();
+            var settings = await updateService.GetSettingsAsync();
+            ServerUrlText = settings.ServerUrl;
+            CheckOnStartup = settings.CheckOnStartup;
+            CheckIntervalText = settings.CheckIntervalHours.ToString(CultureInfo.InvariantCulture);
+            return true;
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException)
         {
             HasError = true;
             StatusMessage = $"Não foi possível carregar as configurações de atualização: {exception.Message}";
-            return;
+            return false;
         }
-
-        await CheckInternalAsync(silent: false);
-    }
-
-    private async Task LoadSettingsAsync()
-    {
-        var settings = await updateService.GetSettingsAsync();
-        ServerUrlText = settings.ServerUrl;
-        CheckOnStartup = settings.CheckOnStartup;
-        CheckIntervalText = settings.CheckIntervalHours.ToString(CultureInfo.InvariantCulture);
     }
 
     private async Task CheckInternalAsync(bool silent)
