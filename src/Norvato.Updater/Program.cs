@@ -41,7 +41,7 @@ internal static class Program
 
         WaitForApplication(waitPid);
 
-        UpdateInstallerResult result = UpdateInstaller.Apply(dataPath, installPath, request, "", null);
+        UpdateInstallerResult result = UpdateInstaller.Apply(dataPath, installPath, request);
 
         if (result.Succeeded)
         {
