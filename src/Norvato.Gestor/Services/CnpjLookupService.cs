@@ -84,12 +84,12 @@ public sealed class CnpjLookupService : IDisposable
         // Bad input is rejected before any network request is made.
         if (normalized.Length != 14)
         {
-            return new CnpjLookupResult(false, "Informe um CNPJ com 14 dígitos para buscar os dados.", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", false);
+            return new CnpjLookupResult(false, "Informe um CNPJ com 14 dígitos para buscar os dados.");
         }
 
         if (!DocumentValidator.IsValid(normalized))
         {
-            return new CnpjLookupResult(false, "O CNPJ informado não é válido. Confira os números.", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", false);
+            return new CnpjLookupResult(false, "O CNPJ informado não é válido. Confira os números.");
         }
 
         string? indisponivelEm = null;
@@ -113,8 +113,7 @@ public sealed class CnpjLookupService : IDisposable
         }
 
         return new CnpjLookupResult(false,
-            "O serviço de consulta de CNPJ está indisponível agora" + (indisponivelEm is null ? string.Empty : $" ({indisponivelEm})") + ". Preencha os dados manualmente.",
-            "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", false);
+            "O serviço de consulta de CNPJ está indisponível agora" + (indisponivelEm is null ? string.Empty : $" ({indisponivelEm})") + ". Preencha os dados manualmente.");
     }
 
     // Retorna um resultado válido, "não encontrado" (definitivo) ou null quando a origem é
@@ -174,14 +173,14 @@ public sealed class CnpjLookupService : IDisposable
                     return FromBrasilApi(payload);
                 }
 
-                ReceitaWsPayload? rwWsPayload = await response.Content.ReadFromJsonAsync<ReceitaWsPayload>(cancellationToken).ConfigureAwait(false);
-                if (rwWsPayload is null)
+                ReceitaWsPayload? receitaWsPayload = await response.Content.ReadFromJsonAsync<ReceitaWsPayload>(cancellationToken).ConfigureAwait(false);
+                if (receitaWsPayload is null)
                 {
                     DiagnosticLog.Write($"{source}: corpo vazio em {url}");
                     return null;
                 }
 
-                return FromReceitaWs(rwWsPayload);
+                return FromReceitaWs(receitaWsPayload);
             }
             catch (Exception exception) when (exception is JsonException or NotSupportedException)
             {
@@ -199,7 +198,7 @@ public sealed class CnpjLookupService : IDisposable
         // non-null, so the other source is not tried.
         if (string.IsNullOrWhiteSpace(legalName) && string.IsNullOrWhiteSpace(tradeName))
         {
-            return new CnpjLookupResult(false, "A consulta de CNPJ não devolveu a razão social. Preencha manualmente.", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", false);
+            return new CnpjLookupResult(false, "A consulta de CNPJ não devolveu a razão social. Preencha manualmente.");
         }
 
         string descricaoSituacao = Clean(payload.DescricaoSituacaoCadastral);
@@ -262,7 +261,7 @@ public sealed class CnpjLookupService : IDisposable
         string tradeName = Clean(payload.Fantasia);
         if (string.IsNullOrWhiteSpace(legalName) && string.IsNullOrWhiteSpace(tradeName))
         {
-            return new CnpjLookupResult(false, "A consulta de CNPJ não devolveu a razão social. Preencha manualmente.", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", false);
+            return new CnpjLookupResult(false, "A consulta de CNPJ não devolveu a razão social. Preencha manualmente.");
         }
 
         string situacao = Clean(payload.Situacao);

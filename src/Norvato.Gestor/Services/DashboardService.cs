@@ -153,13 +153,12 @@ public sealed class DashboardService
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
 
-        // An entry is overdue from the day after its due date: "now" is the start of today.
-        var now = today;
+        // An entry is overdue from the day after its due date: the split is at the start of today.
         // Overdue entries come first, then upcoming ones; both keep the due-date order from the
         // query, so the 20-row cap fills with overdue bills before any upcoming ones.
         var dueItems = pendingEntries
-            .Where(item => item.DueDateUtc < now)
-            .Concat(pendingEntries.Where(item => item.DueDateUtc >= now))
+            .Where(item => item.DueDateUtc < today)
+            .Concat(pendingEntries.Where(item => item.DueDateUtc >= today))
             .Take(20)
             .Select(item =>
             {
@@ -200,10 +199,10 @@ public sealed class DashboardService
             StockSaleValue = stockRows.Sum(item => item.SalePrice * item.StockQuantity),
             OpenCashSessions = openSessions.Length,
             OpenCashAmount = openSessions.Sum(item => item.Amount),
-            UpcomingDueCount = pendingEntries.Count(item => item.DueDateUtc >= now),
-            UpcomingDueAmount = pendingEntries.Where(item => item.DueDateUtc >= now).Sum(item => Math.Max(0, item.Amount - item.PaidAmount)),
-            OverdueCount = pendingEntries.Count(item => item.DueDateUtc < now),
-            OverdueAmount = pendingEntries.Where(item => item.DueDateUtc < now).Sum(item => Math.Max(0, item.Amount - item.PaidAmount)),
+            UpcomingDueCount = pendingEntries.Count(item => item.DueDateUtc >= today),
+            UpcomingDueAmount = pendingEntries.Where(item => item.DueDateUtc >= today).Sum(item => Math.Max(0, item.Amount - item.PaidAmount)),
+            OverdueCount = pendingEntries.Count(item => item.DueDateUtc < today),
+            OverdueAmount = pendingEntries.Where(item => item.DueDateUtc < today).Sum(item => Math.Max(0, item.Amount - item.PaidAmount)),
             UpcomingDue = dueItems,
             LowStockItems = lowStockItems.Select(item => new DashboardLowStockItem
             {

@@ -21,16 +21,16 @@ public static class DocumentValidator
   {
    return false;
   }
-  string text = Normalize(document);
+  string digits = Normalize(document);
   // Separators with no digits fail, unlike a blank entry.
-  if (text.Length == 0)
+  if (digits.Length == 0)
   {
    return false;
   }
-  return text.Length switch
+  return digits.Length switch
   {
-   11 => IsCpf(text), 
-   14 => IsCnpj(text), 
+   11 => IsCpf(digits), 
+   14 => IsCnpj(digits), 
    _ => false, 
   };
  }
@@ -42,23 +42,23 @@ public static class DocumentValidator
   {
    return false;
   }
-  int num = 0;
+  int sum = 0;
   for (int i = 0; i < 9; i++)
   {
-   num += (document[i] - 48) * (10 - i);
+   sum += (document[i] - 48) * (10 - i);
   }
   // Multiplying by 10 before the mod-11 gives the check digit directly, and the final %10 maps
   // remainder 10 to 0. For example, a sum of 295 gives 2950 % 11 = 2, so the digit must be 2.
-  if (num * 10 % 11 % 10 != document[9] - 48)
+  if (sum * 10 % 11 % 10 != document[9] - 48)
   {
    return false;
   }
-  num = 0;
+  sum = 0;
   for (int j = 0; j < 10; j++)
   {
-   num += (document[j] - 48) * (11 - j);
+   sum += (document[j] - 48) * (11 - j);
   }
-  return num * 10 % 11 % 10 == document[10] - 48;
+  return sum * 10 % 11 % 10 == document[10] - 48;
  }
 
  private static bool IsCnpj(string document)
@@ -67,31 +67,31 @@ public static class DocumentValidator
   {
    return false;
   }
-  int[] array = new int[12]
+  int[] firstDigitWeights = new int[12]
   {
    5, 4, 3, 2, 9, 8, 7, 6, 5, 4,
    3, 2
   };
-  int[] array2 = new int[13]
+  int[] secondDigitWeights = new int[13]
   {
    6, 5, 4, 3, 2, 9, 8, 7, 6, 5,
    4, 3, 2
   };
-  int num = 0;
+  int sum = 0;
   for (int i = 0; i < 12; i++)
   {
-   num += (document[i] - 48) * array[i];
+   sum += (document[i] - 48) * firstDigitWeights[i];
   }
-  if (CheckDigit(num) != document[12] - 48)
+  if (CheckDigit(sum) != document[12] - 48)
   {
    return false;
   }
-  num = 0;
+  sum = 0;
   for (int j = 0; j < 13; j++)
   {
-   num += (document[j] - 48) * array2[j];
+   sum += (document[j] - 48) * secondDigitWeights[j];
   }
-  return CheckDigit(num) == document[13] - 48;
+  return CheckDigit(sum) == document[13] - 48;
  }
 
  /// <summary>
@@ -99,10 +99,10 @@ public static class DocumentValidator
  /// </summary>
  private static int CheckDigit(int sum)
  {
-  int num = sum % 11;
-  if (num >= 2)
+  int remainder = sum % 11;
+  if (remainder >= 2)
   {
-   return 11 - num;
+   return 11 - remainder;
   }
   return 0;
  }

@@ -457,7 +457,7 @@ public sealed class ExchangeService
             .Select(item => item.ExchangeNumber)
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false))
-            .Select(number => int.TryParse(number.Split('-', StringSplitOptions.None).Last(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int sequence) ? sequence : 0)
+            .Select(number => int.TryParse(number.Split('-').Last(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int sequence) ? sequence : 0)
             .DefaultIfEmpty(0)
             .Max();
 

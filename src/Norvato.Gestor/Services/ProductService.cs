@@ -146,7 +146,7 @@ public sealed class ProductService
             return new ProductOperationResult(false, "A mesma grade não pode usar o mesmo EAN em duas variantes.");
         }
 
-        ProductVariant[] existingVariants;
+        ProductVariant[] removedVariants;
         Product product;
         string? previousImageFileName;
         try
@@ -207,8 +207,8 @@ public sealed class ProductService
             }
             // Only variants without movements are removed; retained ones stay tracked and are
             // updated in place by the loop below.
-            existingVariants = product.Variants.Where(item => !retainedIds.Contains(item.Id)).ToArray();
-            context.RemoveRange(existingVariants);
+            removedVariants = product.Variants.Where(item => !retainedIds.Contains(item.Id)).ToArray();
+            context.RemoveRange(removedVariants);
             foreach (var variantDraft in draft.Variants)
             {
                 var sizeId = variantDraft.SizeId;

@@ -12,14 +12,14 @@ public sealed partial class ReportService
 		// filtered, not their purchases.
 		var suppliers = _context.Suppliers
 			.AsNoTracking()
-			.Where((Supplier item) => query.SupplierStatus != "ACTIVE" || item.IsActive)
-			.Where((Supplier item) => query.SupplierStatus != "INACTIVE" || !item.IsActive);
+			.Where(item => query.SupplierStatus != "ACTIVE" || item.IsActive)
+			.Where(item => query.SupplierStatus != "INACTIVE" || !item.IsActive);
 		if (!string.IsNullOrWhiteSpace(query.Search))
 		{
 			string term = query.Search.Trim();
 			// Names are stored upper-cased, so they are matched against the upper-cased term.
 			string upperTerm = TextNormalizer.ToUpperName(term);
-			suppliers = suppliers.Where((Supplier item) =>
+			suppliers = suppliers.Where(item =>
 				item.TradeName.Contains(upperTerm)
 				|| item.LegalName.Contains(upperTerm)
 				|| item.Document.Contains(term)
@@ -27,8 +27,8 @@ public sealed partial class ReportService
 		}
 
 		var rows = await suppliers
-			.OrderBy((Supplier item) => item.TradeName)
-			.Select((Supplier item) => new
+			.OrderBy(item => item.TradeName)
+			.Select(item => new
 			{
 				item.TradeName,
 				item.LegalName,
@@ -36,13 +36,13 @@ public sealed partial class ReportService
 				item.Phone,
 				item.IsActive,
 				PurchaseCount = item.Purchases.Count(),
-				PurchaseTotal = item.Purchases.Sum((Purchase purchase) => (decimal?)purchase.Total) ?? 0m
+				PurchaseTotal = item.Purchases.Sum(purchase => (decimal?)purchase.Total) ?? 0m
 			})
 			.ToArrayAsync(cancellationToken)
 			.ConfigureAwait(false);
 
 		var rowValues = rows
-			.Select((item) => new[]
+			.Select(item => new[]
 			{
 				item.TradeName == string.Empty ? item.LegalName : item.TradeName,
 				item.LegalName,
@@ -63,8 +63,8 @@ public sealed partial class ReportService
 			rowValues,
 			[
 				("Fornecedores", rows.Length.ToString(Culture)),
-				("Ativos", rows.Count((item) => item.IsActive).ToString(Culture)),
-				("Total comprado", FormatMoney(rows.Sum((item) => item.PurchaseTotal)))
+				("Ativos", rows.Count(item => item.IsActive).ToString(Culture)),
+				("Total comprado", FormatMoney(rows.Sum(item => item.PurchaseTotal)))
 			]);
 	}
 }

@@ -144,29 +144,25 @@ public sealed class StockService
         }
 
         await using var transaction = await _context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        ProductVariant variant;
-        int newQuantity;
         try
         {
             // Loading inside the transaction means the previous quantity read here is the one the
             // new quantity is based on; only active variants can be moved, though the product's
             // own active flag is not checked.
-            var loadedVariant = await _context.ProductVariants
+            var variant = await _context.ProductVariants
                 .Include(item => item.Product)
                     .ThenInclude(item => item.Variants)
                 .SingleOrDefaultAsync(item => item.Id == request.VariantId && item.IsActive, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (loadedVariant is null)
+            if (variant is null)
             {
                 await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
                 return new StockOperationResult(false, "Produto ou variação não encontrada.");
             }
 
-            variant = loadedVariant;
-
             var previousQuantity = variant.StockQuantity;
-            newQuantity = previousQuantity + quantityDifference;
+            var newQuantity = previousQuantity + quantityDifference;
             // Negative stock is refused for every type, not only EXIT; an adjustment of -10 on a
             // stock of 4 is rejected the same way.
             if (newQuantity < 0)

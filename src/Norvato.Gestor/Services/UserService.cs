@@ -209,10 +209,10 @@ public sealed class UserService
         {
             // The count includes the user being edited, so a result of 1 means this user is the
             // only active administrator.
-            var otherActiveAdministrators = await _context.Users.CountAsync(
+            var activeAdministratorCount = await _context.Users.CountAsync(
                 item => item.IsActive && item.UserRoles.Any(role => role.Role.NormalizedName == "ADMINISTRADOR"),
                 cancellationToken).ConfigureAwait(false);
-            if (otherActiveAdministrators <= 1)
+            if (activeAdministratorCount <= 1)
             {
                 return new UserOperationResult(false, "O último administrador ativo não pode ser desativado ou rebaixado.");
             }
@@ -366,8 +366,8 @@ public sealed class UserService
             return (false, "Você não pode alterar seu próprio perfil de acesso.");
         }
 
-        var roleAdministratorRequestsDelegatedAuthority = roleIsAdministrator || targetIsAdministrator;
-        if (roleAdministratorRequestsDelegatedAuthority
+        var touchesAdministratorAuthority = roleIsAdministrator || targetIsAdministrator;
+        if (touchesAdministratorAuthority
             && !actorIsAdministrator
             && !await HasPermissionAsync(actorId.Value, "roles.manage", cancellationToken)
                 .ConfigureAwait(false))
