@@ -244,31 +244,31 @@ public static class SchemaMigrator
             }
         }
 
-        await using (var tableCommand = CreateCommand(
+        await using (var columnCommand = CreateCommand(
             context,
             "SELECT m.name, p.name FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table';",
             cancellationToken))
-        await using (var tableReader = await tableCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+        await using (var columnReader = await columnCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
         {
-            while (await tableReader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            while (await columnReader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
-                var table = tableReader.GetString(0);
+                var table = columnReader.GetString(0);
                 if (!snapshot.Columns.TryGetValue(table, out var columns))
                 {
                     columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     snapshot.Columns[table] = columns;
                 }
 
-                columns.Add(tableReader.GetString(1));
+                columns.Add(columnReader.GetString(1));
             }
         }
 
-        await using (var tableCommand = CreateCommand(context, "SELECT name FROM sqlite_master WHERE type = 'index';", cancellationToken))
-        await using (var tableReader = await tableCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+        await using (var indexCommand = CreateCommand(context, "SELECT name FROM sqlite_master WHERE type = 'index';", cancellationToken))
+        await using (var indexReader = await indexCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
         {
-            while (await tableReader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            while (await indexReader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
-                snapshot.Indexes.Add(tableReader.GetString(0));
+                snapshot.Indexes.Add(indexReader.GetString(0));
             }
         }
 
@@ -1644,7 +1644,7 @@ public static class SchemaMigrator
 
         if (!await context.Colors.AnyAsync(cancellationToken).ConfigureAwait(false))
         {
-            var colors = new[]
+            var colors = new (string Name, string HexCode)[]
             {
                 ("Preto", "#000000"),
                 ("Branco", "#FFFFFF"),
@@ -1655,9 +1655,9 @@ public static class SchemaMigrator
             };
             context.Colors.AddRange(colors.Select(item => new Color
             {
-                Name = item.Item1,
-                NormalizedName = item.Item1.ToUpperInvariant(),
-                HexCode = item.Item2
+                Name = item.Name,
+                NormalizedName = item.Name.ToUpperInvariant(),
+                HexCode = item.HexCode
             }));
         }
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using Norvato.Gestor.Models;
+using Norvato.Gestor.Services;
 using Norvato.Gestor.ViewModels;
-using ServicesBackupService = Norvato.Gestor.Services.BackupService;
 
 namespace Norvato.Gestor.Views;
 
@@ -10,7 +10,7 @@ public partial class RestoreBackupWindow : Window
     private readonly RestoreBackupViewModel viewModel;
 
     public RestoreBackupWindow(
-        ServicesBackupService backupService,
+        BackupService backupService,
         BackupFile selectedBackup)
     {
         InitializeComponent();
