@@ -176,15 +176,13 @@ public sealed class CashViewModel : ViewModelBase
         try
         {
             // Only active payment methods are loaded; they also define which count rows exist.
-            IReadOnlyList<PosPaymentMethod> activeMethods = await paymentMethodService.GetAsync(false);
-            paymentMethods = activeMethods;
+            paymentMethods = await paymentMethodService.GetAsync(false);
             OnPropertyChanged(nameof(PaymentMethods));
             // Reselects the first method on every load, so a reload after opening a session resets
             // the movement form's choice.
             SelectedPaymentMethod = paymentMethods.FirstOrDefault();
 
-            CashSession? current = await cashService.GetCurrentSessionAsync(TerminalCode);
-            CurrentSession = current;
+            CurrentSession = await cashService.GetCurrentSessionAsync(TerminalCode);
             await LoadSessionDataAsync();
 
             StatusMessage = "Caixa carregado com sucesso.";
@@ -325,8 +323,7 @@ public sealed class CashViewModel : ViewModelBase
 
             if (result.Succeeded)
             {
-                CashSession? closed = await cashService.GetSessionAsync(sessionId);
-                CurrentSession = closed;
+                CurrentSession = await cashService.GetSessionAsync(sessionId);
                 await LoadSessionDataAsync();
                 // Overwrites the service message with one that adds the difference returned by the
                 // close.

@@ -504,9 +504,9 @@ public sealed class CustomerEditorResult(string message)
     public string Message { get; } = message;
 }
 
-public sealed class CustomerEditorRequest(Guid? Id)
+public sealed class CustomerEditorRequest(Guid? id)
 {
-    public Guid? Id { get; } = Id;
+    public Guid? Id { get; } = id;
 }
 
 /// <summary>

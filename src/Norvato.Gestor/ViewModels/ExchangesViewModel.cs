@@ -218,8 +218,7 @@ public sealed class ExchangesViewModel : ViewModelBase
             HasOpenCashSession = session is not null;
             OnPropertyChanged(nameof(HasOpenCashSession));
             OnPropertyChanged(nameof(CashStatusText));
-            IReadOnlyList<PosPaymentMethod> paymentMethodItems = await paymentMethodService.GetAsync(false);
-            paymentMethods = paymentMethodItems.ToList();
+            paymentMethods = (await paymentMethodService.GetAsync(false)).ToList();
             OnPropertyChanged(nameof(PaymentMethods));
             // A payment method the user already picked survives a reload. Otherwise the code
             // prefers the method coded "CASH", then the first one listed, and stays null when the

@@ -24,11 +24,11 @@ public sealed class FinanceViewModel : ViewModelBase
     private FinancialCategoryListItem? selectedCategory;
     private DateTime? dueFrom;
     private DateTime? dueTo;
-    private IReadOnlyList<FinancialPaymentListItem> selectedPayments = [];
+    private IReadOnlyList<FinancialPaymentListItem> paymentHistory = [];
     private IReadOnlyList<PosPaymentMethod> paymentMethods = [];
     private IReadOnlyList<Customer> customers = [];
     private IReadOnlyList<Supplier> suppliers = [];
-    private IReadOnlyList<FinancialCategoryListItem> categories = [];
+    private IReadOnlyList<FinancialCategoryListItem> categoryOptions = [];
     private IReadOnlyList<FinancialCategoryListItem> allCategories = [];
     private FinancialCategoryListItem? selectedCategoryOption;
     private Customer? selectedCustomer;
@@ -91,7 +91,7 @@ public sealed class FinanceViewModel : ViewModelBase
     public IReadOnlyList<PosPaymentMethod> PaymentMethods => paymentMethods;
     public IReadOnlyList<Customer> Customers => customers;
     public IReadOnlyList<Supplier> Suppliers => suppliers;
-    public IReadOnlyList<FinancialCategoryListItem> CategoryOptions => categories;
+    public IReadOnlyList<FinancialCategoryListItem> CategoryOptions => categoryOptions;
     public AsyncRelayCommand RefreshCommand { get; }
     public AsyncRelayCommand SaveEntryCommand { get; }
     public RelayCommand ClearFormCommand { get; }
@@ -595,7 +595,7 @@ public sealed class FinanceViewModel : ViewModelBase
         try
         {
             var entryType = IsPayableTab ? "PAYABLE" : "RECEIVABLE";
-            selectedPayments = await financialService.GetPaymentsAsync(entryType, SearchText, ToUtc(DueFrom), ToUtc(DueTo, true), true);
+            paymentHistory = await financialService.GetPaymentsAsync(entryType, SearchText, ToUtc(DueFrom), ToUtc(DueTo, true), true);
         }
         catch
         {
@@ -627,13 +627,13 @@ public sealed class FinanceViewModel : ViewModelBase
         var expected = ExpectedCategoryType();
         // Only active categories whose type matches the current kind are offered. If allCategories
         // is still empty before the first load, the list is empty too.
-        categories = allCategories.Where(item => item.Type == expected && item.IsActive).ToArray();
+        categoryOptions = allCategories.Where(item => item.Type == expected && item.IsActive).ToArray();
         OnPropertyChanged(nameof(CategoryOptions));
         // A selection that is still valid is kept when the kind changes within the same side.
         // Otherwise the first option is picked, or null when there is none.
         if (SelectedCategoryOption is null || SelectedCategoryOption.Type != expected)
         {
-            SelectedCategoryOption = categories.FirstOrDefault();
+            SelectedCategoryOption = categoryOptions.FirstOrDefault();
         }
     }
 
@@ -900,7 +900,7 @@ public sealed class FinanceViewModel : ViewModelBase
     /// <summary>
     /// Counts the payment history loaded by LoadPaymentsAsync, which is refreshed in RefreshAsync.
     /// </summary>
-    public int HistoryCount => selectedPayments.Count;
+    public int HistoryCount => paymentHistory.Count;
 
     private string BuildFilterText()
     {

@@ -24,10 +24,9 @@ public sealed class MainViewModel : ObservableObject
     /// </summary>
     private readonly Dictionary<object, Func<Task>> loaders = [];
     /// <summary>
-    /// Tracks navigation items, not view models. An item stays here after a successful load, so
-    /// later selections of it never load it again.
+    /// An item stays here after a successful load, so later selections of it never load it again.
     /// </summary>
-    private readonly HashSet<NavigationItem> loadedViewModels = [];
+    private readonly HashSet<NavigationItem> loadedItems = [];
     private string statusMessage = string.Empty;
     /// <summary>
     /// Holds both top-level NavigationItem entries and NavigationGroup entries, which is why the
@@ -168,8 +167,7 @@ public sealed class MainViewModel : ObservableObject
             session.HasPermission("documents.pdf"));
         // Kept in a field as well as passed to the "Sobre" item, because RegisterLoaders needs it
         // as a key.
-        AboutViewModel aboutViewModel = new(updateService);
-        about = aboutViewModel;
+        about = new AboutViewModel(updateService);
         Update = new UpdateViewModel(
             updateService,
             session.HasPermission("updates.view") || session.HasPermission("updates.manage"),
@@ -236,7 +234,7 @@ public sealed class MainViewModel : ObservableObject
             settings.Children.Add(new NavigationItem("Configurações", "Dados da empresa", Settings));
         // "Sobre" needs no permission, so the settings group always has at least this child and is
         // always shown.
-        settings.Children.Add(new NavigationItem("Sobre", "Identidade e versão", aboutViewModel));
+        settings.Children.Add(new NavigationItem("Sobre", "Identidade e versão", about));
 
         // Navegação hierárquica: cada grupo vira um item expansível na lista lateral.
         foreach (var group in navigationGroups)
@@ -437,12 +435,12 @@ public sealed class MainViewModel : ObservableObject
     /// </summary>
     public async Task EnsureLoadedAsync(NavigationItem? item)
     {
-        if (item is null || !ready || loadedViewModels.Contains(item) ||
+        if (item is null || !ready || loadedItems.Contains(item) ||
             !loaders.TryGetValue(item.Content, out var load))
             return;
 
         // Marca como carregado antes do await para não recarregar em trocas rápidas.
-        loadedViewModels.Add(item);
+        loadedItems.Add(item);
         try
         {
             await load();
@@ -450,7 +448,7 @@ public sealed class MainViewModel : ObservableObject
         catch (Exception exception)
         {
             // Removing the item lets the next selection of this screen try the load again.
-            loadedViewModels.Remove(item);
+            loadedItems.Remove(item);
             CrashLog.Write(exception);
             StatusMessage = $"Não foi possível carregar {item.Title}: {exception.Message}";
         }

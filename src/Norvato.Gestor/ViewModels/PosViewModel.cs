@@ -354,8 +354,8 @@ public sealed partial class PosViewModel : ViewModelBase
         var existing = Items.FirstOrDefault(item => item.VariantId == SelectedProduct.VariantId);
         // The stock check counts what is already in the cart plus the new amount. For example,
         // with 3 in the cart and stock of 5, adding 3 gives 6 and is rejected.
-        var currentQuantity = (existing?.Quantity ?? 0) + quantity;
-        if (currentQuantity > SelectedProduct.StockQuantity)
+        var newQuantity = (existing?.Quantity ?? 0) + quantity;
+        if (newQuantity > SelectedProduct.StockQuantity)
         {
             HasError = true;
             StatusMessage = "A quantidade excede o estoque disponível.";
@@ -379,7 +379,7 @@ public sealed partial class PosViewModel : ViewModelBase
         }
         else
         {
-            existing.Quantity = currentQuantity;
+            existing.Quantity = newQuantity;
         }
         UpdateTotals();
         HasError = false;

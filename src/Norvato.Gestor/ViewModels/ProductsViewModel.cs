@@ -650,10 +650,10 @@ public sealed class ProductsViewModel : ViewModelBase
 
         // Keys come from the saved variants of the loaded product, so LoadSelectedProductAsync
         // must set currentDraft before any save. For a new product this map stays empty.
-        var previousSaleByKey = new Dictionary<string, ProductVariantDraft>(StringComparer.OrdinalIgnoreCase);
+        var previousVariantByKey = new Dictionary<string, ProductVariantDraft>(StringComparer.OrdinalIgnoreCase);
         foreach (var variant in currentDraft.Variants)
         {
-            previousSaleByKey[BuildVariantKey(variant.SizeId, variant.ColorId)] = variant;
+            previousVariantByKey[BuildVariantKey(variant.SizeId, variant.ColorId)] = variant;
         }
 
         var shownVariant = currentDraft.Variants.FirstOrDefault();
@@ -670,7 +670,7 @@ public sealed class ProductsViewModel : ViewModelBase
                 // Existing variants are matched by size and colour so that a re-ticked pair keeps
                 // its Id and stored stock. A pair that is no longer ticked is simply left out of
                 // the list.
-                var variant = previousSaleByKey.TryGetValue(key, out var existing)
+                var variant = previousVariantByKey.TryGetValue(key, out var existing)
                     ? existing
                     : new ProductVariantDraft();
 

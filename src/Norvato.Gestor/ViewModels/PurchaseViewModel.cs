@@ -117,7 +117,7 @@ public sealed class PurchaseViewModel : ViewModelBase
     /// off the sum; e.g. 3 × 10.00 − 2.00 = 28.00, less a 5.00 purchase discount gives 23.00. No
     /// floor is applied, so a large discount shows a negative total.
     /// </summary>
-    public string TotalText => (Items.Sum(item => (decimal)item.Quantity * item.UnitCost - item.Discount) - PurchaseDiscount).ToString("C2");
+    public string TotalText => (Items.Sum(item => item.Quantity * item.UnitCost - item.Discount) - PurchaseDiscount).ToString("C2");
 
     public bool IsBusy
     {

@@ -15,7 +15,7 @@ public sealed class ReportsViewModel : ViewModelBase
     /// Text of the option meaning no movement-type filter; ResolveMovementType turns it into an
     /// empty string before querying.
     /// </summary>
-    private const string MovementTypeOptions0 = "Todas as movimentações";
+    private const string AllMovementTypesOption = "Todas as movimentações";
     private readonly ReportService reportService;
     private readonly bool canPrint;
     private readonly bool canSavePdf;
@@ -107,7 +107,7 @@ public sealed class ReportsViewModel : ViewModelBase
     public string ReportTitle => CurrentReport?.Title ?? "Nenhum relatório gerado";
     public int RowCount => CurrentReport?.Rows.Count ?? 0;
     public string RowCountText => RowCount == 1 ? "1 registro" : $"{RowCount} registros";
-    public string TotalsText => CurrentReport is null || CurrentReport.Totals.Count == 0 ? "Sem totais" : string.Join(" • ", CurrentReport.Totals.Select(item => $"{item.Item1}: {item.Item2}"));
+    public string TotalsText => CurrentReport is null || CurrentReport.Totals.Count == 0 ? "Sem totais" : string.Join(" • ", CurrentReport.Totals.Select(item => $"{item.Label}: {item.Value}"));
 
     /// <summary>
     /// Each assignment refreshes every derived display value and the three commands that depend on
@@ -185,7 +185,7 @@ public sealed class ReportsViewModel : ViewModelBase
         StatusMessage = string.Empty;
     }
 
-    private static string ResolveMovementType(string value) => string.IsNullOrWhiteSpace(value) || value == MovementTypeOptions0 ? string.Empty : value;
+    private static string ResolveMovementType(string value) => string.IsNullOrWhiteSpace(value) || value == AllMovementTypesOption ? string.Empty : value;
 
     /// <summary>
     /// Unknown kinds, including an empty one, are shown as having no filters.

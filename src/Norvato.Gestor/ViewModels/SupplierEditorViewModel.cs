@@ -623,7 +623,7 @@ public sealed class SupplierEditorResult(string message)
     public string Message { get; } = message;
 }
 
-public sealed class SupplierEditorRequest(Guid? Id)
+public sealed class SupplierEditorRequest(Guid? id)
 {
-    public Guid? Id { get; } = Id;
+    public Guid? Id { get; } = id;
 }

@@ -267,9 +267,7 @@ public sealed class SupplierDeleteRequest
     public SupplierDeleteRequest(Guid id, string tradeName, string legalName)
     {
         Id = id;
-        var trimmedTradeName = tradeName;
-        var trimmedLegalName = legalName;
-        DisplayName = !string.IsNullOrWhiteSpace(trimmedTradeName) ? trimmedTradeName : trimmedLegalName;
+        DisplayName = !string.IsNullOrWhiteSpace(tradeName) ? tradeName : legalName;
     }
 
     public Guid Id { get; }

@@ -16,7 +16,7 @@ public sealed class UpdateViewModel : ViewModelBase
     private UpdateAvailability? availability;
 
     private string serverUrlText = UpdateDefaults.ServerUrl;
-    private string checkIntervalText = 24.ToString(CultureInfo.InvariantCulture);
+    private string checkIntervalText = UpdateDefaults.CheckIntervalHours.ToString(CultureInfo.InvariantCulture);
     private bool checkOnStartup = true;
     private string currentVersion = string.Empty;
     private string latestVersion = string.Empty;
@@ -407,7 +407,7 @@ public sealed class UpdateViewModel : ViewModelBase
             // reject the value.
             var interval = int.TryParse(CheckIntervalText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedInterval)
                 ? parsedInterval
-                : 24;
+                : UpdateDefaults.CheckIntervalHours;
 
             var saved = await updateService.SaveSettingsAsync(new UpdateSettings
             {

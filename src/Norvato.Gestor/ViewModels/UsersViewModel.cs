@@ -28,8 +28,8 @@ public sealed class UsersViewModel : ViewModelBase
         // password; whitespace passwords pass this check.
         SaveCommand = new AsyncRelayCommand(SaveAsync, () => !IsBusy && SelectedRole is not null && !string.IsNullOrWhiteSpace(DisplayName) &&
                                                              (IsEditing ? SelectedUser is not null : !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrEmpty(Password)));
-        NewCommand = new RelayCommand(_ => ResetForm(), null);
-        CancelEditCommand = new RelayCommand(_ => ResetForm(), null);
+        NewCommand = new RelayCommand(_ => ResetForm());
+        CancelEditCommand = new RelayCommand(_ => ResetForm());
         // Uses the same Password field as the form, so a reset needs a value typed while a user is
         // selected.
         ResetPasswordCommand = new AsyncRelayCommand(ResetPasswordAsync, () => !IsBusy && SelectedUser is not null && !string.IsNullOrEmpty(Password));
