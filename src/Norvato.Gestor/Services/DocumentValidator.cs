@@ -6,7 +6,7 @@ public static class DocumentValidator
 {
  public static string Normalize(string document)
  {
-  return new string(Enumerable.ToArray(Enumerable.Where<char>(document, char.IsDigit)));
+  return new string(document.Where(char.IsDigit).ToArray());
  }
 
  public static bool IsValid(string document)
@@ -17,7 +17,7 @@ public static class DocumentValidator
   }
   // Only these separators are tolerated, so letters make the entry invalid rather than being
   // silently dropped.
-  if (Enumerable.Any(document, (char character) => !char.IsDigit(character) && character != ' ' && character != '-' && character != '.' && character != '/'))
+  if (document.Any(character => !char.IsDigit(character) && character != ' ' && character != '-' && character != '.' && character != '/'))
   {
    return false;
   }
@@ -38,7 +38,7 @@ public static class DocumentValidator
  private static bool IsCpf(string document)
  {
   // Repeated-digit numbers satisfy both check digits, so they are rejected up front.
-  if (Enumerable.All(document, (char character) => character == document[0]))
+  if (document.All(character => character == document[0]))
   {
    return false;
   }
@@ -63,7 +63,7 @@ public static class DocumentValidator
 
  private static bool IsCnpj(string document)
  {
-  if (Enumerable.All(document, (char character) => character == document[0]))
+  if (document.All(character => character == document[0]))
   {
    return false;
   }
